@@ -1,0 +1,32 @@
+using Microsoft.Xna.Framework.Graphics;
+
+namespace ObsaRel
+{
+    /// <summary>
+    /// Menu nested in a parent; Update and Draw do nothing while isActive is false.
+    /// </summary>
+    abstract class SubMenu : Menu
+    {
+        protected Menu bc;
+
+        public bool isActive;
+        /// <summary>
+        /// The base gets null and the parent is kept in bc instead.
+        /// </summary>
+        public SubMenu(Menu parent) : base(null)
+        {
+            background = null;
+            bc = parent;
+            isActive = false;
+        }
+
+        public override void Update(float time)
+        {
+            if (isActive) base.Update(time);
+        }
+        public override void Draw(SpriteBatch b)
+        {
+            if (isActive) base.Draw(b);
+        }
+    }
+}
