@@ -44,11 +44,11 @@ namespace ObsaRel
 			startOffset += spacing;
 			startOffset += spacing;
 
-			message1 = new Menu.BitmapTextLabel($"Hold Backspace to clear bindings", startOffset, Color.Gray, scale: 1);
+			message1 = new Menu.BitmapTextLabel($"Hold Backspace to clear bindings", startOffset, Color.Gray, magnification: 1);
 			labels.Add(message1);
 			startOffset += spacing;
 
-			message2 = new Menu.BitmapTextLabel($"Hold Escape to exit", startOffset, Color.Gray, scale: 1);
+			message2 = new Menu.BitmapTextLabel($"Hold Escape to exit", startOffset, Color.Gray, magnification: 1);
 			labels.Add(message2);
 			startOffset += spacing;
 			buttons.Clear();
@@ -56,6 +56,8 @@ namespace ObsaRel
 
         public override void Update(float time)
         {
+			// Set every frame so the base class does not also react to this input.
+			forceIgnoreInput = true;
 			// While the base class is still ignoring input, holding and timing are frozen.
 			if(ignoreInputTimer <= 0f)
 			{

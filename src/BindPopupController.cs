@@ -51,16 +51,16 @@ namespace ObsaRel
 			startOffset += spacing;
 			startOffset += spacing;
 
-			message1 = new Menu.BitmapTextLabel($"Press START+SELECT(BACK)", startOffset, Color.Gray, scale: 1);
+			message1 = new Menu.BitmapTextLabel($"Press START+SELECT(BACK)", startOffset, Color.Gray, magnification: 1);
 			labels.Add(message1);
 			startOffset += spacing;
 
-			message3 = new Menu.BitmapTextLabel($"or ESCAPE to clear bindings", startOffset, Color.Gray, scale: 1);
+			message3 = new Menu.BitmapTextLabel($"or ESCAPE to clear bindings", startOffset, Color.Gray, magnification: 1);
 			labels.Add(message3);
 			startOffset += spacing;
 			startOffset += spacing;
 
-			message2 = new Menu.BitmapTextLabel($"Press BACKSPACE to exit", startOffset, Color.Gray, scale: 1);
+			message2 = new Menu.BitmapTextLabel($"Press BACKSPACE to exit", startOffset, Color.Gray, magnification: 1);
 			labels.Add(message2);
 			startOffset += spacing;
 

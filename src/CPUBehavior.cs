@@ -3,16 +3,14 @@ using StardewValley;
 using StardewModdingAPI;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
-using ObsaRel.Minigame;
 using System.Collections.Generic;
 using Active.Core;
 using static Active.Core.status;
-using static ObsaRel.Minigame.DalnoToMinigame;
+using static ObsaRel.DalnoToMinigame;
 using System.Linq;
 using System;
 using Microsoft.Xna.Framework.Graphics;
 using StardewValley.Menus;
-using ObsaRel.Minigame.MinigameObject;
 
 namespace ObsaRel
 {

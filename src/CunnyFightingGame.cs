@@ -1459,7 +1459,7 @@ namespace ObsaRel
                 // forever if fewer than three characters are loaded.
                 while (eventPlayers.Count < 3)
                 {
-                    int randomindex = Helper.random.Next(0, playerCharacters.Count);
+                    int randomindex = ObsaRel.Helper.random.Next(0, playerCharacters.Count);
                     if (!eventPlayers.Contains(playerCharacters[randomindex]))
                         eventPlayers.Add(playerCharacters[randomindex]);
                 }

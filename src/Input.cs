@@ -10,6 +10,12 @@ using static StardewValley.Menus.Options;
 
 namespace ObsaRel
 {
+    /// <summary>A player's slot; values 0 to 3 match PlayerType's P1 to P4.</summary>
+    public enum PlayerSlot { P1, P2, P3, P4 }
+
+    /// <summary>The buttons of the minigame's virtual pad.</summary>
+    public enum MinigameButtons { Up, Down, Left, Right, A, B, Z, Start }
+
     /// <summary>
     /// Tracks one player slot's minigame buttons per frame. Call Update once per frame before
     /// reading justPressed, pressed or justReleased, because each of those reflects only the latest

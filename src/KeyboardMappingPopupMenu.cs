@@ -6,7 +6,6 @@ using Microsoft.Xna.Framework.Input;
 using static ObsaRel.Menu;
 using StardewValley;
 using StardewModdingAPI;
-using static ObsaRel.Sprite;
 using StardewModdingAPI.Utilities;
 using System.Runtime.CompilerServices;
 using static StardewValley.Menus.CharacterCustomization;
@@ -75,14 +74,14 @@ internal class KeyboardMappingPopupMenu : PopupSubMenu
         spacing2 = new Point(-20, 10);
         position = this.position;
         if (!gamepadMapping)
-            textTitle = new BitmapTextLabel("-KEYBOARD MAPPING-", startOffset - spacing2 - spacing, Color.DeepPink, backgroundAlpha: 0);
+            textTitle = new BitmapTextLabel("-KEYBOARD MAPPING-", startOffset - spacing2 - spacing, Color.DeepPink);
         else
-            textTitle = new BitmapTextLabel("-GAMEPAD MAPPING-", startOffset - spacing2 - spacing, Color.DeepPink, backgroundAlpha: 0);
+            textTitle = new BitmapTextLabel("-GAMEPAD MAPPING-", startOffset - spacing2 - spacing, Color.DeepPink);
         textTitle.Activate();
 
         labels.Add(textTitle);
 
-        playerChoice = new BitmapChoiceButton("PLAYER", startOffset, onChange: (b) => OnPlayerChange(b));
+        playerChoice = new BitmapChoiceButton("PLAYER", startOffset, null, onChangeFunction: (b) => OnPlayerChange(b));
         playerChoice.AddChoiceRange(1, 4);
 
 
@@ -106,7 +105,7 @@ internal class KeyboardMappingPopupMenu : PopupSubMenu
             }
 
 
-            deviceChoice = new BitmapChoiceButton("DEVICE", startOffset, onChange: (b) => OnDeviceChange(b));
+            deviceChoice = new BitmapChoiceButton("DEVICE", startOffset, null, onChangeFunction: (b) => OnDeviceChange(b));
             // Choice index 0 is "None" and index n+1 is the n-th listed gamepad.
             // SetChoice(cachedDevice + 1) below assumes device ids match that position, e.g.
             // device 0 goes to index 1; if ids are not dense from 0 the wrong entry is selected.
@@ -177,7 +176,7 @@ internal class KeyboardMappingPopupMenu : PopupSubMenu
             // Bind labels are first built for the slot selected at this point; UpdateText rebuilds
             // them whenever the player or device changes.
             string bindName = GenerateBitmapButtonName(pair.Key, GetPlayerSlotFromChoiceButton(playerChoice));
-            BitmapButton bind = new(bindName, startOffset, action: (mb) => BindMove(mb));
+            BitmapButton bind = new(bindName, startOffset, func: (mb) => BindMove(mb));
             bind.SetTextDisplayLimit(30);
             startOffset += spacing;
             binds[pair.Key] = bind;
@@ -194,7 +193,7 @@ internal class KeyboardMappingPopupMenu : PopupSubMenu
 
 
         // Placed to the right of the Back button; Update shows the most recently used device here.
-        lastUsedDevice = new BitmapTextLabel("", startOffset + new Point(75, 0), Color.Gray, backgroundAlpha: 0);
+        lastUsedDevice = new BitmapTextLabel("", startOffset + new Point(75, 0), Color.Gray);
 
         buttons.Add(applyButton);
         buttons.Add(resetButton);
@@ -312,7 +311,7 @@ internal class KeyboardMappingPopupMenu : PopupSubMenu
 
     private void WarnNoGamepads()
     {
-        activePopupSubMenu = new QuickPopupMessage(this, this.position, backTexture, "No gamepads are connected.", "-WARNING-", ["Close"], action: (pm) => NoGamepadExit(pm));
+        activePopupSubMenu = new QuickPopupMessage(this, this.position, backTexture, "No gamepads are connected.", "-WARNING-", ["Close"], endFunction: (pm) => NoGamepadExit(pm));
     }
 
     public void NoGamepadExit(QuickPopupMessage popup)
@@ -419,10 +418,10 @@ internal class KeyboardMappingPopupMenu : PopupSubMenu
                         activePopupSubMenu = new QuickPopupMessage(this, position, backTexture, "No device assigned");
                         return;
                     }
-                    activePopupSubMenu = new BindPopupController(this, pair.Key, true, position, backTexture);
+                    activePopupSubMenu = new BindPopupController(this, pair.Key, true, position, backTexture, "", "-" + Input.buttonsToMoveName[pair.Key].ToUpper() + "-");
                 }
                 else
-                    activePopupSubMenu = new BindPopup(this, pair.Key, true, position, backTexture);
+                    activePopupSubMenu = new BindPopup(this, pair.Key, true, position, backTexture, "", "-" + Input.buttonsToMoveName[pair.Key].ToUpper() + "-");
             }
         }
     }
@@ -495,7 +494,7 @@ internal class KeyboardMappingPopupMenu : PopupSubMenu
             }
         }
 
-        activePopupSubMenu = new QuickPopupMessage(this, position, backTexture, "Apply changes?", "-CONFIRMATION-", ["Yes", "No"], action: (pm) => ApplyChanges(pm));
+        activePopupSubMenu = new QuickPopupMessage(this, position, backTexture, "Apply changes?", "-CONFIRMATION-", ["Yes", "No"], endFunction: (pm) => ApplyChanges(pm));
     }
 
     public void ApplyChanges(QuickPopupMessage popup)
@@ -527,7 +526,7 @@ internal class KeyboardMappingPopupMenu : PopupSubMenu
 
     public void ResetBinding(TextMenuButton mb)
     {
-        activePopupSubMenu = new QuickPopupMessage(this, position, backTexture, "Reset all bindings?", "-CONFIRMATION-", ["Yes", "No"], action: (pm) => CloseResetPopup(pm));
+        activePopupSubMenu = new QuickPopupMessage(this, position, backTexture, "Reset all bindings?", "-CONFIRMATION-", ["Yes", "No"], endFunction: (pm) => CloseResetPopup(pm));
     }
 
     public void GoBack(TextMenuButton mb)
@@ -545,7 +544,7 @@ internal class KeyboardMappingPopupMenu : PopupSubMenu
 
     public void PromptLeaveWithoutSaving(TextMenuButton mb)
     {
-        activePopupSubMenu = new QuickPopupMessage(this, position, backTexture, "Leave without saving changes?", "-CONFIRMATION-", ["Yes", "No"], action: (pm) => CloseCancelConfirmation(pm));
+        activePopupSubMenu = new QuickPopupMessage(this, position, backTexture, "Leave without saving changes?", "-CONFIRMATION-", ["Yes", "No"], endFunction: (pm) => CloseCancelConfirmation(pm));
     }
 
     public override void BackBehavior(Input input)

@@ -383,7 +383,7 @@ namespace ObsaRel {
                 // Hurtboxes
                 string hurtboxesHash = DalnoToMinigame.FileToHashString(hurtboxFilename);
 
-                if (!cache.ContainsKey(hurboxKey) || !cache[hurboxKey]["md5"].Equals(hurtboxesHash) || !playerEntity._InitBoxesFromString(cache[hurboxKey]["data"])) {
+                if (!cache.ContainsKey(hurboxKey) || !cache[hurboxKey]["md5"].Equals(hurtboxesHash) || !playerEntity._InitBoxesFromString(cache[hurboxKey]["data"], false)) {
                     updateCache = true;
                     playerEntity._InitHurtBoxes(textures[player + "hurtboxes"]);
 
@@ -418,19 +418,19 @@ namespace ObsaRel {
                     switch (playerType) {
                         case CharacterSelectMenu.PlayerType.P1:
                             playerEntity.debugName = "Player 1";
-                            playerEntity.SetInput(new Input(force_controller: false, PlayerSlot.P1));
+                            playerEntity.SetInput(new Input(menuController: false, PlayerSlot.P1));
                             break;
                         case CharacterSelectMenu.PlayerType.P2:
                             playerEntity.debugName = "Player 2";
-                            playerEntity.SetInput(new Input(force_controller: false, PlayerSlot.P2));
+                            playerEntity.SetInput(new Input(menuController: false, PlayerSlot.P2));
                             break;
                         case CharacterSelectMenu.PlayerType.P3:
                             playerEntity.debugName = "Player 3";
-                            playerEntity.SetInput(new Input(force_controller: false, PlayerSlot.P3));
+                            playerEntity.SetInput(new Input(menuController: false, PlayerSlot.P3));
                             break;
                         case CharacterSelectMenu.PlayerType.P4:
                             playerEntity.debugName = "Player 4";
-                            playerEntity.SetInput(new Input(force_controller: false, PlayerSlot.P4));
+                            playerEntity.SetInput(new Input(menuController: false, PlayerSlot.P4));
                             break;
                         // Any plate type other than P1–P4 falls through to CPU control.
                         default:
@@ -1167,7 +1167,7 @@ namespace ObsaRel {
         
             var anims = CunnyFightingGame._game.particles[name.ToLower()];
             particle.animation.AddAnimation("Default", anims);
-            particle.animation.SetAnimation("Default");
+            particle.animation.SetAnimation("Default", loop: false);
         
             // A resolution below 1 in either axis tells the particle to take its size from its
             // texture.
@@ -2871,7 +2871,7 @@ namespace ObsaRel {
         /// and randomSpawnMax seconds. A new wait is drawn after each spawn.
         /// </summary>
         public class EntitySpawner {
-            Projectile.ProjectileDef projectiledef = null;
+            Projectile.ProjectileDef projectiledef = default;
             private NPC.NPCDef npcDef = null;
             AnimatedSprite entity;
 
@@ -2972,7 +2972,7 @@ namespace ObsaRel {
                     this.projectiledef.texture, this.projectiledef.trailingTexture, this.projectiledef.hurtboxes,
                     this.projectiledef.lifetime, this.projectiledef.projectileType, this.projectiledef.damage,
                     DalnoToMinigame.AngleToVector(knockAngle, this.projectiledef.knockMagnitude), facingRight,
-                    destroyedOnImpact: this.projectiledef.destroyOnImpact, impactParticle: this.projectiledef.impactParticle, soundName: this.projectiledef.soundName,
+                    parent: null, destroyOnImpact: this.projectiledef.destroyOnImpact, impactParticle: this.projectiledef.impactParticle, soundName: this.projectiledef.soundName,
                     soundDelay: this.projectiledef.soundDelay, hitSoundName: this.projectiledef.hitSoundName);
 
                 entity.animation.AddAnimation("Default", this.projectiledef.animation);

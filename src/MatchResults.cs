@@ -1,4 +1,3 @@
-using GameCore;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
 using System;
@@ -169,7 +168,7 @@ namespace ObsaRel
                     winnerPoseShadow.MakeCentered();
 
                     //try to see if this is a fake coop
-                    if (DalnoToMinigame._game.eventType != "" && type != CharacterSelectMenu.PlayerType.None)
+                    if (CunnyFightingGame._game.eventType != "" && type != CharacterSelectMenu.PlayerType.None)
                     {
                         // During an event the P1/P2 sign is replaced by one matched to the event's
                         // player list.
@@ -248,7 +247,7 @@ namespace ObsaRel
                     labels.Add(loserName);
                 }
 
-                if (DalnoToMinigame._game.eventType != "" && type != CharacterSelectMenu.PlayerType.None)
+                if (CunnyFightingGame._game.eventType != "" && type != CharacterSelectMenu.PlayerType.None)
                 {
                     slotLabel.typeOverrideText = GetFakePlayerTextureFor(p.charactername);
                 }
@@ -300,10 +299,10 @@ namespace ObsaRel
             // Anyone not in the event's player list gets the CPU sign. The match uses the last
             // equal name. An index i maps to results_player_(i+2).
             string name = "cpu";
-            for (int i = 0; i < DalnoToMinigame._game.eventPlayersAmount; i++)
+            for (int i = 0; i < CunnyFightingGame._game.eventPlayersAmount; i++)
             {
                 //if finds the given player return id, offset by 2 to match the name of the texture
-                if (DalnoToMinigame._game.eventPlayers[i].ToLower() == playerName.ToLower()) name = (i + 2).ToString();
+                if (CunnyFightingGame._game.eventPlayers[i].ToLower() == playerName.ToLower()) name = (i + 2).ToString();
             }
 
             return DalnoToMinigame._game.textures["results_player_" + name];
@@ -316,7 +315,7 @@ namespace ObsaRel
             if(showingDetails && AreMenuItemsEffectsDone())
             {
                 //in case of beebz match, reset everything
-                if(DalnoToMinigame._game.eventType == "tutorial" || DalnoToMinigame._game.eventType == "beebzmatch")
+                if(CunnyFightingGame._game.eventType == "tutorial" || CunnyFightingGame._game.eventType == "beebzmatch")
                 {
                     // Clears all input state, so the press that closed this screen is not seen as
                     // a fresh press by the event that follows.
@@ -336,31 +335,31 @@ namespace ObsaRel
                         // The winner is recognised by the plate name containing "player 1",
                         // compared case-insensitively.
                         if (name.ToLower().Contains("player 1"))
-                            DalnoToMinigame._game.advanceEventFromBeebzMatch(true);
+                            CunnyFightingGame._game.advanceEventFromBeebzMatch(true);
                         else
-                            DalnoToMinigame._game.advanceEventFromBeebzMatch(false);
+                            CunnyFightingGame._game.advanceEventFromBeebzMatch(false);
                     }
                     else
                     {
-                        DalnoToMinigame._game.advanceEventFromBeebzMatch(false);
+                        CunnyFightingGame._game.advanceEventFromBeebzMatch(false);
                     }
                 }
                 else
                 {
-                    if (DalnoToMinigame._game.eventType == "duel")
+                    if (CunnyFightingGame._game.eventType == "duel")
                     {
                         //we want to know who won in the case of an fakecoop
                         if (winnerSlotLabel != null)
                         {
                             string name = winnerSlotLabel.GetName();
                             if (name.ToLower().Contains("player 1"))
-                                DalnoToMinigame._game.advanceEventFromMatch("0");
+                                CunnyFightingGame._game.advanceEventFromMatch("0");
                             else
-                                DalnoToMinigame._game.advanceEventFromMatch("1");
+                                CunnyFightingGame._game.advanceEventFromMatch("1");
                         }
                     }
 
-                    if(DalnoToMinigame._game.eventType == "coop")
+                    if(CunnyFightingGame._game.eventType == "coop")
                     {
                         if (winnerSlotLabel != null)
                         {
@@ -369,9 +368,9 @@ namespace ObsaRel
                             // was empty.
                             string name = winnerNameLabel.GetName();
                             if (name.ToLower().Contains("team 1"))
-                                DalnoToMinigame._game.advanceEventFromMatch("0");
+                                CunnyFightingGame._game.advanceEventFromMatch("0");
                             else
-                                DalnoToMinigame._game.advanceEventFromMatch("1");
+                                CunnyFightingGame._game.advanceEventFromMatch("1");
                         }
                     }
 
@@ -385,7 +384,11 @@ namespace ObsaRel
 
                     Audio.PlaySound("menu_go");
                     Audio.StopTrack();
-                    CunnyFightingGame._game.GoToMenu(DalnoToMinigame._game.lastCharacterSelectMenu, true);
+                    // A match started from the debug menu has no character select to go back to.
+                    if (CunnyFightingGame._game.lastCharacterSelectMenu == null)
+                        CunnyFightingGame._game.reset();
+                    else
+                        CunnyFightingGame._game.GoToMenu(CunnyFightingGame._game.lastCharacterSelectMenu, true);
                 }
             }
             else
@@ -521,7 +524,7 @@ namespace ObsaRel
                 slotLabel.MakeCentered();
                 slotLabel.AddFade(startT, time, 1, 0, "Fade");
 
-                if (DalnoToMinigame._game.eventType != "" && type != CharacterSelectMenu.PlayerType.None)
+                if (CunnyFightingGame._game.eventType != "" && type != CharacterSelectMenu.PlayerType.None)
                 {
                     slotLabel.typeOverrideText = GetFakePlayerTextureFor(p.charactername);
                 }

@@ -114,6 +114,8 @@ namespace ObsaRel
 
                 CunnyFightingGame m = new CunnyFightingGame(false, "tutorial");
                 m.setEvent(@event, context);
+                // The words after the command name are the event's players, as in StartCFighters.
+                m.setEventPlayers(args.Skip(1).ToList());
                 
                 Game1.currentMinigame = m;
 
@@ -133,6 +135,8 @@ namespace ObsaRel
 
                 CunnyFightingGame m = new CunnyFightingGame(false, "beebzmatch");
                 m.setEvent(@event, context);
+                // The words after the command name are the event's players, as in StartCFighters.
+                m.setEventPlayers(args.Skip(1).ToList());
 
                 Game1.currentMinigame = m;
 

@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using xTile;
 using System;
 using System.Collections.Generic;
-using static ObsaRel.MapAreaTilesheet;
 using System.Linq;
 using System.Reflection;
 using StardewValley.Tools;

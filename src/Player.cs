@@ -1710,7 +1710,7 @@ namespace ObsaRel
                 hasHadStaminaDepleted = true;
                 // Knockouts within the credit window go to the last attacker; otherwise they count
                 // as a self destruct.
-                if (time_since_last_attacked < LAST_ATTACK_KO_CREDIT_LIMIT && player_last_attacked_by != null) // knockouts within the credit limit are credited to the last attacker.
+                if (-time_since_last_attacked < LAST_ATTACK_KO_CREDIT_LIMIT && player_last_attacked_by != null) // knockouts within the credit limit are credited to the last attacker.
                 {
                     GetKnockedOut(player_last_attacked_by);
                 }
@@ -1720,7 +1720,7 @@ namespace ObsaRel
                 }
             } else
             {
-                if (time_since_last_attacked < LAST_ATTACK_KO_CREDIT_LIMIT && player_last_attacked_by != null) // knockouts within the credit limit are credited to the last attacker.
+                if (-time_since_last_attacked < LAST_ATTACK_KO_CREDIT_LIMIT && player_last_attacked_by != null) // knockouts within the credit limit are credited to the last attacker.
                 {
                     GetKnockedOut(player_last_attacked_by);
                 }
@@ -3297,10 +3297,10 @@ namespace ObsaRel
                         if (lastStoodOnPlatform != null)
                         {
                             var platformHB = lastStoodOnPlatform.GetHitboxGlobal();
-                            var col = GetColliderGlobal();
-                            if (col.Left >= platformHB.Right) position.X -= (col.Left - platformHB.Right + 1);
-                            else if (col.Right <= platformHB.Left) position.X += (platformHB.Left - col.Right + 1);
-                            if (col.Bottom >= platformHB.Top) position.Y -= (col.Bottom - platformHB.Top + 1);
+                            var rollCol = GetColliderGlobal();
+                            if (rollCol.Left >= platformHB.Right) position.X -= (rollCol.Left - platformHB.Right + 1);
+                            else if (rollCol.Right <= platformHB.Left) position.X += (platformHB.Left - rollCol.Right + 1);
+                            if (rollCol.Bottom >= platformHB.Top) position.Y -= (rollCol.Bottom - platformHB.Top + 1);
                         }
                         Fall();
                         invincibleTimer = 0;
