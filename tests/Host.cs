@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using HostStub;
+using ObsaRel;
+using StardewValley;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace CFighters.Tests
+{
+    /// <summary>
+    /// Starts the stand-in host once, as the program does, with this folder's parent as its mods
+    /// folder: the mod's build output (CFighters.dll, manifest.json, assets/) is copied here.
+    /// </summary>
+    public static class Host
+    {
+        private static readonly object started = Start();
+
+        private static object Start()
+        {
+            string modsFolder = Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            return Program.Start(modsFolder);
+        }
+
+        /// <summary>Runs a console line with no minigame left from an earlier test.</summary>
+        public static void Run(string line)
+        {
+            _ = started;
+            Game1.currentMinigame = null;
+            Game1.activeClickableMenu = null;
+            Program.SetKeys();
+            Program.RunCommand(line);
+        }
+
+        /// <summary>Steps frames until the condition holds; fails after the given number of frames.</summary>
+        public static void StepUntil(Func<bool> condition, int frames = 600)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                if (condition()) return;
+                Program.Step();
+            }
+            Assert.True(condition(), "condition not reached in time");
+        }
+
+        internal static CunnyFightingGame Minigame => Game1.currentMinigame as CunnyFightingGame;
+    }
+}
