@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using HostStub;
 using ObsaRel;
 using StardewValley;
@@ -42,6 +43,17 @@ namespace CFighters.Tests
                 Program.Step();
             }
             Assert.True(condition(), "condition not reached in time");
+        }
+
+        /// <summary>Reads a field the mod keeps to itself, such as the minigame's current menu.</summary>
+        internal static T Field<T>(object owner, string name)
+        {
+            for (Type t = owner.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                if (f != null) return (T)f.GetValue(owner);
+            }
+            throw new MissingFieldException(owner.GetType().Name, name);
         }
 
         internal static CunnyFightingGame Minigame => Game1.currentMinigame as CunnyFightingGame;
