@@ -1,6 +1,9 @@
+using System;
+using System.IO;
 using System.Linq;
 using HostStub;
 using Microsoft.Xna.Framework.Input;
+using Newtonsoft.Json.Linq;
 using ObsaRel;
 using StardewValley;
 using StardewValley.Menus;
@@ -9,8 +12,8 @@ using Xunit;
 namespace CFighters.Tests
 {
     /// <summary>
-    /// Each of the mod's event jobs, started as a user does: the host console lines `event &lt;id&gt;`
-    /// (sample events in stubs/location.json) and `action &lt;name&gt;`.
+    /// The mod's event jobs, each started as a user does: with the host console lines
+    /// `event &lt;id&gt;` (the sample events of stubs/location.json) and `action &lt;name&gt;`.
     /// </summary>
     public class EventTests
     {
@@ -36,8 +39,8 @@ namespace CFighters.Tests
         }
 
         /// <summary>
-        /// On the event's character select, picks the fighter `right` cells from the first one once
-        /// the grid is open to P1, then lets the script pick the event's players.
+        /// On the event's character select, P1 picks the fighter `right` cells from the first once
+        /// the grid is open to them; the script then picks the event's players.
         /// </summary>
         private static CharacterSelectMenu PickFighter(int right = 0)
         {
@@ -49,17 +52,32 @@ namespace CFighters.Tests
             return menu;
         }
 
-        /// <summary>The fighter names on the plates the script filled (all but P1's).</summary>
-        private static string[] ScriptedPicks(CharacterSelectMenu menu) =>
-            menu.characterPlates.Skip(1).Where(p => p.HasChosenCharacter()).Select(p => p.GetName()).ToArray();
+        /// <summary>Waits for the script to fill the plate after P1's; gives the fighter it picked.</summary>
+        private static string ScriptedPick(CharacterSelectMenu menu)
+        {
+            Host.StepUntil(() => menu.characterPlates[1].IsReady());
+            return menu.characterPlates[1].GetName();
+        }
 
-        /// <summary>Knocks the CPU out of the stock match and ends it, then confirms both results screens.</summary>
-        private static void WinAndLeaveResults(Level level)
+        /// <summary>On the stage select that follows character select, picks the first stage.</summary>
+        private static Level PickStage()
+        {
+            Host.StepUntil(() => CurrentMenu is LevelSelectMenu m && m.ignoreInputTimer <= 0);
+            Tap(Keys.Space);
+            Host.StepUntil(() => CurrentLevel != null);
+            return CurrentLevel;
+        }
+
+        /// <summary>
+        /// Knocks the CPU out of the one-stock match and ends it, then presses Start on the results
+        /// until the event has been handed on.
+        /// </summary>
+        private static void WinAndLeaveResults(Level level, Func<bool> handedOn)
         {
             level.GetAllPlayers().Single(p => p.IsCPU()).HitLevelBoundry();
             level.EndLevel();
             Host.StepUntil(() => CurrentMenu is MatchResults);
-            for (int i = 0; i < 60 && Host.Minigame != null && CurrentMenu is MatchResults; i++)
+            for (int i = 0; i < 60 && !handedOn(); i++)
                 Tap(Keys.Enter);
         }
 
@@ -72,38 +90,37 @@ namespace CFighters.Tests
         }
 
         [Fact]
-        public void TutorialPicksTheNamedOpponentAndMovesOnAfterEnoughDamage()
+        public void TutorialAgainstTheNamedOpponentMovesOnAfterEnoughDamage()
         {
             Host.Run("event tutorial");
             CloseDialogue("Pick your fighter");
-            CharacterSelectMenu menu = PickFighter();
+            Assert.Equal("dalno", ScriptedPick(PickFighter()));
             Host.StepUntil(() => CurrentLevel != null);
-            Assert.Equal(new[] { "dalno" }, ScriptedPicks(menu));
             Assert.Equal("_hidden_tutorial", CurrentLevel.mapname);
             CloseDialogue("Knock me around");
 
             Player cpu = CurrentLevel.GetAllPlayers().Single(p => p.IsCPU());
             cpu.Damage = 60;
             CloseDialogue("enough damage");
-            Host.StepUntil(() => CurrentEvent?.id == "fighting_game_tutorial_end", 120);
-            // FAULT (see report): the named opponent ends up on P1 and the user's pick on the CPU.
+            Host.StepUntil(() => CurrentEvent.id == "fighting_game_tutorial_end", 120);
+            // FAILS on a fault in src/LevelSelectMenu.cs StartMap (lines 134-138): the script's
+            // pick is made P1 and the user's pick the CPU, so the user plays the named opponent.
             Assert.Equal("dalno", cpu.charactername);
         }
 
         [Fact]
-        public void BeebzMatchHandsTheWinnerBackToTheEvent()
+        public void BeebzMatchHandsTheResultBackToTheEvent()
         {
             Host.Run("event beebzmatch");
             CloseDialogue("Choose who you'll fight");
-            CharacterSelectMenu menu = PickFighter(right: 1);
+            Assert.Equal("beebz", ScriptedPick(PickFighter(right: 1)));
             Host.StepUntil(() => CurrentLevel != null);
-            Assert.Equal(new[] { "beebz" }, ScriptedPicks(menu));
             Assert.Equal("beebzv01", CurrentLevel.mapname);
             Player cpu = CurrentLevel.GetAllPlayers().Single(p => p.IsCPU());
 
-            WinAndLeaveResults(CurrentLevel);
-            Host.StepUntil(() => CurrentEvent?.id == "fighting_game_beebzmatch_player_won", 60);
-            // FAULT (see report): the named opponent ends up on P1 and the user's pick on the CPU.
+            WinAndLeaveResults(CurrentLevel, () => CurrentEvent.id != "beebzmatch");
+            Assert.Equal("fighting_game_beebzmatch_player_won", CurrentEvent.id);
+            // FAILS on the same fault as the tutorial: the user plays beebz against their own pick.
             Assert.Equal("beebz", cpu.charactername);
         }
 
@@ -112,13 +129,7 @@ namespace CFighters.Tests
         {
             Host.Run("event duel");
             PickFighter(right: 1);
-            Host.StepUntil(() => CurrentMenu is LevelSelectMenu);
-            Program.Step(30);
-            Tap(Keys.Space);
-            Host.StepUntil(() => CurrentLevel != null);
-
-            WinAndLeaveResults(CurrentLevel);
-            Host.StepUntil(() => Game1.currentMinigame == null, 60);
+            WinAndLeaveResults(PickStage(), () => Game1.currentMinigame == null);
             Assert.Equal("var winner 0", CurrentEvent.eventCommands[1]);
             CloseDialogue("Good match!");
             Assert.Equal(2, CurrentEvent.currentCommand);
@@ -126,25 +137,31 @@ namespace CFighters.Tests
         }
 
         [Fact]
-        public void CoopFillsTheTeamsWithCpus()
+        public void CoopFillsBothTeamsWithCpus()
         {
+            // addRandomEventCharactersForCoop loops forever with fewer than three fighters.
+            string content = Path.Combine(AppContext.BaseDirectory, "assets", "content.json");
+            Assert.True(JObject.Parse(File.ReadAllText(content))["Characters"].Count() >= 3, "coop needs three fighters");
+
             Host.Run("event coop");
             PickFighter();
-            Host.StepUntil(() => CurrentMenu is LevelSelectMenu);
-            Program.Step(30);
-            Tap(Keys.Space);
-            Host.StepUntil(() => CurrentLevel != null);
-            Player[] fighters = CurrentLevel.GetAllPlayers();
-            Assert.Equal(4, fighters.Length);
-            Assert.Equal(3, fighters.Count(p => p.IsCPU()));
-            Assert.Equal(3, fighters.Where(p => p.IsCPU()).Select(p => p.charactername).Distinct().Count());
-            Assert.Contains("dalno", fighters.Where(p => p.IsCPU()).Select(p => p.charactername));
+            Player[] cpus = PickStage().GetAllPlayers().Where(p => p.IsCPU()).ToArray();
+            Assert.Equal(3, cpus.Length);
+            Assert.Equal(3, cpus.Select(p => p.charactername).Distinct().Count());
+            Assert.Contains("dalno", cpus.Select(p => p.charactername));
+            Assert.Equal(2, CurrentLevel.GetAllPlayers().Count(p => p.characterPlate.teamIndex == 0));
         }
 
         [Fact]
         public void BadStartCFightersArgumentsAreLoggedAndSkipped()
         {
             Host.Run("event badargs");
+            StringWriter log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(log);
+            try { Program.Step(); }
+            finally { Console.SetOut(console); }
+            Assert.Contains("StartCFighters: bad args", log.ToString());
             CloseDialogue("That match call was skipped.");
             Assert.Null(Game1.currentMinigame);
             Assert.Equal(1, CurrentEvent.currentCommand);
