@@ -128,14 +128,12 @@ namespace ObsaRel {
                     map = chosenMap.name;
                     
                 // These events need at least two fighters in the lists, otherwise indexing [1]
-                // throws. The first entry becomes the CPU and the second the player, then both
-                // lists are reversed so the player leads.
+                // throws. The player's plate leads (humans come first) and the scripted opponent's
+                // second becomes the CPU.
                 if(_game.eventType == "tutorial" || _game.eventType == "beebzmatch") {
-                    characterPlates[0].playerType = CharacterSelectMenu.PlayerType.CPU;
-                    characterPlates[1].playerType = CharacterSelectMenu.PlayerType.P1;
-                    characterPlates[1].SetName("Player");
-                    characterNames.Reverse();
-                    characterPlates.Reverse();
+                    characterPlates[1].playerType = CharacterSelectMenu.PlayerType.CPU;
+                    characterPlates[0].playerType = CharacterSelectMenu.PlayerType.P1;
+                    characterPlates[0].SetName("Player");
                 }
 
                 // Event rules overwrite the menu's own settings: this event forces one stock and a

@@ -50,7 +50,6 @@ namespace StardewValley
         private static bool fadingToBlack;
         private static afterFadeFunction afterFade;
 
-        internal string screenshotPath;
         private readonly string modsFolder;
         private SpriteBatch spriteBatch;
         private IMinigame drawnMinigame;
@@ -181,22 +180,7 @@ namespace StardewValley
             if (fadeAlpha > 0f)
                 spriteBatch.Draw(whitePixel, viewport, Color.Black * fadeAlpha);
             spriteBatch.End();
-            if (screenshotPath != null)
-                SaveScreenshot();
             base.Draw(gameTime);
-        }
-
-        private void SaveScreenshot()
-        {
-            int width = GraphicsDevice.PresentationParameters.BackBufferWidth;
-            int height = GraphicsDevice.PresentationParameters.BackBufferHeight;
-            Color[] pixels = new Color[width * height];
-            GraphicsDevice.GetBackBufferData(pixels);
-            using Texture2D texture = new Texture2D(GraphicsDevice, width, height);
-            texture.SetData(pixels);
-            using (System.IO.FileStream file = System.IO.File.Create(screenshotPath))
-                texture.SaveAsPng(file, width, height);
-            screenshotPath = null;
         }
 
         private static void UpdateFade()

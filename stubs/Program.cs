@@ -52,13 +52,6 @@ namespace HostStub
                 Game.RunOneFrame();
         }
 
-        /// <summary>For tests: saves the next frame drawn (the whole window) as a PNG file.</summary>
-        public static void Screenshot(string pngPath)
-        {
-            Game.screenshotPath = pngPath;
-            Game.RunOneFrame();
-        }
-
         /// <summary>
         /// For tests: makes MonoGame's Keyboard report exactly these keys as held from now on (while
         /// stepping with Step, no window events are read, so nothing else changes them).

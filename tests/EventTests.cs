@@ -103,8 +103,7 @@ namespace CFighters.Tests
             cpu.Damage = 60;
             CloseDialogue("enough damage");
             Host.StepUntil(() => CurrentEvent.id == "fighting_game_tutorial_end", 120);
-            // FAILS on a fault in src/LevelSelectMenu.cs StartMap (lines 134-138): the script's
-            // pick is made P1 and the user's pick the CPU, so the user plays the named opponent.
+            // The named opponent is the CPU, not the fighter the user picked.
             Assert.Equal("dalno", cpu.charactername);
         }
 
@@ -120,7 +119,6 @@ namespace CFighters.Tests
 
             WinAndLeaveResults(CurrentLevel, () => CurrentEvent.id != "beebzmatch");
             Assert.Equal("fighting_game_beebzmatch_player_won", CurrentEvent.id);
-            // FAILS on the same fault as the tutorial: the user plays beebz against their own pick.
             Assert.Equal("beebz", cpu.charactername);
         }
 

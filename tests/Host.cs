@@ -24,11 +24,12 @@ namespace CFighters.Tests
             return Program.Start(modsFolder);
         }
 
-        /// <summary>Runs a console line with no minigame left from an earlier test.</summary>
+        /// <summary>Runs a console line with no minigame (nor its level) left from an earlier test.</summary>
         public static void Run(string line)
         {
             _ = started;
             Game1.currentMinigame = null;
+            Level._level = null;
             Game1.activeClickableMenu = null;
             Program.SetKeys();
             Program.RunCommand(line);
