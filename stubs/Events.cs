@@ -298,7 +298,7 @@ namespace StardewValley.Menus
     /// <summary>A plain box at the bottom of the window; closes on an action key or pressActionButton.</summary>
     public class DialogueBox : ClickableMenu
     {
-        public static readonly Keys[] ActionKeys = { Keys.Enter, Keys.Space, Keys.X, Keys.E };
+        public static readonly Keys[] ActionKeys = { Keys.Space, Keys.X, Keys.E };
         public readonly string speaker;
         public readonly string text;
 
