@@ -18,17 +18,7 @@ namespace CFighters.Tests
     public class EventTests
     {
         private static Event CurrentEvent => Game1.currentLocation.currentEvent;
-        private static Menu CurrentMenu => Host.Field<Menu>(Host.Minigame, "currentMenu");
         private static Level CurrentLevel => Host.Field<Level>(Host.Minigame, "currentLevel");
-
-        /// <summary>Holds the key for a few frames, then lets go.</summary>
-        private static void Tap(Keys key)
-        {
-            Program.SetKeys(key);
-            Program.Step(3);
-            Program.SetKeys();
-            Program.Step(3);
-        }
 
         /// <summary>Waits for the dialogue box, checks its line and closes it as the action button does.</summary>
         private static void CloseDialogue(string line)
@@ -44,11 +34,11 @@ namespace CFighters.Tests
         /// </summary>
         private static CharacterSelectMenu PickFighter(int right = 0)
         {
-            Host.StepUntil(() => Host.Minigame?.hasInit == true && CurrentMenu is CharacterSelectMenu m && m.characterChoice.IsFocusedByAnyone());
-            CharacterSelectMenu menu = (CharacterSelectMenu)CurrentMenu;
+            Host.StepUntil(() => Host.Minigame?.hasInit == true && Host.CurrentMenu is CharacterSelectMenu m && m.characterChoice.IsFocusedByAnyone());
+            CharacterSelectMenu menu = (CharacterSelectMenu)Host.CurrentMenu;
             for (int i = 0; i < right; i++)
-                Tap(Keys.Right);
-            Tap(Keys.Space);
+                Host.Tap(Keys.Right);
+            Host.Tap(Keys.Space);
             return menu;
         }
 
@@ -62,8 +52,8 @@ namespace CFighters.Tests
         /// <summary>On the stage select that follows character select, picks the first stage.</summary>
         private static Level PickStage()
         {
-            Host.StepUntil(() => CurrentMenu is LevelSelectMenu m && m.ignoreInputTimer <= 0);
-            Tap(Keys.Space);
+            Host.StepUntil(() => Host.CurrentMenu is LevelSelectMenu m && m.ignoreInputTimer <= 0);
+            Host.Tap(Keys.Space);
             Host.StepUntil(() => CurrentLevel != null);
             return CurrentLevel;
         }
@@ -76,9 +66,9 @@ namespace CFighters.Tests
         {
             level.GetAllPlayers().Single(p => p.IsCPU()).HitLevelBoundry();
             level.EndLevel();
-            Host.StepUntil(() => CurrentMenu is MatchResults);
+            Host.StepUntil(() => Host.CurrentMenu is MatchResults);
             for (int i = 0; i < 60 && !handedOn(); i++)
-                Tap(Keys.Enter);
+                Host.Tap(Keys.Enter);
         }
 
         [Fact]
@@ -86,7 +76,7 @@ namespace CFighters.Tests
         {
             Host.Run("action CFighters");
             Host.StepUntil(() => Host.Minigame?.hasInit == true);
-            Assert.IsType<TitleMenu>(CurrentMenu);
+            Assert.IsType<TitleMenu>(Host.CurrentMenu);
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using HostStub;
+using Microsoft.Xna.Framework.Input;
 using ObsaRel;
 using StardewValley;
 using Xunit;
@@ -58,5 +59,17 @@ namespace CFighters.Tests
         }
 
         internal static CunnyFightingGame Minigame => Game1.currentMinigame as CunnyFightingGame;
+
+        /// <summary>The menu the minigame shows, or null while there is no minigame.</summary>
+        internal static Menu CurrentMenu => Minigame == null ? null : Field<Menu>(Minigame, "currentMenu");
+
+        /// <summary>Holds the key for a few frames, then lets go.</summary>
+        internal static void Tap(Keys key)
+        {
+            Program.SetKeys(key);
+            Program.Step(3);
+            Program.SetKeys();
+            Program.Step(3);
+        }
     }
 }

@@ -13,8 +13,8 @@ namespace CFighters.Tests
         internal static Level StartDebugMatch(string map, string mode, params string[] fighters)
         {
             Host.Run("cfightersdebug");
-            Host.StepUntil(() => Host.Minigame != null && Host.Field<Menu>(Host.Minigame, "currentMenu") is DebugMenu);
-            DebugMenu menu = Host.Field<DebugMenu>(Host.Minigame, "currentMenu");
+            Host.StepUntil(() => Host.CurrentMenu is DebugMenu);
+            DebugMenu menu = (DebugMenu)Host.CurrentMenu;
             Host.Field<Menu.TextChoiceButton>(menu, "levelSelect").SetChoice(map);
             Host.Field<Menu.TextChoiceButton>(menu, "gameMode").SetChoice(mode);
             Host.Field<Menu.TextChoiceButton>(menu, "stockCount").SetChoice("1");
@@ -118,12 +118,12 @@ namespace CFighters.Tests
         {
             Level level = StartDebugMatch("meadow", "Stock", "beebz", "dalno");
             level.GetAllPlayers()[1].HitLevelBoundry();
-            Host.StepUntil(() => Host.Field<Menu>(Host.Minigame, "currentMenu") is MatchResults, 900);
-            MatchResults results = Host.Field<MatchResults>(Host.Minigame, "currentMenu");
+            Host.StepUntil(() => Host.CurrentMenu is MatchResults, 900);
+            MatchResults results = (MatchResults)Host.CurrentMenu;
             results.StartBehavior();
             Host.StepUntil(() => results.AreMenuItemsEffectsDone(), 600);
             results.StartBehavior();
-            Host.StepUntil(() => Host.Field<Menu>(Host.Minigame, "currentMenu") is DebugMenu);
+            Host.StepUntil(() => Host.CurrentMenu is DebugMenu);
         }
     }
 }

@@ -9,11 +9,24 @@ namespace CFighters.Tests
 {
     public class StartTests
     {
-        internal static TitleMenu OpenTitle()
+        private static TitleMenu OpenTitle()
         {
             Host.Run("cfighters");
-            Host.StepUntil(() => Host.Minigame != null && Host.Field<Menu>(Host.Minigame, "currentMenu") is TitleMenu);
-            return Host.Field<TitleMenu>(Host.Minigame, "currentMenu");
+            Host.StepUntil(() => Host.CurrentMenu is TitleMenu);
+            return (TitleMenu)Host.CurrentMenu;
+        }
+
+        /// <summary>Opens Options on the title menu, then its keyboard or controller mapping popup.</summary>
+        private static KeyboardMappingPopupMenu OpenMapping(bool gamepad)
+        {
+            TitleMenu title = OpenTitle();
+            title.Options(null);
+            OptionsPopupMenu options = Host.Field<OptionsPopupMenu>(title, "activePopupSubMenu");
+            if (gamepad)
+                options.ControllerMappingStart(null);
+            else
+                options.KeyboardMappingStart(null);
+            return Host.Field<KeyboardMappingPopupMenu>(options, "activePopupSubMenu");
         }
 
         [Fact]
@@ -21,10 +34,7 @@ namespace CFighters.Tests
         {
             OpenTitle();
             Program.Step(30);
-            Program.SetKeys(Keys.Space);
-            Program.Step(2);
-            Program.SetKeys();
-            Program.Step(2);
+            Host.Tap(Keys.Space);
             Assert.True(Game1.soundBank.IsPlaying("cfighting_title_menu"));
         }
 
@@ -32,17 +42,13 @@ namespace CFighters.Tests
         public void CfightersdebugShowsTheDebugMenu()
         {
             Host.Run("cfightersdebug");
-            Host.StepUntil(() => Host.Minigame != null && Host.Field<Menu>(Host.Minigame, "currentMenu") is DebugMenu);
+            Host.StepUntil(() => Host.CurrentMenu is DebugMenu);
         }
 
         [Fact]
         public void KeyBindPopupBindsAHeldMenuBackKeyInsteadOfClosing()
         {
-            TitleMenu title = OpenTitle();
-            title.Options(null);
-            OptionsPopupMenu options = Host.Field<OptionsPopupMenu>(title, "activePopupSubMenu");
-            options.KeyboardMappingStart(null);
-            KeyboardMappingPopupMenu mapping = Host.Field<KeyboardMappingPopupMenu>(options, "activePopupSubMenu");
+            KeyboardMappingPopupMenu mapping = OpenMapping(gamepad: false);
             mapping.BindMove(Host.Field<Dictionary<MinigameButtons, Menu.BitmapButton>>(mapping, "binds")[MinigameButtons.A]);
             Assert.IsType<BindPopup>(Host.Field<PopupSubMenu>(mapping, "activePopupSubMenu"));
 
@@ -60,11 +66,7 @@ namespace CFighters.Tests
         [Fact]
         public void ControllerMappingWithoutGamepadsWarns()
         {
-            TitleMenu title = OpenTitle();
-            title.Options(null);
-            OptionsPopupMenu options = Host.Field<OptionsPopupMenu>(title, "activePopupSubMenu");
-            options.ControllerMappingStart(null);
-            KeyboardMappingPopupMenu mapping = Host.Field<KeyboardMappingPopupMenu>(options, "activePopupSubMenu");
+            KeyboardMappingPopupMenu mapping = OpenMapping(gamepad: true);
             Assert.IsType<QuickPopupMessage>(Host.Field<PopupSubMenu>(mapping, "activePopupSubMenu"));
         }
     }
