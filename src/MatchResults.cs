@@ -359,7 +359,7 @@ namespace ObsaRel
                         }
                     }
 
-                    if(CunnyFightingGame._game.eventType == "coop")
+                    else if(CunnyFightingGame._game.eventType == "coop")
                     {
                         if (winnerSlotLabel != null)
                         {
@@ -373,6 +373,8 @@ namespace ObsaRel
                                 CunnyFightingGame._game.advanceEventFromMatch("1");
                         }
                     }
+                    // With no event, advanceEventFromMatch has quit the minigame.
+                    if (CunnyFightingGame._game == null) return;
 
                     //get the cpu levels, these are getting reset when starting a new level
                     List<CharacterSelectMenu.CharacterPlate> levelsCPU = new List<CharacterSelectMenu.CharacterPlate>();

@@ -90,7 +90,18 @@ namespace CFighters.Tests
             CloseDialogue("Knock me around");
 
             Player cpu = CurrentLevel.GetAllPlayers().Single(p => p.IsCPU());
-            cpu.Damage = 60;
+            Player p1 = CurrentLevel.GetAllPlayers().Single(p => !p.IsCPU());
+            // P1 walks up to the standing CPU, stops and attacks, until the enough-damage line shows.
+            for (int i = 0; i < 100 && !(Game1.activeClickableMenu is DialogueBox); i++)
+            {
+                Host.StepUntil(() => cpu.GetState() == Player.PlayerStates.Standing);
+                Program.SetKeys(cpu.position.X > p1.position.X ? Keys.Right : Keys.Left);
+                // Knocked down on the way, P1 gets up with the attack.
+                Host.StepUntil(() => Math.Abs(cpu.position.X - p1.position.X) < 40 || p1.GetState() == Player.PlayerStates.Collapsed);
+                Host.Tap(Keys.None);
+                Host.Tap(Keys.Z);
+            }
+            Assert.True(cpu.Damage > 50, $"CPU damage {cpu.Damage}");
             CloseDialogue("enough damage");
             Host.StepUntil(() => CurrentEvent.id == "fighting_game_tutorial_end", 120);
             // The named opponent is the CPU, not the fighter the user picked.
@@ -122,6 +133,17 @@ namespace CFighters.Tests
             CloseDialogue("Good match!");
             Assert.Equal(2, CurrentEvent.currentCommand);
             Host.StepUntil(() => CurrentEvent == null, 60);
+        }
+
+        [Fact]
+        public void DebugDuelResultsQuitTheMinigame()
+        {
+            Host.Run("cfightersdebug duel -mode Stock -stock 1 beebz");
+            PickFighter();
+            PickStage().GetAllPlayers().Single(p => p.IsCPU()).HitLevelBoundry();
+            MatchTests.LeaveResults();
+            Assert.Null(Game1.currentMinigame);
+            Assert.Null(CunnyFightingGame._game);
         }
 
         [Fact]

@@ -113,16 +113,22 @@ namespace CFighters.Tests
             Assert.NotEqual(DalnoToMinigame.RectanglesToString(second.hitboxes), DalnoToMinigame.RectanglesToString(second.hurtboxes));
         }
 
-        [Fact]
-        public void DebugMatchResultsLeadBackToTheDebugMenu()
+        /// <summary>Once the stock match has ended, opens the results' details and leaves them with Start.</summary>
+        internal static void LeaveResults()
         {
-            Level level = StartDebugMatch("meadow", "Stock", "beebz", "dalno");
-            level.GetAllPlayers()[1].HitLevelBoundry();
             Host.StepUntil(() => Host.CurrentMenu is MatchResults, 900);
             MatchResults results = (MatchResults)Host.CurrentMenu;
             results.StartBehavior();
             Host.StepUntil(() => results.AreMenuItemsEffectsDone(), 600);
             results.StartBehavior();
+        }
+
+        [Fact]
+        public void DebugMatchResultsLeadBackToTheDebugMenu()
+        {
+            Level level = StartDebugMatch("meadow", "Stock", "beebz", "dalno");
+            level.GetAllPlayers()[1].HitLevelBoundry();
+            LeaveResults();
             Host.StepUntil(() => Host.CurrentMenu is DebugMenu);
         }
     }
