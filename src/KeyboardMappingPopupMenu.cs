@@ -96,8 +96,8 @@ internal class KeyboardMappingPopupMenu : PopupSubMenu
 
 
             // With no gamepads the constructor stops here, so the bind buttons, Apply/Reset/Back
-            // and lastUsedDevice are never created. Update would then dereference a null
-            // lastUsedDevice, so the warning popup is relied on to close the parent first.
+            // and lastUsedDevice are never created; the warning stays until Close leaves the
+            // mapping.
             if (activeGamepads.Count == 0)
             {
                 WarnNoGamepads();
@@ -294,14 +294,14 @@ internal class KeyboardMappingPopupMenu : PopupSubMenu
 
         lastDeviceTimeout -= time;
         if (lastDeviceTimeout <= 0)
-            lastUsedDevice.SetName("");
+            lastUsedDevice?.SetName("");
 
         //Check our device for buttons
         int lastDevice = Input.GetLastDeviceUsed();
         if (lastDevice > -1)
         {
             lastDeviceTimeout = 2;
-            lastUsedDevice.SetName("Current device: " + lastDevice);
+            lastUsedDevice?.SetName("Current device: " + lastDevice);
         }
 
         base.Update(time);
@@ -562,9 +562,11 @@ internal class KeyboardMappingPopupMenu : PopupSubMenu
     {
         if (popup.GetSelectedButtonName() == "Yes")
         {
-            // Resets the config through ConfigManager for the selected slot only. The branches
-            // below then also overwrite the local and config state.
-            ConfigManager.ResetKeyBindings(GetPlayerSlotFromChoiceButton(playerChoice));
+            // Resets the keyboard config through ConfigManager for the selected slot only, in
+            // keyboard mode; a gamepad reset leaves the keys alone. The branches below then also
+            // overwrite the local and config state.
+            if (!gamepadMapping)
+                ConfigManager.ResetKeyBindings(GetPlayerSlotFromChoiceButton(playerChoice));
 
             if (gamepadMapping)
             {

@@ -85,6 +85,7 @@ namespace StardewValley
         {
             currentGameTime = gameTime;
             HostStub.Program.RunQueuedCommands();
+            HostStub.VirtualPad.Update(gameTime);
             if (resized)
                 Resize();
             UpdateFade();

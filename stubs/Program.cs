@@ -45,16 +45,24 @@ namespace HostStub
             return Game;
         }
 
-        /// <summary>For tests: runs frames (update, then draw) of the game started with Start.</summary>
+        /// <summary>
+        /// For tests: runs frames (window events such as a pad plugged in or pressed, update, then
+        /// draw) of the game started with Start.
+        /// </summary>
         public static void Step(int frames = 1)
         {
+            object platform = typeof(Microsoft.Xna.Framework.Game).GetField("Platform", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Game);
+            MethodInfo readEvents = platform.GetType().GetMethod("SdlRunLoop", BindingFlags.NonPublic | BindingFlags.Instance);
             for (int i = 0; i < frames; i++)
+            {
+                readEvents.Invoke(platform, null);
                 Game.RunOneFrame();
+            }
         }
 
         /// <summary>
-        /// For tests: makes MonoGame's Keyboard report exactly these keys as held from now on (while
-        /// stepping with Step, no window events are read, so nothing else changes them).
+        /// For tests: makes MonoGame's Keyboard report exactly these keys as held from now on (the
+        /// window under test gets no key events, so nothing else changes them).
         /// </summary>
         public static void SetKeys(params Keys[] keys)
         {
@@ -64,8 +72,8 @@ namespace HostStub
 
         /// <summary>
         /// Runs a console line now (split on spaces, a "quoted part" kept as one word): a command
-        /// added by a mod, `event &lt;id&gt;` (plays that event of the current location) or
-        /// `action &lt;name&gt; [words]` (fires that trigger action).
+        /// added by a mod, `event &lt;id&gt;` (plays that event of the current location),
+        /// `action &lt;name&gt; [words]` (fires that trigger action) or `pad` (see VirtualPad).
         /// </summary>
         public static void RunCommand(string line)
         {
@@ -79,6 +87,8 @@ namespace HostStub
                     Game1.currentLocation.PlayEvent(args.FirstOrDefault());
                 else if (words[0] == "action" && args.Length > 0)
                     TriggerActionManager.Run(args);
+                else if (words[0] == "pad")
+                    VirtualPad.Command(args);
                 else if (CommandHelper.Commands.TryGetValue(words[0], out Action<string, string[]> command))
                     command(words[0], args);
                 else

@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using HostStub;
 using Microsoft.Xna.Framework.Input;
+using Newtonsoft.Json.Linq;
 using ObsaRel;
 using StardewValley;
 using Xunit;
@@ -64,10 +67,53 @@ namespace CFighters.Tests
         }
 
         [Fact]
-        public void ControllerMappingWithoutGamepadsWarns()
+        public void ControllerMappingWithoutGamepadsWarnsUntilClosed()
         {
             KeyboardMappingPopupMenu mapping = OpenMapping(gamepad: true);
+            Program.Step(360);
             Assert.IsType<QuickPopupMessage>(Host.Field<PopupSubMenu>(mapping, "activePopupSubMenu"));
+            Assert.NotNull(Host.Minigame);
+        }
+
+        [Fact]
+        public void ControllerMappingBindsAHeldPadButtonAndAppliesItWithoutTouchingKeys()
+        {
+            Host.Run("pad y");
+            try
+            {
+                KeyboardMappingPopupMenu mapping = OpenMapping(gamepad: true);
+                Program.RunCommand("pad y");
+                Program.Step(3);
+                Assert.Equal("Current device: 0", Host.Field<Menu.BitmapTextLabel>(mapping, "lastUsedDevice").GetName());
+                Menu.BitmapChoiceButton device = Host.Field<Menu.BitmapChoiceButton>(mapping, "deviceChoice");
+                device.SetChoice("0");
+                mapping.OnDeviceChange(device);
+
+                mapping.BindMove(Host.Field<Dictionary<MinigameButtons, Menu.BitmapButton>>(mapping, "binds")[MinigameButtons.A]);
+                Program.RunCommand("pad x 2");
+                Host.StepUntil(() => Host.Field<PopupSubMenu>(mapping, "activePopupSubMenu") == null);
+                Assert.Contains("Attack    A,X", Host.Field<Dictionary<MinigameButtons, Menu.BitmapButton>>(mapping, "binds")[MinigameButtons.A].GetName());
+
+                // A gamepad RESET for player 2 leaves that player's keys as they were (none).
+                Host.Field<Menu.BitmapChoiceButton>(mapping, "playerChoice").SetChoice("2");
+                // Each confirmation takes Space (Yes) once the popup listens.
+                mapping.ResetBinding(null);
+                Program.Step(10);
+                Host.Tap(Keys.Space);
+                mapping.PromptApplyChanges(null);
+                Program.Step(10);
+                Host.Tap(Keys.Space);
+
+                JObject config = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "assets", "config.json")));
+                Assert.Equal((int)MinigameButtons.A, (int)config["GamepadToButtons"]["P1"]["X"]);
+                Assert.Equal(0, (int)config["PlayerSlotToDevice"]["P1"]);
+                Assert.Empty(config["KeysToButtons"]["P2"]);
+            }
+            finally
+            {
+                Program.RunCommand("pad off");
+                Program.Step();
+            }
         }
     }
 }
