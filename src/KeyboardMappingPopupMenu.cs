@@ -562,12 +562,6 @@ internal class KeyboardMappingPopupMenu : PopupSubMenu
     {
         if (popup.GetSelectedButtonName() == "Yes")
         {
-            // Resets the keyboard config through ConfigManager for the selected slot only, in
-            // keyboard mode; a gamepad reset leaves the keys alone. The branches below then also
-            // overwrite the local and config state.
-            if (!gamepadMapping)
-                ConfigManager.ResetKeyBindings(GetPlayerSlotFromChoiceButton(playerChoice));
-
             if (gamepadMapping)
             {
                 // Gamepad reset replaces only the displayed slot, stores a copy in the config
@@ -580,6 +574,11 @@ internal class KeyboardMappingPopupMenu : PopupSubMenu
             }
             else
             {
+                // Resets the config through ConfigManager for the selected slot only; the lines
+                // below then also overwrite the local and config state. A gamepad reset leaves
+                // the keys alone.
+                ConfigManager.ResetKeyBindings(GetPlayerSlotFromChoiceButton(playerChoice));
+
                 // Keyboard reset puts the defaults on P1 and clears P2–P4 for all players,
                 // whichever player is selected. It then saves and closes at once, and the
                 // snapshots are refreshed first so no unsaved-changes prompt appears.

@@ -19,6 +19,9 @@ namespace HostStub
 
         public static Game1 Game { get; private set; }
 
+        /// <summary>MonoGame's reading of the window's SDL events, which its own run loop does each frame.</summary>
+        private static Action readEvents;
+
         /// <summary>Whether mods' Trace messages are printed (the --trace switch).</summary>
         public static bool ShowTrace
         {
@@ -41,6 +44,8 @@ namespace HostStub
         public static Game1 Start(string modsFolder)
         {
             Game = new Game1(modsFolder);
+            object platform = typeof(Microsoft.Xna.Framework.Game).GetField("Platform", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Game);
+            readEvents = platform.GetType().GetMethod("SdlRunLoop", BindingFlags.NonPublic | BindingFlags.Instance).CreateDelegate<Action>(platform);
             Game.RunOneFrame();
             return Game;
         }
@@ -51,11 +56,9 @@ namespace HostStub
         /// </summary>
         public static void Step(int frames = 1)
         {
-            object platform = typeof(Microsoft.Xna.Framework.Game).GetField("Platform", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Game);
-            MethodInfo readEvents = platform.GetType().GetMethod("SdlRunLoop", BindingFlags.NonPublic | BindingFlags.Instance);
             for (int i = 0; i < frames; i++)
             {
-                readEvents.Invoke(platform, null);
+                readEvents();
                 Game.RunOneFrame();
             }
         }

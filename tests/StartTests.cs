@@ -89,10 +89,11 @@ namespace CFighters.Tests
                 device.SetChoice("0");
                 mapping.OnDeviceChange(device);
 
-                mapping.BindMove(Host.Field<Dictionary<MinigameButtons, Menu.BitmapButton>>(mapping, "binds")[MinigameButtons.A]);
+                Menu.BitmapButton attack = Host.Field<Dictionary<MinigameButtons, Menu.BitmapButton>>(mapping, "binds")[MinigameButtons.A];
+                mapping.BindMove(attack);
                 Program.RunCommand("pad x 2");
                 Host.StepUntil(() => Host.Field<PopupSubMenu>(mapping, "activePopupSubMenu") == null);
-                Assert.Contains("Attack    A,X", Host.Field<Dictionary<MinigameButtons, Menu.BitmapButton>>(mapping, "binds")[MinigameButtons.A].GetName());
+                Assert.Contains("Attack    A,X", attack.GetName());
 
                 // A gamepad RESET for player 2 leaves that player's keys as they were (none).
                 Host.Field<Menu.BitmapChoiceButton>(mapping, "playerChoice").SetChoice("2");
