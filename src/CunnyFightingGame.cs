@@ -289,7 +289,7 @@ namespace ObsaRel
                     foreach (XmlNode node in objLayers)
                     {
                         string layerName = node.Attributes["name"].Value;
-                        _mapObjectLayers[layerName] = node;
+                        _mapObjectLayers[mapname.ToLower() + "." + layerName] = node;
                     }
 
 
@@ -790,6 +790,7 @@ namespace ObsaRel
                 // Spawners are bound in order to keys D1 through D9 and then D0. A tenth spawner
                 // gets D0 and the loop stops, so at most ten are bound.
                 int i = 1;
+                debugKeysToProjectileDefs.Clear();
                 // Assign keys to each of the entity spawners
                 foreach (Level.EntitySpawner spawner in currentLevel.GetEntitySpawners())
                 {

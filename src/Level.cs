@@ -190,13 +190,14 @@ namespace ObsaRel {
             if (CunnyFightingGame._game._mapMetadata.TryGetValue(name.ToLower(), out curMapMetadata)) {
                 if (curMapMetadata.TryGetValue("MusicTrack", out musicTracks)) {
                     // MusicTrack may list several tracks separated by commas, and one is picked at
-                    // random. Empty items from doubled commas are dropped before the pick.
+                    // random. Empty items from doubled commas are dropped before the pick, and a
+                    // list with no track left keeps levelMusic null.
                     var musicTrackList = musicTracks.Split(',', StringSplitOptions.RemoveEmptyEntries);
 
 
                     // Choose a random track between them if multiple are given in the mapmetadata file
                     var index = Helper.random.Next(0, musicTrackList.Length);
-                    this.levelMusic = musicTrackList[index];
+                    this.levelMusic = musicTrackList.Length > 0 ? musicTrackList[index] : null;
                 }
             }
             // Any track still playing from the menu or the last match stops here. The level's own
@@ -316,9 +317,9 @@ namespace ObsaRel {
                     return false;
                 }
                 int spawn_index = i % spawnLocations.Count;
-                // The character is read from the same index as the spawn point. If there are more
-                // entries in players than spawn points, characters repeat in the same cycle.
-                string player = players[spawn_index];
+                // Spawn points are reused in turn when there are more players than points; each
+                // player keeps its own character.
+                string player = players[i];
 
                 var spawnLocationsFacingValue = true;
                 if (!spawnLocations.ContainsKey(spawn_index)) {
@@ -494,8 +495,10 @@ namespace ObsaRel {
                     XmlNodeList tile_nodes = doc.SelectNodes("/tileset/tile");
                     foreach (XmlNode tile_node in tile_nodes) {
                         string tile_node_id = tile_node.Attributes["id"].Value;
-                        // Every <tile> node gets an entry, even without an animation. GetCurrentId
-                        // returns 0 for such tiles.
+                        // Only a <tile> node with animation frames gets an entry; any other tile
+                        // (e.g. properties only) is drawn as itself.
+                        if (tile_node.SelectSingleNode("animation/frame") == null)
+                            continue;
                         animatedTiles[tilesheet_id][int.Parse(tile_node_id)] = new AnimatedTile(int.Parse(tile_node_id), tilesheet_id);
 
                         XmlNodeList frame_nodes = tile_node.SelectNodes("animation/frame");
@@ -1083,7 +1086,7 @@ namespace ObsaRel {
             Map.Tile[,] map_tiles = maplayer.Tiles;
 
             // Draw the camera at the center of the map
-            var mapCenter = new Vector2((float)((this.death_left - this.death_right) / 2), (float)((this.death_top - this.death_bottom) / 2));
+            var mapCenter = new Vector2((float)((this.death_left + this.death_right) / 2), (float)((this.death_top + this.death_bottom) / 2));
             var cameraCenter = new Vector2(_game.GetScreenPosition().X + _game.screenWidth / 2f, _game.GetScreenPosition().Y + _game.screenHeight / 2f);
             // parallaxFactor scales how far a tile is shifted by this difference. 0 draws the
             // layer at its map position, and 0.1 shifts it by a tenth of the difference.
@@ -1983,9 +1986,9 @@ namespace ObsaRel {
 
                                 var entityHitbox = soundingEntity.GetHitboxGlobal();
                                 Vector2 entityPosition;
-                                // An entity with an empty hitbox is placed by its empty
-                                // rectangle's center. Otherwise its position is used.
-                                if (soundingEntity.GetHitboxGlobal().IsEmpty)
+                                // An entity with a hitbox is placed by its hitbox's center.
+                                // Otherwise its position is used.
+                                if (!soundingEntity.GetHitboxGlobal().IsEmpty)
                                     entityPosition = entityHitbox.Center.ToVector2();
                                 else
                                     entityPosition = soundingEntity.position;
@@ -2952,6 +2955,7 @@ namespace ObsaRel {
 
                 Level._level.AddEntity(npc);
                 randomSpawnTimer = DalnoToMinigame.rndf(randomSpawnMin, randomSpawnMax);
+                this.shownWarningAlready = false;
             }
 
             private void SpawnProjectile() {

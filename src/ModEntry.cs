@@ -195,8 +195,9 @@ namespace ObsaRel
                             if (!int.TryParse(args[i + 1], out int time))
                             {
                                 Monitor.Log($"StartCFighters: bad time limit arg {args[i + 1]}", LogLevel.Error);
-                                // An unparsable number returns here without advancing the event
-                                // and without starting the match.
+                                // An unparsable number moves the event on without starting the
+                                // match, as the other bad-argument paths do.
+                                @event.currentCommand += 1;
                                 return;
                             }
                             m.eventTimeLimit = time;
@@ -209,6 +210,7 @@ namespace ObsaRel
                             if (!int.TryParse(args[i + 1], out int stock))
                             {
                                 Monitor.Log($"StartCFighters: bad stock limit arg {args[i + 1]}", LogLevel.Error);
+                                @event.currentCommand += 1;
                                 return;
                             }
                             m.eventStockLimit = stock;

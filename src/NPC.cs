@@ -726,10 +726,8 @@ namespace ObsaRel
                 {
                     Vector2 pCenterPos = p.GetGlobalHitboxCenterPos();
 
-                    // This compares absolute coordinates, so positions on opposite sides of zero
-                    // count as close. For example, X = -50 and X = 50 give xDiff 0.
-                    float xDiff = Math.Abs(Math.Abs(pCenterPos.X) - Math.Abs(npcCenterPos.X));
-                    float yDiff = Math.Abs(Math.Abs(pCenterPos.Y) - Math.Abs(npcCenterPos.Y));
+                    float xDiff = Math.Abs(pCenterPos.X - npcCenterPos.X);
+                    float yDiff = Math.Abs(pCenterPos.Y - npcCenterPos.Y);
 
                     if (xDiff < X && yDiff < Y)
                     {
@@ -1154,10 +1152,9 @@ namespace ObsaRel
                             {
                                 string particleName = name.Trim();
 
-                                // The particle owner passed here is the definition's owner, taken
-                                // before the copy is bound, while the position and facing come
-                                // from the new owner.
-                                newOwner._level.SpawnParticle(owner, particleName, -1, -1, newOwner.GetGlobalHitboxCenterPos().ToPoint(), newOwner.facingRight);
+                                // The particle belongs to the new owner, which also gives its
+                                // position and facing.
+                                newOwner._level.SpawnParticle(newOwner, particleName, -1, -1, newOwner.GetGlobalHitboxCenterPos().ToPoint(), newOwner.facingRight);
                             }
                             break;
 
