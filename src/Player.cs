@@ -138,8 +138,8 @@ namespace ObsaRel
             {
                 #region Move up
                 // The respawn platform rises from 200 px below its resting point; the step shrinks
-                // as the remaining distance ratio falls. The 0.66 and 0.33 branches sit after the
-                // 0.1 branch, so they are never reached and the last phase moves 0.3 px per tick.
+                // as the remaining distance ratio falls, down to 0.3 px per tick for the last few
+                // pixels.
                 if ((startPosition.Y - position.Y) / Math.Abs(yOffsetFromEndPosition) > 0.8)
                     position.Y += 6;
                 else if ((startPosition.Y - position.Y) / Math.Abs(yOffsetFromEndPosition) > 0.6)
@@ -150,9 +150,9 @@ namespace ObsaRel
                     position.Y += 4f;
                 else if ((startPosition.Y - position.Y) / Math.Abs(yOffsetFromEndPosition) > 0.1)
                     position.Y += 2.5f;
-                else if ((startPosition.Y - position.Y) / Math.Abs(yOffsetFromEndPosition) > 0.66)
+                else if ((startPosition.Y - position.Y) / Math.Abs(yOffsetFromEndPosition) > 0.066)
                     position.Y += 1.75f;
-                else if ((startPosition.Y - position.Y) / Math.Abs(yOffsetFromEndPosition) > 0.33)
+                else if ((startPosition.Y - position.Y) / Math.Abs(yOffsetFromEndPosition) > 0.033)
                     position.Y += 0.6f;
                 else if ((startPosition.Y - position.Y) / Math.Abs(yOffsetFromEndPosition) > 0.0)
                     position.Y += 0.3f;
@@ -568,8 +568,8 @@ namespace ObsaRel
         {
             #region Crop the region from spritesheet
 
-            int startY = row * (int)resolution.X;
-            int startX = column * (int)resolution.Y;
+            int startY = row * (int)resolution.Y;
+            int startX = column * (int)resolution.X;
 
             return CreateSubTextureForPose(this.texture, new Rectangle(startX, startY, (int)resolution.X, (int)resolution.Y), copyToShadow);
             #endregion
@@ -1707,17 +1707,21 @@ namespace ObsaRel
             if (hasStamina)
             {
                 damage = 0;
-                hasHadStaminaDepleted = true;
                 // Knockouts within the credit window go to the last attacker; otherwise they count
-                // as a self destruct.
-                if (-time_since_last_attacked < LAST_ATTACK_KO_CREDIT_LIMIT && player_last_attacked_by != null) // knockouts within the credit limit are credited to the last attacker.
+                // as a self destruct. A player whose stamina already ran out was counted by
+                // ApplyAttack then.
+                if (!hasHadStaminaDepleted)
                 {
-                    GetKnockedOut(player_last_attacked_by);
+                    if (-time_since_last_attacked < LAST_ATTACK_KO_CREDIT_LIMIT && player_last_attacked_by != null) // knockouts within the credit limit are credited to the last attacker.
+                    {
+                        GetKnockedOut(player_last_attacked_by);
+                    }
+                    else
+                    {
+                        GetKnockedOut(this);
+                    }
                 }
-                else
-                {
-                    GetKnockedOut(this);
-                }
+                hasHadStaminaDepleted = true;
             } else
             {
                 if (-time_since_last_attacked < LAST_ATTACK_KO_CREDIT_LIMIT && player_last_attacked_by != null) // knockouts within the credit limit are credited to the last attacker.
@@ -1728,9 +1732,6 @@ namespace ObsaRel
                 {
                     GetKnockedOut(this);
                 }
-                // In this branch timesDied goes up twice, since GetKnockedOut already increased it
-                // once.
-                timesDied++;
             }
             lockedFromDying = true;
             visible = false;
@@ -2581,13 +2582,13 @@ namespace ObsaRel
                 return;
             }
             if (hasStamina && hasHadStaminaDepleted) return;
-            // Grabbing a ledge gives back every jump except one, so the player always keeps a
-            // single jump after letting go.
-            jumpsLeft = MAX_JUMPS - 1;
             if (velocity.Y >= 0 &&
                 (state == PlayerStates.Falling || state == PlayerStates.KnockedFalling || state == PlayerStates.RecoveryFall)
             )
             {
+                // Grabbing a ledge gives back every jump except one, so the player always keeps a
+                // single jump after letting go.
+                jumpsLeft = MAX_JUMPS - 1;
                 state = PlayerStates.GrabbingLedge;
                 animation.SetAnimation("GrabbingLedge");
 
