@@ -140,7 +140,7 @@ namespace ObsaRel
 				{
 					rightmostPlatform = plat;
 				}
-				else if (h.Left == GetSpriteHitboxGlobal(rightmostPlatform).Left && h.Bottom > GetSpriteHitboxGlobal(leftmostPlatform).Bottom)
+				else if (h.Left == GetSpriteHitboxGlobal(rightmostPlatform).Left && h.Bottom > GetSpriteHitboxGlobal(rightmostPlatform).Bottom)
 				{
 					rightmostPlatform = plat;
 				}
@@ -575,9 +575,8 @@ namespace ObsaRel
 		}
 		bool BiasTest(string moveName)
 		{
-			// Every move name is checked against the "special" bias, so the argument has no
-			// effect. A missing bias counts as 1, so the test always passes.
-			bool result = Helper.RandomFloat(0, 1) <= MoveBias("special");
+			// A missing bias counts as 1, so the test always passes.
+			bool result = Helper.RandomFloat(0, 1) <= MoveBias(moveName);
 			return result;
 		}
 		status MakeObviousAttack()
@@ -599,10 +598,10 @@ namespace ObsaRel
 				return InitiateButtons(obviousAttack.ToArray());
 			}
 			// Recovery-jump ambush: the target is above, not attacking, being faced and moving
-			// toward the CPU. There also has to be more than 20 pixels of room before the left
-			// edge of the stage.
+			// toward the CPU. There also has to be more than 20 pixels of room before the edge
+			// of the stage it faces.
 			if (BiasTest("RecoveryJump") && target != null && target.getHurtbox().IsEmpty && target.GetHitboxGlobal().Top < thiscpu.GetHitboxGlobal().Top && FacingTarget(thiscpu, target) && Math.Sign(target.velocity.X) == (thiscpu.facingLeft ? 1 : -1) &&
-				(thiscpu.facingLeft && thiscpu.GetGlobalHitboxCenterPos().X - leftmostPlatform.GetHitboxGlobal().Left > 20 || thiscpu.facingRight && leftmostPlatform.GetHitboxGlobal().Left - thiscpu.GetGlobalHitboxCenterPos().X > 20))
+				(thiscpu.facingLeft && thiscpu.GetGlobalHitboxCenterPos().X - leftmostPlatform.GetHitboxGlobal().Left > 20 || thiscpu.facingRight && rightmostPlatform.GetHitboxGlobal().Right - thiscpu.GetGlobalHitboxCenterPos().X > 20))
 			{
 				initiatingObviousAttack = true;
 				logstring += " MakeObviousAttack(InitiateButtons (Recoveryjump) (pt 1))";
@@ -777,10 +776,9 @@ namespace ObsaRel
 			{
 				var theirHurtbox = players[i].getHurtbox();
 
-				// Because of operator precedence, any player with an active hurtbox triggers this
-				// branch, wherever they are. The close-range and get-up-attack test only adds
-				// cases where the hurtbox is empty.
-				if (players[i].GetGlobalCloseRangeZone().Intersects(thiscpu.GetHitboxGlobal()) && players[i].GetState() == Player.PlayerStates.GetUpAttack || !theirHurtbox.IsEmpty)
+				// A player close enough to reach the CPU triggers this branch while attacking or
+				// doing a get-up attack.
+				if (players[i].GetGlobalCloseRangeZone().Intersects(thiscpu.GetHitboxGlobal()) && (players[i].GetState() == Player.PlayerStates.GetUpAttack || !theirHurtbox.IsEmpty))
 				{
 					// The shield-or-flee choice is made once and kept until the threat clears, so
 					// the CPU doesn't switch mid-dodge.
@@ -899,9 +897,9 @@ namespace ObsaRel
 		}
 		Platform GetSafePlatformToLandFromRecovery()
 		{
-			// Once set, the same platform is returned from then on, because the field is never
-			// cleared.
-			if (lastSafePlat != null) return lastSafePlat;
+			// During a recovery the platform chosen before it is kept; otherwise it is picked
+			// afresh.
+			if (lastSafePlat != null && thiscpu.GetState().ToString().Contains("Recovery")) return lastSafePlat;
 			//check if any platforms are in same x as thiscpu
 			Rectangle thiscpuCollider = thiscpu.GetColliderGlobal();
 			Platform closestPlatform = null;
@@ -989,7 +987,7 @@ namespace ObsaRel
 
 			if (pos.X < leftplathitbox.Left)
 			{
-				if (pos.Y > rightplathitbox.Top)
+				if (pos.Y > leftplathitbox.Top)
 				{
 					PressOnlyIfCool(MinigameButtons.Right);
 					GoUp();
@@ -1005,7 +1003,7 @@ namespace ObsaRel
 			}
 			if (pos.X > rightplathitbox.Right)
 			{
-				if (pos.Y > leftplathitbox.Top)
+				if (pos.Y > rightplathitbox.Top)
 				{
 					PressOnlyIfCool(MinigameButtons.Left);
 					GoUp();
@@ -1429,10 +1427,9 @@ namespace ObsaRel
 				bool foundTarget = false;
 				for (int i = 0; i < alltargets.Length; i++)
 				{
-					// The current target is skipped, so a re-pick always lands on a different
-					// player when another candidate exists. If it is the only candidate,
-					// foundTarget stays false and the CPU drops to having no player target.
-					if (alltargets[i] == thiscpu || alltargets[i] == target)
+					// The current target is skipped when another player exists, so a re-pick
+					// lands on a different player; an only opponent stays the target.
+					if (alltargets[i] == thiscpu || alltargets[i] == target && alltargets.Any(p => p != thiscpu && p != target))
 						continue;
 					if (alltargets[i].visible && alltargets[i].GetState() != Player.PlayerStates.Respawning && !alltargets[i].IsInvincible())
 					{
@@ -1486,11 +1483,8 @@ namespace ObsaRel
 				{
 					target = sortedByDamagePlayers[rnd.Next(0, sortedByDamagePlayers.Count)];
 				}
+				targetTimer = rndf(TARGET_MIN_TIME, TARGET_MAX_TIME);
 			}
-			// Reached on every tick, not only after a re-pick. This re-arms targetTimer each tick,
-			// so after the first pick the timer check above only fires if delta_time is larger
-			// than the fresh timer.
-			targetTimer = rndf(TARGET_MIN_TIME, TARGET_MAX_TIME);
 			DAMAGE_DIFFERENCE_NOTICE = (int)Math.Round(rndf(DAMAGE_DIFFERENCE_NOTICE_MIN, DAMAGE_DIFFERENCE_NOTICE_MAX));
 			// target is non-null here because the no-target path returned earlier. Following the
 			// target's last platform is what GetOnTargetPlatform walks toward.
