@@ -191,6 +191,7 @@ namespace ObsaRel
                     // Takes the presser's own slot, or CPU if that slot is already on another
                     // plate.
                     this.playerType = parent.GetNextPlayerType((int)input.PlayerSlot);
+                    this.inputter = input;
                     this.isChoosingCharacter = true;
                     parent.StartSelectingCharacter(this, input);
                     // Focus keeps later presses out until the grid choice ends.
@@ -299,10 +300,9 @@ namespace ObsaRel
         /// </summary>
         public Dictionary<Input, CharacterPlate> activeCharacterPlates = new Dictionary<Input, CharacterPlate>();
         /// <summary>
-        /// One shared value for all inputs, so it holds only the plate index of the last input that
-        /// started choosing.
+        /// The plate index each choosing input started from, so its choice ends back on that plate.
         /// </summary>
-        private int activeCharacterIndexInButtonList = 0;
+        private Dictionary<Input, int> activeCharacterIndexInButtonList = new Dictionary<Input, int>();
         public BitmapGridChoice characterChoice;
 
         public Menu.BitmapLabel overlay;
@@ -538,9 +538,17 @@ namespace ObsaRel
                         case 1:
                             int cursorPosX = characterChoice.GetCursorPos(fakeInput).X;
                             int cursorPosY = characterChoice.GetCursorPos(fakeInput).Y;
-                            // The column is looked for only in the cursor's Y and only along a
-                            // row; the target row is not used.
-                            if (characterChoice.GetCursorPos(fakeInput).Y < eventCurrentCharacterX)
+                            // The cursor holds the row in X and the column in Y: the target row is
+                            // reached first, then the column along it.
+                            if (cursorPosX < eventCurrentCharacterY)
+                            {
+                                fakeInput.PressThisOnly(MinigameButtons.Down);
+                            }
+                            else if (cursorPosX > eventCurrentCharacterY)
+                            {
+                                fakeInput.PressThisOnly(MinigameButtons.Up);
+                            }
+                            else if (characterChoice.GetCursorPos(fakeInput).Y < eventCurrentCharacterX)
                             {
                                 fakeInput.PressThisOnly(MinigameButtons.Right);
                             }
@@ -698,7 +706,7 @@ namespace ObsaRel
             this.leftRightMovesThroughButtons[input] = false;
             this.activeCharacterPlates[input] = forSlot;
             this.activeCharacterPlates[input].isChoosingCharacter = true;
-            this.activeCharacterIndexInButtonList = this.buttonPositions[input];
+            this.activeCharacterIndexInButtonList[input] = this.buttonPositions[input];
 
             this.characterChoice.Activate();
             this.characterChoice.SetColorForInput(input, this.activeCharacterPlates[input].GetReadyColor());
@@ -722,7 +730,7 @@ namespace ObsaRel
         {
             this.leftRightMovesThroughButtons[input] = true;
             this.characterChoice.Deactivate(input);
-            this.ChangeButtonSelectionTo(this.activeCharacterIndexInButtonList, input);
+            this.ChangeButtonSelectionTo(this.activeCharacterIndexInButtonList[input], input);
             this.activeCharacterPlates[input].isChoosingCharacter = false;
             this.activeCharacterPlates[input].SetPlayer(PlayerType.None, null);
             this.activeCharacterPlates[input].Unfocus(input);
@@ -734,7 +742,7 @@ namespace ObsaRel
         {
             this.leftRightMovesThroughButtons[input] = true;
             this.characterChoice.Deactivate(input);
-            this.ChangeButtonSelectionTo(this.activeCharacterIndexInButtonList, input);
+            this.ChangeButtonSelectionTo(this.activeCharacterIndexInButtonList[input], input);
             this.activeCharacterPlates[input].isChoosingCharacter = false;
             this.activeCharacterPlates[input].SetPlayer(choice.name);
             // A CPU is ready once it has a fighter; humans are ready only when something calls

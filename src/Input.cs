@@ -271,7 +271,8 @@ namespace ObsaRel
                     
             }
             // This starts from a copy so that forced presses merge with real or virtual input. The
-            // list can hold the same button more than once when two sources map to it.
+            // list can hold the same button more than once when two sources map to it; each button
+            // is counted once below.
             List<MinigameButtons> methodPressed = new List<MinigameButtons>(forcePressed);
 
 
@@ -370,7 +371,7 @@ namespace ObsaRel
 
             pressedKeys = new(Keyboard.GetState().GetPressedKeys());
 
-            foreach (MinigameButtons button in methodPressed)
+            foreach (MinigameButtons button in methodPressed.Distinct())
             {
                 // Hold time is counted from zero on the first frame. For example, with 0.016 s
                 // frames a button held for three Updates reads 0, then 0.016, then 0.032.

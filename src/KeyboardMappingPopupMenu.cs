@@ -564,11 +564,12 @@ internal class KeyboardMappingPopupMenu : PopupSubMenu
         {
             if (gamepadMapping)
             {
-                // Gamepad reset replaces only the displayed slot, stores a copy in the config
-                // without saving the file, and keeps the popup open. The started snapshot is not
-                // updated, so the reset still counts as unsaved.
+                // Gamepad reset replaces only the displayed slot, stores its own copy of the
+                // defaults for that slot in the config without saving the file, and keeps the
+                // popup open. The started snapshot is not updated, so the reset still counts as
+                // unsaved.
                 localBindsG[GetPlayerSlotFromChoiceButton(null)] = new(ConfigManager.defaultGamepadToButtons);
-                ConfigManager.Config.GamepadToButtons = new(localBindsG);
+                ConfigManager.Config.GamepadToButtons[GetPlayerSlotFromChoiceButton(null)] = new(ConfigManager.defaultGamepadToButtons);
 
                 ClosePopup();
             }

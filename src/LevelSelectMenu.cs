@@ -54,10 +54,13 @@ namespace ObsaRel {
             foreach (string mapName in _game.GetMaps()) {
                 // Maps whose name starts with "_hidden" never get a cell.
                 if (mapName.StartsWith("_hidden")) continue;
+                if (stageChoice.GetChoices().Count <= y) {
+                    throw new Exception("Too many levels");
+                }
                 Microsoft.Xna.Framework.Graphics.Texture2D mapIcon = stage_menu_temp_thumbnail;
-                // TryGetValue sets mapIcon to null when no thumbnail exists, so the placeholder
-                // assigned above does not survive a miss.
-                CunnyFightingGame._game.textures.TryGetValue(mapName.ToLower() + ".thumbnail", out mapIcon);
+                // TryGetValue sets mapIcon to null when no thumbnail exists, so a miss puts the
+                // placeholder back.
+                if (!CunnyFightingGame._game.textures.TryGetValue(mapName.ToLower() + ".thumbnail", out mapIcon)) mapIcon = stage_menu_temp_thumbnail;
                 stageChoice.SetChoice(y, x, new BitmapGridItem(mapName, stage_menu_grid_item, mapIcon, new Microsoft.Xna.Framework.Point(2, 2), (c, i) => StartMap(c, i)));
 
                 x++;
@@ -65,10 +68,6 @@ namespace ObsaRel {
                 if ((stageChoice.GetChoices()[y]).Count() <= x) {
                     y++;
                     x = 0;
-
-                    if (stageChoice.GetChoices().Count <= y) {
-                        throw new Exception("Too many levels");
-                    }
                 }
             }
             // Selection follows inputs[0] only; other inputs do not drive this screen.
@@ -162,7 +161,7 @@ namespace ObsaRel {
             Microsoft.Xna.Framework.Graphics.Texture2D stagePreview = DalnoToMinigame.EMPTY_TEXTURE;
             if (CunnyFightingGame._game.textures.TryGetValue(stageName.ToLower() + ".preview", out stagePreview)) {
                 Microsoft.Xna.Framework.Color[] data = new Microsoft.Xna.Framework.Color[stagePreview.Height * stagePreview.Width];
-                Microsoft.Xna.Framework.Color[] maskdata = new Microsoft.Xna.Framework.Color[stagePreview.Height * stagePreview.Width];
+                Microsoft.Xna.Framework.Color[] maskdata = new Microsoft.Xna.Framework.Color[stage_menu_preview_mask.Height * stage_menu_preview_mask.Width];
                 stagePreview.GetData(data);
                 stage_menu_preview_mask.GetData(maskdata);
                 // Mask is applied only when it has the same pixel count as the preview; otherwise
@@ -175,6 +174,7 @@ namespace ObsaRel {
                     stagePreview.SetData(data);
                 }
             }
+            else stagePreview = DalnoToMinigame.EMPTY_TEXTURE;
             return stagePreview;
         }
 

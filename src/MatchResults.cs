@@ -659,6 +659,10 @@ namespace ObsaRel
                 }
             }
 
+            // The slices go on last so they are drawn over the table.
+            labels.Add(overlayOne);
+            labels.Add(overlayTwo);
+
             showingDetails = true;
         }
 

@@ -89,10 +89,11 @@ namespace ObsaRel
 
 		public void SetMultiplayerInputs() {
 			multiplayerSelection = true;
-			// Replacing slot 0 drops the omniInput from inputs, but its dictionary entries stay
-			// keyed on the old object, so the new P1 input has no entry in buttonPositions or
-			// leftRightMovesThroughButtons.
+			// Replacing slot 0 drops the omniInput from inputs; the new P1 input gets its own
+			// entries in both dictionaries, as every input does in the constructor.
 			inputs[0] = new Input(false, PlayerSlot.P1, true);
+			leftRightMovesThroughButtons[inputs[0]] = false;
+			buttonPositions[inputs[0]] = 0;
 		}
 
 		public void ChangeButtonSelectionTo(int index, Input input) {
@@ -554,7 +555,7 @@ namespace ObsaRel
 				menuEffects.Add(effect);
 			}
 
-			public void AddMotionOffset(float startTime, float lifeTime, Point offset, string name = "Fade") {
+			public void AddMotionOffset(float startTime, float lifeTime, Point offset, string name = "Motion") {
 				MotionEffect effect = new MotionEffect(this, startTime, lifeTime, offset, name);
 				menuEffects.Add(effect);
 			}
@@ -590,7 +591,7 @@ namespace ObsaRel
 					
 					if(ended) return;
 					// The timer only runs from the frame after start, so an effect that has not
-					// started keeps writing its start opacity to fade.
+					// started keeps writing its start opacity to fade, unless that is the -1 marker.
 					if(started) timer+=delta_time;
 					if(time >= startTime && !started) {
 						// The -1 marker is replaced by the current fade when the effect starts, so
@@ -598,6 +599,7 @@ namespace ObsaRel
 						if(startOpacity == -1f) startOpacity = parent.fade;
 						started = true;
 					}
+					if(!started && startOpacity == -1f) return;
 					if(timer > lifeTime) timer = lifeTime;
 					// With a lifeTime of 2 and a timer of 0.5, fade moves a quarter of the way
 					// from start to end opacity.
@@ -1071,15 +1073,15 @@ namespace ObsaRel
 						DalnoToMinigame.monitor.Log($"Error in {"Menu"}.{"GetBigTextCharTexture"}: Failed to draw character '{c}'.", LogLevel.Warn);
 						alreadyWarnedForBigTextError = true;
 					}
-					// A blank 1x1 texture is returned for missing glyphs; the warning is logged
-					// once per label.
-					return new Texture2D(Game1.graphics.GraphicsDevice, 1,1);
+					// The shared blank 1x1 texture is returned for missing glyphs; the warning is
+					// logged once per label.
+					return DalnoToMinigame.EMPTY_TEXTURE;
 				}
 			}
 
 			private Texture2D GetLittleTextCharTexture(char c) {
 				if(c == ' ') {
-					return new Texture2D(Game1.graphics.GraphicsDevice, 1, 1);
+					return DalnoToMinigame.EMPTY_TEXTURE;
 				}
 				else if(DalnoToMinigame._game.textures.TryGetValue("ui_name_" + c.ToString(), out Texture2D texture)) {
 					return texture;
@@ -1088,7 +1090,7 @@ namespace ObsaRel
 					if(!alreadyWarnedForLittleTextError)
 						DalnoToMinigame.monitor.Log($"Error in {"GetLittleTextCharTexture"}: Failed to draw character '{c}'.", LogLevel.Warn);
 					alreadyWarnedForLittleTextError = true;
-					return new Texture2D(Game1.graphics.GraphicsDevice, 1, 1);
+					return DalnoToMinigame.EMPTY_TEXTURE;
 				}
 			}
 
@@ -1402,15 +1404,13 @@ namespace ObsaRel
 					else {
 						unfocusDirection = Direction.Up;
 						Unfocus(input);
+						return;
 					}
 				}
 
 				else {
 					row--;
 				}
-				// When the top row is left by unfocusing, row stays 0 and the column is still
-				// remapped against row 0 itself, so the cursor entry is written back after Unfocus
-				// removed it.
 				if(!(choices[row].Count == choices[oldrow].Count)) {
 					int fudge = choices[row].Count - choices[oldrow].Count;
 					// Rounding uses Math.Round on a float, so a difference of 1 gives 0 (banker's
@@ -1432,10 +1432,10 @@ namespace ObsaRel
 					if(loop_through_rows) row = 0;
 					else {
 						unfocusDirection = Direction.Down;
-						// Leaving the bottom row without looping unfocuses, yet the cursor is
-						// still written back afterwards, which re-adds an entry for this input to
-						// cursors.
+						// Leaving the bottom row without looping unfocuses, and the cursor is
+						// not written back, so cursors keeps no entry for this input.
 						Unfocus(input);
+						return;
 					}
 				}
 
@@ -1464,14 +1464,13 @@ namespace ObsaRel
 						// Unfocus runs the unfocus callback with the direction set just above, so
 						// unfocusDirection must be assigned before Unfocus is called.
 						Unfocus(input);
+						return;
 					}
 				}
 
 				else {
 					column--;
 				}
-				// The cursor is written back even after an unfocus, so cursors may still hold a
-				// point for an input that is no longer focused.
 				cursors[input] = new Point(row, column);
 			}
 
@@ -1483,6 +1482,7 @@ namespace ObsaRel
 					else {
 						unfocusDirection = Direction.Right;
 						Unfocus(input);
+						return;
 					}
 				}
 
@@ -1565,7 +1565,7 @@ namespace ObsaRel
 					for(int j = 0; j < choices[i].Count; j++) {
 						BitmapGridItem choice = choices[i][j];
 						Rectangle destination = new Rectangle(drawPos, choice.GetResolution());
-						b.Draw(choice.backTexture, destination, Color.White * fade);
+						if(choice.backTexture != null) b.Draw(choice.backTexture, destination, Color.White * fade);
 						if(choice.is_active && choice.contentTexture != null) {
 							Rectangle content = new Rectangle((drawPos + choice.contentOffset), choice.GetContentResolution());
 							b.Draw(choice.contentTexture, content, Color.White * fade);
@@ -1598,7 +1598,7 @@ namespace ObsaRel
 					drawPos.X = position.X;
 					// increment y by row size + padding
 					if(choices[i].Count > 0)
-						drawPos.Y += choices[i][0].backTexture.Height + choice_padding_y;
+						drawPos.Y += choices[i][0].GetResolution().Y + choice_padding_y;
 				}
 			}
 		}

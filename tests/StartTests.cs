@@ -20,7 +20,7 @@ namespace CFighters.Tests
         }
 
         /// <summary>Opens Options on the title menu, then its keyboard or controller mapping popup.</summary>
-        private static KeyboardMappingPopupMenu OpenMapping(bool gamepad)
+        internal static KeyboardMappingPopupMenu OpenMapping(bool gamepad)
         {
             TitleMenu title = OpenTitle();
             title.Options(null);
