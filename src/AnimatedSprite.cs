@@ -52,8 +52,9 @@ namespace ObsaRel
         /// </summary>
         public bool ReloadTextureResources(string name)
         {
-            if (!DalnoToMinigame._game.textures.TryGetValue(name, out this.texture))
+            if (!DalnoToMinigame._game.textures.TryGetValue(name, out Texture2D tex))
                 return false;
+            this.texture = tex;
             if (!DalnoToMinigame._game.textures.TryGetValue(name + "hitboxes", out Texture2D hboxes))
                 return false;
             if (!DalnoToMinigame._game.textures.TryGetValue(name + "hurtboxes", out Texture2D hburtboxes))
@@ -124,6 +125,7 @@ namespace ObsaRel
             Rectangle hitbox, Rectangle hurtbox, AnimationController animation, bool facingRight = true)
         {
             _Initialize(position, velocity, resolution, texture, facingRight);
+            _InitBoxes(hitbox, hurtbox);
             this.animation = animation;
 
         }
@@ -249,13 +251,13 @@ namespace ObsaRel
 
             // Cells are filtered through the animation controller only when one is set. The
             // constructors build boxes before assigning animation, so there every cell is scanned.
-            for (int x = 0; x < numColumns; x++) //model column [animations]
+            for (int x = 0; x < numColumns; x++) //model column [frames within animations]
             {
                 // Cells skipped here keep the default all-zero Rectangle, which also reports
-                // IsEmpty.
-                if (animation != null && !animation.UsesIndex(x))
+                // IsEmpty. A column is skipped when no animation has that many frames.
+                if (animation != null && !animation.animations.Values.Any(a => x < a.frameTimes.Count))
                     continue;
-                for (int y = 0; y < numRows; y++) //model row [frames within animations]
+                for (int y = 0; y < numRows; y++) //model row [animations]
                 {
                     if (animation != null && !animation.UsesFrame(y, x))
                         continue;
@@ -388,9 +390,9 @@ namespace ObsaRel
             if (hitboxes.Length == 1)
             {
                 if (facingRight)
-                    return FlipRectangle(hitboxes[0, 0]);
-                else
                     return hitboxes[0, 0];
+                else
+                    return FlipRectangle(hitboxes[0, 0]);
             }
             else
             {

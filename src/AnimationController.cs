@@ -4,6 +4,7 @@ using StardewModdingAPI.Utilities;
 using StardewValley;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Xml.Linq;
@@ -289,7 +290,7 @@ namespace ObsaRel
             if (timing_s_value.EndsWith("f"))
             {
                 // Every "f" is stripped before parsing, not only the trailing one.
-                if (!float.TryParse(timing_s_value.Replace("f", ""), out float intOut)) throw new Exception($"Error in {nameof(GetTimingValueFromConstantValue)}: 'timings' entry {timing_s_value} is not valid.");
+                if (!float.TryParse(timing_s_value.Replace("f", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out float intOut)) throw new Exception($"Error in {nameof(GetTimingValueFromConstantValue)}: 'timings' entry {timing_s_value} is not valid.");
                 // Zero is accepted here; only negative values are rejected.
                 if (intOut < 0) throw new Exception($"Error in {nameof(GetTimingValueFromConstantValue)}: 'timings' entry {timing_s_value} is < 0.");
 
@@ -298,7 +299,7 @@ namespace ObsaRel
             }
             else
             {
-                if (!float.TryParse(timing_s_value, out parsedValue)) throw new Exception($"Error in {nameof(GetTimingValueFromConstantValue)}: 'timings' entry {timing_s_value} is not valid.");
+                if (!float.TryParse(timing_s_value, NumberStyles.Float, CultureInfo.InvariantCulture, out parsedValue)) throw new Exception($"Error in {nameof(GetTimingValueFromConstantValue)}: 'timings' entry {timing_s_value} is not valid.");
                 if (parsedValue < 0) throw new Exception($"Error in {nameof(GetTimingValueFromConstantValue)}: 'timings' entry {timing_s_value} is < 0.");
             }
 
@@ -352,7 +353,7 @@ namespace ObsaRel
             // Set the frame timings from a standardized list
             else if (animData.ContainsKey("frames") && animData.ContainsKey("timeperframe"))
             {
-                // A frames count of 0 passes, leaving an empty frame list.
+                // A frames count of 0 passes here and is rejected by the final check below.
                 if (!int.TryParse(animData["frames"], out int numFrames) || numFrames < 0) throw new Exception($"Error in {nameof(getAnimationState)}: 'frames' value {animData["frames"]} is not valid.");
 
                 float timeAllocated;
@@ -368,7 +369,7 @@ namespace ObsaRel
                 }
                 else
                 {
-                    if (!float.TryParse(animData["timeperframe"], out timeAllocated) || timeAllocated <= 0f) throw new Exception($"Error in {nameof(getAnimationState)}: 'timeperframe' value {animData["timeperframe"]} is not valid.");
+                    if (!float.TryParse(animData["timeperframe"], NumberStyles.Float, CultureInfo.InvariantCulture, out timeAllocated) || timeAllocated <= 0f) throw new Exception($"Error in {nameof(getAnimationState)}: 'timeperframe' value {animData["timeperframe"]} is not valid.");
                 }
 
                 for (int i = 0; i < numFrames; i++)
@@ -474,10 +475,10 @@ namespace ObsaRel
                 else if (name.ToLower().Contains("skid")) soundName = "skid";
                 else if (name.ToLower().Contains("roll")) soundName = "roll";
             }
-            if (animData.ContainsKey("sound_delay") && !float.TryParse(animData["sound_delay"].Trim(), out soundDelay)) throw new Exception($"Error in {nameof(getAnimationState)}: 'sound_delay' amount {animData["sound_delay"]} is not valid.");
+            if (animData.ContainsKey("sound_delay") && !float.TryParse(animData["sound_delay"].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out soundDelay)) throw new Exception($"Error in {nameof(getAnimationState)}: 'sound_delay' amount {animData["sound_delay"]} is not valid.");
 
             // Final checks
-            if (frameTimes.Count < 0) throw new Exception($"Error in {nameof(getAnimationState)}: Not enough frames.");
+            if (frameTimes.Count < 1) throw new Exception($"Error in {nameof(getAnimationState)}: Not enough frames.");
 
             return new AnimationState(startIndex, frameTimes, motionOffsets, loopStart, loops, impulses, midairOverride, soundName, soundDelay);
         }
@@ -700,8 +701,10 @@ namespace ObsaRel
                     if (frame >= animations[current].frameTimes.Count)
                     {
                         // Past the end, playback goes back to loopStart; the loops count is not
-                        // consulted.
+                        // consulted. Frames from loopStart that take no time could never use up
+                        // the remainder, so it is dropped.
                         frame = animations[current].loopStart;
+                        if (animations[current].frameTimes.Skip(frame).Sum() <= 0) currentFrameTimeLeft = 0;
                     }
 
                     progressRatio =
@@ -883,8 +886,7 @@ namespace ObsaRel
             secondaryFrame = startFrame;
             secondarySpeed = newSpeed;
 
-            // The frame time is read with the primary frame index, not secondaryFrame.
-            secondaryFrameTimeLeft = animations[secondary].frameTimes[frame];
+            secondaryFrameTimeLeft = animations[secondary].frameTimes[secondaryFrame];
         }
 
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
@@ -64,6 +65,7 @@ namespace ObsaRel
         protected Texture2D backTexture = new Texture2D(Game1.graphics.GraphicsDevice, 1, 1);
         protected Texture2D backTextureBlue = new Texture2D(Game1.graphics.GraphicsDevice, 1, 1);
         protected Texture2D backTextureBlack = new Texture2D(Game1.graphics.GraphicsDevice, 1, 1);
+        protected Texture2D rectTex = new Texture2D(Game1.graphics.GraphicsDevice, 1, 1);
         public bool gamePaused;
         protected Random rnd = new Random();
         protected Rectangle DestRect;
@@ -97,7 +99,7 @@ namespace ObsaRel
             monitor = new Logger(debug);
             backTexture.SetData(new[] { Color.LightGray });
             backTextureBlack.SetData(new[] { Color.Black });
-            backTextureBlue.SetData(new[] { Color.LightGray });
+            backTextureBlue.SetData(new[] { Color.Blue });
 
             try
             {
@@ -399,8 +401,8 @@ namespace ObsaRel
         }
         public void drawRectangle(SpriteBatch b, Rectangle rect, Vector2 pos, Color col, byte alpha = 255)
         {
-            // A new 1x1 texture is created on every call to hold the requested colour and alpha.
-            Texture2D rectTex = new Texture2D(Game1.graphics.GraphicsDevice, 1, 1);
+            // One 1x1 texture is set to the requested colour and alpha on every call; the batch
+            // draws in Immediate mode, so each draw keeps the colour set just before it.
             col.A = alpha;
             rectTex.SetData(new[] { col });
 
@@ -415,7 +417,6 @@ namespace ObsaRel
         }
         public void drawRectangleScaled(SpriteBatch b, Rectangle rect, Vector2 pos, Color col, byte alpha = 255)
         {
-            Texture2D rectTex = new Texture2D(Game1.graphics.GraphicsDevice, 1, 1);
             col.A = alpha;
             rectTex.SetData(new[] { col });
 
@@ -427,7 +428,6 @@ namespace ObsaRel
         }
         public void drawRectangleScaled(SpriteBatch b, Rectangle rect, Color col, byte alpha = 255)
         {
-            Texture2D rectTex = new Texture2D(Game1.graphics.GraphicsDevice, 1, 1);
             col.A = alpha;
             rectTex.SetData(new[] { col });
 
@@ -639,9 +639,8 @@ namespace ObsaRel
             }
 
             // The parentheses are trimmed from each half, so "(1.5, 2)" parses. Parsing uses the
-            // current culture, so a comma decimal separator would conflict with the comma used to
-            // split the halves.
-            if (!float.TryParse(parts[0].Trim().Trim(new char[] { '(', ')' }), out float x) || !float.TryParse(parts[1].Trim().Trim(new char[] { '(', ')' }), out float y))
+            // invariant culture, so the decimal separator is '.' whatever the system's locale.
+            if (!float.TryParse(parts[0].Trim().Trim(new char[] { '(', ')' }), NumberStyles.Float, CultureInfo.InvariantCulture, out float x) || !float.TryParse(parts[1].Trim().Trim(new char[] { '(', ')' }), NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
             {
                 throw new ArgumentException("Invalid Vector2 format.");
             }
