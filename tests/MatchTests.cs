@@ -92,13 +92,20 @@ namespace CFighters.Tests
             Assert.Equal(1, victim.SelfDestructs);
         }
 
-        [Fact]
-        public void MapHazardsAndNpcsSpawnFromTheirSpawners()
+        /// <summary>Starts a debug match on meadow and has each of its spawners spawn once.</summary>
+        internal static Level StartMatchWithEverySpawner()
         {
             Level level = StartDebugMatch("meadow", "Infinite", "beebz", "dalno");
             foreach (Level.EntitySpawner spawner in level.GetEntitySpawners())
                 spawner.ForceSpawn();
             Program.Step(2);
+            return level;
+        }
+
+        [Fact]
+        public void MapHazardsAndNpcsSpawnFromTheirSpawners()
+        {
+            Level level = StartMatchWithEverySpawner();
             Assert.Contains(level._entities, e => e is Projectile);
             Assert.Contains(level._entities, e => e is ObsaRel.NPC);
         }

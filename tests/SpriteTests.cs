@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using System.Threading.Tasks;
 using HostStub;
 using Microsoft.Xna.Framework;
@@ -36,17 +35,13 @@ namespace CFighters.Tests
         [Fact]
         public void DebugBoxesReuseOneTextureFrameAfterFrame()
         {
-            Level level = MatchTests.StartDebugMatch("meadow", "Infinite", "beebz", "dalno");
-            foreach (Level.EntitySpawner spawner in level.GetEntitySpawners())
-                spawner.ForceSpawn();
-            Program.Step(2);
+            Level level = MatchTests.StartMatchWithEverySpawner();
             Assert.True(Host.Minigame.debug);
             Assert.Contains(level._entities, e => e is Projectile);
-            FieldInfo resources = typeof(GraphicsDevice).GetFields(BindingFlags.Instance | BindingFlags.NonPublic)
-                .First(f => f.FieldType == typeof(List<WeakReference>));
-            int before = ((IList)resources.GetValue(Game1.graphics.GraphicsDevice)).Count;
+            IList resources = Host.Field<IList>(Game1.graphics.GraphicsDevice, "_resources");
+            int before = resources.Count;
             Program.Step(30);
-            int after = ((IList)resources.GetValue(Game1.graphics.GraphicsDevice)).Count;
+            int after = resources.Count;
             Assert.True(after <= before, $"{after - before} graphics resources made in 30 frames");
         }
 

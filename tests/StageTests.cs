@@ -62,10 +62,7 @@ namespace CFighters.Tests
         [Fact]
         public void KnockedOutNpcOwnsItsOnStartParticle()
         {
-            Level level = MatchTests.StartDebugMatch("meadow", "Infinite", "beebz", "dalno");
-            foreach (Level.EntitySpawner spawner in level.GetEntitySpawners())
-                spawner.ForceSpawn();
-            Program.Step(2);
+            Level level = MatchTests.StartMatchWithEverySpawner();
             ObsaRel.NPC wasp = level._entities.OfType<ObsaRel.NPC>().First();
             // The wasp's _OutOfHealth state starts with SpawnParticle(HitBig).
             Host.StepUntil(() => wasp.ApplyAttack(100, Vector2.Zero, level.GetAllPlayers()[0]));
