@@ -903,7 +903,7 @@ namespace ObsaRel
 			//check if any platforms are in same x as thiscpu
 			Rectangle thiscpuCollider = thiscpu.GetColliderGlobal();
 			Platform closestPlatform = null;
-			Platform fbestPlatform = null;
+			Platform nearestPlatform = null;
 			Vector2 closestDist = new Vector2(99999, 99999);
 			Vector2 closestDist2 = new Vector2(99999, 99999);
 			foreach (var platform in level.GetStandablePlatforms())
@@ -931,11 +931,11 @@ namespace ObsaRel
 				}
 				if (dist.X < closestDist2.X)
 				{
-					fbestPlatform = platform;
+					nearestPlatform = platform;
 					closestDist2 = dist;
 				}
 			}
-			if (closestPlatform == null) return fbestPlatform;
+			if (closestPlatform == null) return nearestPlatform;
 			return closestPlatform;
 		}
 		status StayWithinStage()
