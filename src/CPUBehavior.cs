@@ -905,7 +905,7 @@ namespace ObsaRel
 			Platform closestPlatform = null;
 			Platform nearestPlatform = null;
 			Vector2 closestDist = new Vector2(99999, 99999);
-			Vector2 closestDist2 = new Vector2(99999, 99999);
+			Vector2 nearestDist = new Vector2(99999, 99999);
 			foreach (var platform in level.GetStandablePlatforms())
 			{
 				Vector2 dist = GetDistanceAbs(platform);
@@ -929,10 +929,10 @@ namespace ObsaRel
 						closestDist = dist;
 					}
 				}
-				if (dist.X < closestDist2.X)
+				if (dist.X < nearestDist.X)
 				{
 					nearestPlatform = platform;
-					closestDist2 = dist;
+					nearestDist = dist;
 				}
 			}
 			if (closestPlatform == null) return nearestPlatform;
