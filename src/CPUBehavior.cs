@@ -1459,13 +1459,13 @@ namespace ObsaRel
 				{
 					float npcdistance = float.MaxValue;
 					NPC npctarget = null;
-					foreach (var gc in level.GetNPCs())
+					foreach (var npc in level.GetNPCs())
 					{
-						float dist = GetDistanceAbs(gc).Length();
+						float dist = GetDistanceAbs(npc).Length();
 						if (dist < npcdistance)
 						{
 							npcdistance = dist;
-							npctarget = gc;
+							npctarget = npc;
 						}
 					}
 					targetNpc = npctarget;
