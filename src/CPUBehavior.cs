@@ -1246,21 +1246,21 @@ namespace ObsaRel
 				logstring += " Approach(fail 'not on same platform')";
 				return fail();
 			}
-			Vector2 thiscpu_hitbox = thiscpu.GetGlobalHitboxCenterPos();
+			Vector2 thiscpu_pos = thiscpu.GetGlobalHitboxCenterPos();
 			Rectangle target_hitbox = target.GetGlobalCloseRangeZone();
-			if (thiscpu_hitbox.X > target_hitbox.Right)
+			if (thiscpu_pos.X > target_hitbox.Right)
 			{
 				PressOnlyIfCool(MinigameButtons.Left);
 				logstring += " Approach(cont 'go left')";
 				return cont(log && "running to the left...");
 			}
-			else if (thiscpu_hitbox.X < target_hitbox.Left)
+			else if (thiscpu_pos.X < target_hitbox.Left)
 			{
 				PressOnlyIfCool(MinigameButtons.Right);
 				logstring += " Approach(cont 'go right')";
 				return cont(log && "running to the right...");
 			}
-			else if (thiscpu_hitbox.Y - target_hitbox.Bottom > thiscpu.resolution.Y)
+			else if (thiscpu_pos.Y - target_hitbox.Bottom > thiscpu.resolution.Y)
 			{
 				if (target.platformsUnder.Count > 0 && target.platformsUnder[0].IsPassable())
 				{
@@ -1274,7 +1274,7 @@ namespace ObsaRel
 					return fail(log && "can't get up to player");
 				}
 			}
-			else if (target_hitbox.Top - thiscpu_hitbox.Y > thiscpu.resolution.Y)
+			else if (target_hitbox.Top - thiscpu_pos.Y > thiscpu.resolution.Y)
 			{
 				if (thiscpu.platformsUnder.Count > 0 && thiscpu.platformsUnder[0].IsPassable())
 				{
