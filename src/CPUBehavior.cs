@@ -1247,20 +1247,20 @@ namespace ObsaRel
 				return fail();
 			}
 			Vector2 thiscpu_pos = thiscpu.GetGlobalHitboxCenterPos();
-			Rectangle target_hitbox = target.GetGlobalCloseRangeZone();
-			if (thiscpu_pos.X > target_hitbox.Right)
+			Rectangle target_zone = target.GetGlobalCloseRangeZone();
+			if (thiscpu_pos.X > target_zone.Right)
 			{
 				PressOnlyIfCool(MinigameButtons.Left);
 				logstring += " Approach(cont 'go left')";
 				return cont(log && "running to the left...");
 			}
-			else if (thiscpu_pos.X < target_hitbox.Left)
+			else if (thiscpu_pos.X < target_zone.Left)
 			{
 				PressOnlyIfCool(MinigameButtons.Right);
 				logstring += " Approach(cont 'go right')";
 				return cont(log && "running to the right...");
 			}
-			else if (thiscpu_pos.Y - target_hitbox.Bottom > thiscpu.resolution.Y)
+			else if (thiscpu_pos.Y - target_zone.Bottom > thiscpu.resolution.Y)
 			{
 				if (target.platformsUnder.Count > 0 && target.platformsUnder[0].IsPassable())
 				{
@@ -1274,7 +1274,7 @@ namespace ObsaRel
 					return fail(log && "can't get up to player");
 				}
 			}
-			else if (target_hitbox.Top - thiscpu_pos.Y > thiscpu.resolution.Y)
+			else if (target_zone.Top - thiscpu_pos.Y > thiscpu.resolution.Y)
 			{
 				if (thiscpu.platformsUnder.Count > 0 && thiscpu.platformsUnder[0].IsPassable())
 				{
