@@ -576,8 +576,7 @@ namespace ObsaRel
 		bool BiasTest(string moveName)
 		{
 			// A missing bias counts as 1, so the test always passes.
-			bool result = Helper.RandomFloat(0, 1) <= MoveBias(moveName);
-			return result;
+			return Helper.RandomFloat(0, 1) <= MoveBias(moveName);
 		}
 		status MakeObviousAttack()
 		{
@@ -1390,13 +1389,11 @@ namespace ObsaRel
 		static float rndf(float min, float max)
 		{
 			// Uniform in [min, max). Example: min 5 and max 15 with a draw of 0.3 give 8.
-			float result = ScaleFloat((float)rnd.NextDouble(), min, max);
-			return result;
+			return ScaleFloat((float)rnd.NextDouble(), min, max);
 		}
 		static float ScaleFloat(float val, float min, float max)
 		{
-			float result = (float)(min + (val * (max - min)));
-			return result;
+			return (float)(min + (val * (max - min)));
 		}
 		float MoveBias(string moveName)
 		{
