@@ -1393,7 +1393,7 @@ namespace ObsaRel
 		}
 		static float ScaleFloat(float val, float min, float max)
 		{
-			return (float)(min + (val * (max - min)));
+			return min + (val * (max - min));
 		}
 		float MoveBias(string moveName)
 		{
