@@ -1478,12 +1478,12 @@ namespace ObsaRel
             canAirDodge = true;
             fallingFast = false;
             virtualInput.virtualPad[MinigameButtons.Up] = false;
-            string moveedLandSound = landSound;
+            string landSoundToPlay = landSound;
             // A knocked player who lands while input is still locked, or any player whose stamina
             // has run out, collapses instead of landing normally.
             if (state == PlayerStates.KnockedFalling && lockInputTimer > 0 || hasHadStaminaDepleted)
             {
-                moveedLandSound = "hit_floor_hard";
+                landSoundToPlay = "hit_floor_hard";
                 velocity.X = 0;
                 velocity.Y = 0;
                 state = PlayerStates.Collapsed;
@@ -1534,7 +1534,7 @@ namespace ObsaRel
                 Stand();
                 InterruptAction();
             }
-            this.PlaySound(moveedLandSound);
+            this.PlaySound(landSoundToPlay);
         }
 
         private void Stand()
