@@ -2330,12 +2330,12 @@ namespace ObsaRel
 
             int damage = attack.damage;
 
-            float damageAngle = attack.knockMagnitude;
+            float knockMagnitude = attack.knockMagnitude;
 
 
             // attack.knockAngle is passed without applying the reversal worked out in
             // knockbackAngle, so the reversed angle never takes effect here.
-            SetDamage(damage, attack.knockAngle, damageAngle);
+            SetDamage(damage, attack.knockAngle, knockMagnitude);
 
             currentAttack = attack;
 
