@@ -3102,14 +3102,14 @@ namespace ObsaRel
 
         private void UpdateProjectiles(float time)
         {
-            List<ProjectileStarter> e = new List<ProjectileStarter>();
+            List<ProjectileStarter> spawned = new List<ProjectileStarter>();
             foreach (var projectile in projectiles)
             {
                 projectile.Update(time);
                 if (!projectile.awaitingSpawn)
-                    e.Add(projectile);
+                    spawned.Add(projectile);
             }
-            foreach (var projectile in e)
+            foreach (var projectile in spawned)
                 projectiles.Remove(projectile);
         }
 
