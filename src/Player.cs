@@ -3724,11 +3724,11 @@ namespace ObsaRel
                 float y = GetGlobalHitboxCenterPos().Y - DalnoToMinigame._game.GetScreenPosition().Y - texture.Height / 2;
 
                 // The shield texture holds two frames side by side: normal + transition
-                Rectangle t = new Rectangle((int)Math.Round(x), (int)Math.Round(y), texture.Width / 2, texture.Height);
-                Rectangle j = new Rectangle(texture.Width / 2 * shieldFrame, 0, texture.Width / 2, texture.Height);
+                Rectangle destination = new Rectangle((int)Math.Round(x), (int)Math.Round(y), texture.Width / 2, texture.Height);
+                Rectangle source = new Rectangle(texture.Width / 2 * shieldFrame, 0, texture.Width / 2, texture.Height);
 
                 // Shield transparency follows the remaining shield counter.
-                b.Draw(texture, t, j, playerHudColor * (shieldCounter / SHIELD_COUNTER_MAX));
+                b.Draw(texture, destination, source, playerHudColor * (shieldCounter / SHIELD_COUNTER_MAX));
             }
 
             if (respawnPlatform != null)
