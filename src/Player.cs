@@ -766,8 +766,7 @@ namespace ObsaRel
                 var comboPosition = 1;
                 if (attackName.StartsWith("Melee"))
                 {
-                    var e = attackName.Substring("Melee".Length);
-                    comboPosition = int.Parse(e);
+                    comboPosition = int.Parse(attackName.Substring("Melee".Length));
                     if (comboPosition > numberOfMeleeMoves)
                         numberOfMeleeMoves = comboPosition;
                     attackName = "Melee";
