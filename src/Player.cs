@@ -259,7 +259,7 @@ namespace ObsaRel
         public float TIME_HANGING_ON_UNTIL_FALL = 5;
         public float RESPAWN_TIME = 2;
         private int selfDestructs = 0;
-        private float shieldCounter = 3;
+        private float shieldCounter = SHIELD_COUNTER_MAX;
         private float shieldAnimTimer = 0;
         private bool attackerWasFacingRight = false;
         private List<Player> playersKnockedOut = new List<Player>();
