@@ -2248,7 +2248,7 @@ namespace ObsaRel
                 {
                     AnimationController.AnimationState state = AnimationController.getAnimationState(pair.Value, animationConstants, pair.Key);
 
-                    animation.AddAnimation(pair.Key.ToString(), state);
+                    animation.AddAnimation(pair.Key, state);
                 } catch(Exception ex)
                 {
                     DalnoToMinigame.monitor.Log($"Error in {nameof(initCharacterAnimData)}: Failed to load animation data at {path}, Entry {pair.Key}:\n{ex}", LogLevel.Error);
