@@ -357,7 +357,7 @@ namespace ObsaRel {
                 // Init the hitboxes
                 string hurtboxFilename = Path.Combine(assetsFolder, "textures", "characters", "" + player + ".hurtbox.png");
                 string hitboxFilename = Path.Combine(assetsFolder, "textures", "characters", "" + player + ".hitbox.png");
-                string hurboxKey = "" + player + ".hurtbox";
+                string hurtboxKey = "" + player + ".hurtbox";
                 string hitboxKey = "" + player + ".hitbox";
 
                 bool updateCache = false;
@@ -384,13 +384,13 @@ namespace ObsaRel {
                 // Hurtboxes
                 string hurtboxesHash = DalnoToMinigame.FileToHashString(hurtboxFilename);
 
-                if (!cache.ContainsKey(hurboxKey) || !cache[hurboxKey]["md5"].Equals(hurtboxesHash) || !playerEntity._InitBoxesFromString(cache[hurboxKey]["data"], false)) {
+                if (!cache.ContainsKey(hurtboxKey) || !cache[hurtboxKey]["md5"].Equals(hurtboxesHash) || !playerEntity._InitBoxesFromString(cache[hurtboxKey]["data"], false)) {
                     updateCache = true;
                     playerEntity._InitHurtBoxes(textures[player + "hurtboxes"]);
 
                     // Cache this for fast loading later, but only for the character
                     var hurtboxesString = DalnoToMinigame.RectanglesToString(playerEntity.hurtboxes);
-                    cache[hurboxKey] = new Dictionary<string, string> { { "md5", hurtboxesHash }, { "data", hurtboxesString } };
+                    cache[hurtboxKey] = new Dictionary<string, string> { { "md5", hurtboxesHash }, { "data", hurtboxesString } };
                 }
 
                 // Write to File if needed
