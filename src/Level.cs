@@ -54,7 +54,7 @@ namespace ObsaRel {
         public Map.Layer _layerBack;
 
         // These are lists that manage entities during a level
-        private List<EntitySpawner> levelEntities = new List<EntitySpawner>();
+        private List<EntitySpawner> entitySpawners = new List<EntitySpawner>();
         public List<Entity> _newEntities = new List<Entity>();
         public List<Entity> _entities = new List<Entity>();
 
@@ -658,7 +658,7 @@ namespace ObsaRel {
                         float randomSpawnMax = obj.properties_f["RandomSpawnMax"];
 
                         EntitySpawner spawner = new(spawnLocation2, projectiledef, randomSpawnMin, randomSpawnMax, spawnLocationsFacing1, spawnLocationsFacing2);
-                        levelEntities.Add(spawner);
+                        entitySpawners.Add(spawner);
                     }
                     else if (obj.name == "NPCSpawn") {
                         // Each spawner gets its own copy of the definition, so setting the spawn
@@ -672,7 +672,7 @@ namespace ObsaRel {
                         npcdef.randomSpawnMax = obj.properties_f["RandomSpawnMax"];
 
                         EntitySpawner spawner = new EntitySpawner(npcdef.spawnLocation, npcdef, npcdef.randomSpawnMin, npcdef.randomSpawnMax, npcdef.facingRight, npcdef.offscreenWarning);
-                        levelEntities.Add(spawner);
+                        entitySpawners.Add(spawner);
                     }
                 }
             }
@@ -1057,7 +1057,7 @@ namespace ObsaRel {
         }
 
         public EntitySpawner[] GetEntitySpawners() {
-            return levelEntities.ToArray();
+            return entitySpawners.ToArray();
         }
 
         // #####################################
@@ -1750,7 +1750,7 @@ namespace ObsaRel {
                     slowDownLeft = slowDownFactor;
 
                     // Spawn missiles, etc
-                    foreach (var entitySpawner in this.levelEntities) {
+                    foreach (var entitySpawner in this.entitySpawners) {
                         entitySpawner.Update(time);
                     }
 
