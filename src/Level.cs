@@ -651,13 +651,13 @@ namespace ObsaRel {
                         // object's string property "Name". A missing entry throws and makes the
                         // load fail.
                         Projectile.ProjectileDef projectiledef = _game._mapProjectileDefs[this.mapname.ToLower()][obj.properties_s["Name"]];
-                        Vector2 spawnLocation2 = new Vector2(obj.x, obj.y);
-                        bool spawnLocationsFacing1 = obj.properties_b["FacingRight"];
-                        bool spawnLocationsFacing2 = obj.properties_b["OffscreenWarning"];
+                        Vector2 spawnerLocation = new Vector2(obj.x, obj.y);
+                        bool facingRight = obj.properties_b["FacingRight"];
+                        bool offscreenWarning = obj.properties_b["OffscreenWarning"];
                         float randomSpawnMin = obj.properties_f["RandomSpawnMin"];
                         float randomSpawnMax = obj.properties_f["RandomSpawnMax"];
 
-                        EntitySpawner spawner = new(spawnLocation2, projectiledef, randomSpawnMin, randomSpawnMax, spawnLocationsFacing1, spawnLocationsFacing2);
+                        EntitySpawner spawner = new(spawnerLocation, projectiledef, randomSpawnMin, randomSpawnMax, facingRight, offscreenWarning);
                         entitySpawners.Add(spawner);
                     }
                     else if (obj.name == "NPCSpawn") {
