@@ -528,8 +528,8 @@ namespace ObsaRel {
                 XmlNodeList objectgroups = mapDoc.SelectNodes("/map/objectgroup");
 
                 foreach (XmlNode objectgroup in objectgroups) {
-                    string name2 = objectgroup.Attributes["name"].Value;
-                    _mapObjectLayers[name2] = objectgroup;
+                    string groupName = objectgroup.Attributes["name"].Value;
+                    _mapObjectLayers[groupName] = objectgroup;
                 }
             }
             catch (Exception e) {
