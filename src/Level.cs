@@ -619,7 +619,7 @@ namespace ObsaRel {
                         var platformRect = DalnoToMinigame.GetRectangleGlobal(platform.position, platform.getHitbox());
                         // The bounds start at int.MaxValue and int.MinValue, so the first zone
                         // sets each of them. A map with no death zones keeps those extremes, and
-                        // the camera clamp in MoveScreenFromBoundries then works with them.
+                        // the camera clamp in MoveScreenFromBoundaries then works with them.
                         if (platformRect.Bottom < death_top) death_top = platformRect.Bottom;
                         if (platformRect.Top > death_bottom) death_bottom = platformRect.Top;
                         if (platformRect.Left > death_right) death_right = platformRect.Left;
@@ -1638,7 +1638,7 @@ namespace ObsaRel {
                 _game.SetScreenPosition(screenPos);
                 // The paused camera is kept inside the death bounds, unless debug mode is on.
                 if (!_game.debug)
-                    this.MoveScreenFromBoundries();
+                    this.MoveScreenFromBoundaries();
 
                 // Move through the particles faster if visible
                 foreach (var particle in this._entities.OfType<Particle>()) {
@@ -2067,7 +2067,7 @@ namespace ObsaRel {
                         _game.MoveTowardsScreenPosition(cameraPos);
                         _game.useTargetScreenPosition = true;
 
-                        this.MoveScreenFromBoundries();
+                        this.MoveScreenFromBoundaries();
 
                         // Move through the particles faster if visible
                         foreach (var particle in this._entities.OfType<Particle>()) {
@@ -2134,7 +2134,7 @@ namespace ObsaRel {
         /// top and bottom. The right and bottom limits are applied first, so the left and top
         /// limits win when the area is too small.
         /// </summary>
-        public void MoveScreenFromBoundries() {
+        public void MoveScreenFromBoundaries() {
             var pos = _game.GetScreenPosition();
             float width = _game.screenWidth;
             float height = _game.screenHeight;
