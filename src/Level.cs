@@ -1270,15 +1270,15 @@ namespace ObsaRel {
                 }
 
                 // Now the name
-                var namePosition2 = new Point((backdropstart + nameOffset).X, (backdropstart + nameOffset).Y);
-                b.Draw(textures["ui_nameplate"], new Rectangle(namePosition2.X, namePosition2.Y, textures["ui_nameplate"].Width, textures["ui_nameplate"].Height), Color.White);
+                var namePosition = new Point((backdropstart + nameOffset).X, (backdropstart + nameOffset).Y);
+                b.Draw(textures["ui_nameplate"], new Rectangle(namePosition.X, namePosition.Y, textures["ui_nameplate"].Width, textures["ui_nameplate"].Height), Color.White);
                 // Humans are labelled with their slot name, "Player 1" and so on. CPUs are
                 // labelled with their character name.
                 if (!players[i].IsCPU()) {
-                    DrawName(b, players[i].debugName, namePosition2.X + 2, namePosition2.Y + 1);
+                    DrawName(b, players[i].debugName, namePosition.X + 2, namePosition.Y + 1);
                 }
                 else {
-                    DrawName(b, players[i].charactername, namePosition2.X + 2, namePosition2.Y + 1);
+                    DrawName(b, players[i].charactername, namePosition.X + 2, namePosition.Y + 1);
                 }
             }
 
