@@ -2959,7 +2959,7 @@ namespace ObsaRel {
             }
 
             private void SpawnProjectile() {
-                Level._monitor.Log($"SLevel pawning projectile {this.projectiledef.name} at {this.position}", LogLevel.Trace);
+                Level._monitor.Log($"Level Spawning projectile {this.projectiledef.name} at {this.position}", LogLevel.Trace);
                 Vector2 atkVelocity = Vector2.Zero;
                 atkVelocity.X = this.projectiledef.velocity.X;
                 atkVelocity.Y = this.projectiledef.velocity.Y;
