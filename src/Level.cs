@@ -473,7 +473,6 @@ namespace ObsaRel {
             mapname = name;
 
             string mapfilename = Path.Combine(mapFolder, name.ToLower() + ".tmx");
-            string projectilesfilename = Path.Combine(mapFolder, "projectiles.json");
 
             try {
                 // Loading the map also builds its tile sheets and loads their textures, through
@@ -482,7 +481,6 @@ namespace ObsaRel {
 
                 // Create each animated tile 
                 foreach (Map.TileSheet tilesheet in map.TileSheets) {
-                    string image_source = tilesheet.ImageSource;
                     string tilesheet_id = tilesheet.Name;
                     var tilesheetFilename = Path.Combine(mapFolder, tilesheet.Filename);
                     // animatedTiles is keyed by the tile sheet's name. If two sheets share a name,
@@ -776,9 +774,6 @@ namespace ObsaRel {
             foreach (XmlNode objectNode in ObjectLayer.SelectNodes("object")) {
 
                 foreach (XmlAttribute objectAttr in objectNode.Attributes) {
-                    string attrName = objectAttr.Name;
-                    string attrValue = objectAttr.Value;
-
                     switch (objectAttr.Name) {
                         case "name":
                             name = objectNode.Attributes["name"].Value;
@@ -1218,7 +1213,6 @@ namespace ObsaRel {
 
                 // Draw each player's backdrop
                 var backdrop = textures[players[i].charactername.ToLower() + "backdrop"];
-                var backdrop_color = new Color(218, 224, 234, 255);
                 b.Draw(backdrop, new Rectangle((backdropstart + livesIconOffset).X, (backdropstart + livesIconOffset).Y, backdrop.Width, backdrop.Height), players[i].playerHudColor * 0.5f);
 
                 // Draw each player's lives
@@ -1315,8 +1309,6 @@ namespace ObsaRel {
         /// only 1 pixel.
         /// </summary>
         public void DrawName(SpriteBatch b, string name, int startx, int starty, float alpha = 1.0f) {
-            var startxOriginal = startx;
-
             var processedName = name.ToUpper();
             if (processedName.Length > 8) {
                 processedName = processedName.Substring(0, 8) + "...";
@@ -1336,8 +1328,6 @@ namespace ObsaRel {
         }
 
         public void DrawTimer(SpriteBatch b, float timeLeft, int startx, int starty) {
-            var startxOriginal = startx;
-
             // +1 to look cooler
             var addition = 1;
             timeLeft += addition;
@@ -1370,8 +1360,6 @@ namespace ObsaRel {
 
         // Only works with 0-999
         public void DrawDamageFont(SpriteBatch b, int damage, int startx, int starty, Point offset1, Point offset2, Point offset3, Point offset4, bool stamina = false, int shakingAmount = 0) {
-            var startxOriginal = startx;
-
             if (damage > 999)
                 damage = 999;
 
