@@ -1127,10 +1127,8 @@ namespace ObsaRel {
                     // tilesheet_offset_index is always 0, so the tile is drawn from its own index.
                     var tilesheet_bounds = tilesheet.GetTileImageBounds(current_tile.TileIndex + tilesheet_offset_index);
 
-                    var tilesheet_bounds2 = new Rectangle(tilesheet_bounds.X, tilesheet_bounds.Y, tilesheet_bounds.Width, tilesheet_bounds.Height);
-
                     // Draw the current tile to the map
-                    b.Draw(tilesheet_texture, new Rectangle((int)Math.Round(calculatedPosition.X + maplayer.OffsetX), (int)Math.Round(calculatedPosition.Y + maplayer.OffsetY), tilesheet_bounds.Width, tilesheet_bounds.Height), new Rectangle?(tilesheet_bounds2), Color.White);
+                    b.Draw(tilesheet_texture, new Rectangle((int)Math.Round(calculatedPosition.X + maplayer.OffsetX), (int)Math.Round(calculatedPosition.Y + maplayer.OffsetY), tilesheet_bounds.Width, tilesheet_bounds.Height), tilesheet_bounds, Color.White);
                 }
             }
         }
