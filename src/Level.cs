@@ -1432,9 +1432,6 @@ namespace ObsaRel {
                         case '7':
                             startx -= 3;
                             break;
-                        case '%':
-                            startx = startx;
-                            break;
                     }
                 }
                 else {
