@@ -876,15 +876,15 @@ namespace ObsaRel {
             float directionAngle = (float)Math.Atan2(directionToItem.Y, directionToItem.X);
 
             // Get the screen-scale
-            float halfScreenWidth = (float)CunnyFightingGame._game.screenWidth / 2;
-            float halfScreenHeight = (float)CunnyFightingGame._game.screenHeight / 2;
+            float halfScreenWidth = CunnyFightingGame._game.screenWidth / 2;
+            float halfScreenHeight = CunnyFightingGame._game.screenHeight / 2;
 
             // Get the cosine and sin
             float cos = (float)Math.Cos(directionAngle);
             float sin = (float)Math.Sin(directionAngle);
 
             // Finds the valid position on the screen
-            float scale = (float)Math.Min(halfScreenWidth / Math.Abs(cos), halfScreenHeight / Math.Abs(sin));
+            float scale = Math.Min(halfScreenWidth / Math.Abs(cos), halfScreenHeight / Math.Abs(sin));
             Vector2 iconPosition = screenCenter + scale * new Vector2(cos, sin);
 
             // These are screen-space positions. They decide whether the edge point is close enough
@@ -1282,12 +1282,12 @@ namespace ObsaRel {
                 // the other one: 1.2 gives frame 0 and 0.7 gives frame 1, so the arrow flashes.
                 int flashingType = (int)(this.offscreenWarningTimer / 0.5f) % 2;
                 var spacingToSide = 20;
-                Vector2 position = new ((float)spacingToSide, (float)_game.screenHeight / 2);
+                Vector2 position = new (spacingToSide, _game.screenHeight / 2);
                 // The art points right. It is flipped for a hazard on the left.
                 SpriteEffects spriteEffects = SpriteEffects.FlipHorizontally;
                 if (this.offscreenWarningOnRight) {
                     spriteEffects = SpriteEffects.None;
-                    position = new ((float)_game.screenWidth - spacingToSide - iconWidth, (float)_game.screenHeight / 2);
+                    position = new (_game.screenWidth - spacingToSide - iconWidth, _game.screenHeight / 2);
                 }
 
                 b.Draw(texture, new Rectangle((int)position.X, (int)position.Y, iconWidth, texture.Height), new Rectangle(iconWidth * flashingType, 0, iconWidth, texture.Height), Color.White, 0, Vector2.Zero, spriteEffects, 0);
