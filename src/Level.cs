@@ -71,7 +71,7 @@ namespace ObsaRel {
 
         // if applicable, the time limit is based on this, and is in seconds
         public int startingTimeLimit = 999;
-        public System.Single timeLeft = 999;
+        public float timeLeft = 999;
 
         // if applicable, the game ends if someone reaches 0 lives here
         public int startingStock = 99;
