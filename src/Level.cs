@@ -2562,7 +2562,7 @@ namespace ObsaRel {
         public class HudItem : AnimatedSprite {
             public float zoom = 1.0f;
 
-            public override void _Draw(SpriteBatch b, Vector2? centeredAtPosition = default(Vector2?), Color? color = default(Color?), float? rotation = default(float?), Vector2? rotateAround = default(Vector2?)) {
+            public override void _Draw(SpriteBatch b, Vector2? centeredAtPosition = null, Color? color = null, float? rotation = null, Vector2? rotateAround = null) {
                 // Draw based on texture width and height (2D array)
                 int _srcX = animation.GetCurrentAnimationFrame() * (int)resolution.X;
                 int _srcY = animation.GetCurrentAnimationIndex() * (int)resolution.Y;
