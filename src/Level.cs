@@ -978,8 +978,7 @@ namespace ObsaRel {
         }
 
         public AnimatedSprite[] GetAllSoundableEntities() {
-            List<AnimatedSprite> soundableEntities = _entities.OfType<AnimatedSprite>().ToList();
-            return soundableEntities.ToArray();
+            return _entities.OfType<AnimatedSprite>().ToArray();
         }
         /// <summary>
         /// Players without a character plate are always counted as enemies. For a player with a
