@@ -195,8 +195,8 @@ namespace ObsaRel
                         if (proj.Value.TryGetValue("trailing_sprite", out string tr_sprite))
                         {
                             if (textures.ContainsKey(tr_sprite.ToLower().Trim())) textures.Remove(tr_sprite.ToLower().Trim());
-                            string path_trault = Path.Combine(_helper.DirectoryPath, "assets", "textures", "projectiles", tr_sprite.ToLower().Trim() + ".png");
-                            textures.Add(tr_sprite.ToLower().Trim(), LoadAsset<Texture2D>(path_trault));
+                            string path_trail = Path.Combine(_helper.DirectoryPath, "assets", "textures", "projectiles", tr_sprite.ToLower().Trim() + ".png");
+                            textures.Add(tr_sprite.ToLower().Trim(), LoadAsset<Texture2D>(path_trail));
                         }
                     }
                 }
