@@ -83,7 +83,7 @@ namespace ObsaRel
         public int gameTimeCount = 0;
         public bool canFrameAdvance = true;
 
-        private Dictionary<Keys, Level.EntitySpawner> debugKeysToProjectileDefs = new Dictionary<Keys, Level.EntitySpawner>();
+        private Dictionary<Keys, Level.EntitySpawner> debugKeysToEntitySpawners = new Dictionary<Keys, Level.EntitySpawner>();
 
         public CunnyFightingGame(bool start_at_debugmenu = false, string eventType = "") : base()
         {
@@ -752,9 +752,9 @@ namespace ObsaRel
 
             // Digit keys spawn from the level's entity spawners. The mapping is filled in
             // StartLevel.
-            if(debugKeysToProjectileDefs.ContainsKey(k) && gameState == GameStates.FreeMatch && currentLevel != null)
+            if(debugKeysToEntitySpawners.ContainsKey(k) && gameState == GameStates.FreeMatch && currentLevel != null)
             {
-                Level.EntitySpawner spawner = debugKeysToProjectileDefs[k];
+                Level.EntitySpawner spawner = debugKeysToEntitySpawners[k];
                 spawner.ForceSpawn();
             }
         }
@@ -790,12 +790,12 @@ namespace ObsaRel
                 // Spawners are bound in order to keys D1 through D9 and then D0. A tenth spawner
                 // gets D0 and the loop stops, so at most ten are bound.
                 int i = 1;
-                debugKeysToProjectileDefs.Clear();
+                debugKeysToEntitySpawners.Clear();
                 // Assign keys to each of the entity spawners
                 foreach (Level.EntitySpawner spawner in currentLevel.GetEntitySpawners())
                 {
                     Keys key = (Keys)Enum.Parse(typeof(Keys), "D" + i.ToString());
-                    debugKeysToProjectileDefs[key] = spawner;
+                    debugKeysToEntitySpawners[key] = spawner;
                     monitor.Log($"Adding entity spawner key {key} for entity {spawner.name} at {spawner.position}", LogLevel.Trace);
 
                     if (i == 0) break;
