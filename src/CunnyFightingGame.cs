@@ -261,7 +261,6 @@ namespace ObsaRel
                     // Load the map's tilesheet textures
                     foreach (Level.Map.TileSheet map_tilesheet in _maps[mapname.ToLower()].TileSheets)
                     {
-                        string ts_path = map_tilesheet.ImageSource;
                         string sheetName = map_tilesheet.InternalTextureName;
                         if (!textures.ContainsKey(map_tilesheet.InternalTextureName))
                         {
