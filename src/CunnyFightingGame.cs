@@ -491,7 +491,7 @@ namespace ObsaRel
                 if (canFrameAdvance && Input.IsOneOfTheseKeysDown(Keys.Tab))
                 {
                     canFrameAdvance = false;
-                    time_elapsed = (float)(1f / 60f);
+                    time_elapsed = 1f / 60f;
                     UpdateInput(time_elapsed);
                 }
                 else
@@ -1334,7 +1334,7 @@ namespace ObsaRel
 
                 Vector2 mouseInWorld = MousePositionInWorld();
                 Point mousePos = Game1.getMousePosition();
-                drawText(b, TextFont, $"Mouse({mouseInWorld})", mousePos.X - 10, mousePos.Y - (int)(15), true);
+                drawText(b, TextFont, $"Mouse({mouseInWorld})", mousePos.X - 10, mousePos.Y - 15, true);
                 if (gameState == GameStates.FreeMatch && currentLevel != null)
                 {
                     if(debugpause && debugWorkingEntities.Count > 0 && selectedEntity != null)
