@@ -1505,7 +1505,7 @@ namespace ObsaRel
                 // A "var winner" command is inserted as the next event command and the minigame is
                 // closed, then the command index is advanced past the current one so the inserted
                 // command runs next.
-                currentEvent.InsertNextCommand("var winner " + winnerVarValue);
+                currentEvent.InsertNextCommand(insertedCommand);
                 Game1.currentMinigame = null;
                 currentEvent.currentCommand++;
             }
