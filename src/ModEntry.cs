@@ -108,10 +108,6 @@ namespace ObsaRel
             // Does nothing if a minigame is already running.
             if (Game1.currentMinigame == null)
             {
-                string command = @event.GetCurrentCommand();
-                GameLocation location = context.Location;
-                Microsoft.Xna.Framework.GameTime time = context.Time;
-
                 CunnyFightingGame m = new CunnyFightingGame(false, "tutorial");
                 m.setEvent(@event, context);
                 // The words after the command name are the event's players, as in StartCFighters.
@@ -129,10 +125,6 @@ namespace ObsaRel
             Monitor.Log(nameof(StartDalnoToFightingGameBeebzMatch), LogLevel.Trace);
             if (Game1.currentMinigame == null)
             {
-                string command = @event.GetCurrentCommand();
-                GameLocation location = context.Location;
-                Microsoft.Xna.Framework.GameTime time = context.Time;
-
                 CunnyFightingGame m = new CunnyFightingGame(false, "beebzmatch");
                 m.setEvent(@event, context);
                 // The words after the command name are the event's players, as in StartCFighters.
