@@ -95,9 +95,7 @@ namespace ObsaRel
         public static bool StartDalnoToFightingGameTrigger(string[] args, TriggerActionContext context, out string error)
         {
             error = null;
-            CunnyFightingGame m = new CunnyFightingGame(false, "");
-
-            Game1.currentMinigame = m;
+            Game1.currentMinigame = new CunnyFightingGame(false, "");
 
             return true;
         }
