@@ -142,7 +142,7 @@ namespace ObsaRel
         {
             Monitor.Log(nameof(StartCFighters), LogLevel.Trace);
 
-            List<string> pn = new List<string>();
+            List<string> playerNames = new List<string>();
 
             if (Game1.currentMinigame == null)
             {
@@ -208,15 +208,15 @@ namespace ObsaRel
                             break;
                         default:
                             // Any words past the first three names are dropped.
-                            if (pn.Count < 3)
-                                pn.Add(args[i]);
+                            if (playerNames.Count < 3)
+                                playerNames.Add(args[i]);
                             break;
                     }
                 }
 
                 // Event and players are set before the minigame is installed.
                 m.setEvent(@event, context);
-                m.setEventPlayers(pn);
+                m.setEventPlayers(playerNames);
 
                 Game1.currentMinigame = m;
 
