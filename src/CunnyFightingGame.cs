@@ -83,7 +83,7 @@ namespace ObsaRel
         public int gameTimeCount = 0;
         public bool canFrameAdvance = true;
 
-        private Dictionary<Keys, Level.EntitySpawner> debugKeysToProjectileDefs = new Dictionary<Keys, Level.EntitySpawner>();
+        private Dictionary<Keys, Level.EntitySpawner> debugKeysToEntitySpawners = new Dictionary<Keys, Level.EntitySpawner>();
 
         public CunnyFightingGame(bool start_at_debugmenu = false, string eventType = "") : base()
         {
@@ -195,8 +195,8 @@ namespace ObsaRel
                         if (proj.Value.TryGetValue("trailing_sprite", out string tr_sprite))
                         {
                             if (textures.ContainsKey(tr_sprite.ToLower().Trim())) textures.Remove(tr_sprite.ToLower().Trim());
-                            string path_trault = Path.Combine(_helper.DirectoryPath, "assets", "textures", "projectiles", tr_sprite.ToLower().Trim() + ".png");
-                            textures.Add(tr_sprite.ToLower().Trim(), LoadAsset<Texture2D>(path_trault));
+                            string path_trail = Path.Combine(_helper.DirectoryPath, "assets", "textures", "projectiles", tr_sprite.ToLower().Trim() + ".png");
+                            textures.Add(tr_sprite.ToLower().Trim(), LoadAsset<Texture2D>(path_trail));
                         }
                     }
                 }
@@ -261,7 +261,6 @@ namespace ObsaRel
                     // Load the map's tilesheet textures
                     foreach (Level.Map.TileSheet map_tilesheet in _maps[mapname.ToLower()].TileSheets)
                     {
-                        string ts_path = map_tilesheet.ImageSource;
                         string sheetName = map_tilesheet.InternalTextureName;
                         if (!textures.ContainsKey(map_tilesheet.InternalTextureName))
                         {
@@ -492,7 +491,7 @@ namespace ObsaRel
                 if (canFrameAdvance && Input.IsOneOfTheseKeysDown(Keys.Tab))
                 {
                     canFrameAdvance = false;
-                    time_elapsed = (float)(1f / 60f);
+                    time_elapsed = 1f / 60f;
                     UpdateInput(time_elapsed);
                 }
                 else
@@ -752,9 +751,9 @@ namespace ObsaRel
 
             // Digit keys spawn from the level's entity spawners. The mapping is filled in
             // StartLevel.
-            if(debugKeysToProjectileDefs.ContainsKey(k) && gameState == GameStates.FreeMatch && currentLevel != null)
+            if(debugKeysToEntitySpawners.ContainsKey(k) && gameState == GameStates.FreeMatch && currentLevel != null)
             {
-                Level.EntitySpawner spawner = debugKeysToProjectileDefs[k];
+                Level.EntitySpawner spawner = debugKeysToEntitySpawners[k];
                 spawner.ForceSpawn();
             }
         }
@@ -790,12 +789,12 @@ namespace ObsaRel
                 // Spawners are bound in order to keys D1 through D9 and then D0. A tenth spawner
                 // gets D0 and the loop stops, so at most ten are bound.
                 int i = 1;
-                debugKeysToProjectileDefs.Clear();
+                debugKeysToEntitySpawners.Clear();
                 // Assign keys to each of the entity spawners
                 foreach (Level.EntitySpawner spawner in currentLevel.GetEntitySpawners())
                 {
                     Keys key = (Keys)Enum.Parse(typeof(Keys), "D" + i.ToString());
-                    debugKeysToProjectileDefs[key] = spawner;
+                    debugKeysToEntitySpawners[key] = spawner;
                     monitor.Log($"Adding entity spawner key {key} for entity {spawner.name} at {spawner.position}", LogLevel.Trace);
 
                     if (i == 0) break;
@@ -1335,7 +1334,7 @@ namespace ObsaRel
 
                 Vector2 mouseInWorld = MousePositionInWorld();
                 Point mousePos = Game1.getMousePosition();
-                drawText(b, TextFont, $"Mouse({mouseInWorld})", mousePos.X - 10, mousePos.Y - (int)(15), true);
+                drawText(b, TextFont, $"Mouse({mouseInWorld})", mousePos.X - 10, mousePos.Y - 15, true);
                 if (gameState == GameStates.FreeMatch && currentLevel != null)
                 {
                     if(debugpause && debugWorkingEntities.Count > 0 && selectedEntity != null)
@@ -1506,7 +1505,7 @@ namespace ObsaRel
                 // A "var winner" command is inserted as the next event command and the minigame is
                 // closed, then the command index is advanced past the current one so the inserted
                 // command runs next.
-                currentEvent.InsertNextCommand("var winner " + winnerVarValue);
+                currentEvent.InsertNextCommand(insertedCommand);
                 Game1.currentMinigame = null;
                 currentEvent.currentCommand++;
             }

@@ -54,7 +54,7 @@ namespace ObsaRel {
         public Map.Layer _layerBack;
 
         // These are lists that manage entities during a level
-        private List<EntitySpawner> levelEntities = new List<EntitySpawner>();
+        private List<EntitySpawner> entitySpawners = new List<EntitySpawner>();
         public List<Entity> _newEntities = new List<Entity>();
         public List<Entity> _entities = new List<Entity>();
 
@@ -71,7 +71,7 @@ namespace ObsaRel {
 
         // if applicable, the time limit is based on this, and is in seconds
         public int startingTimeLimit = 999;
-        public System.Single timeLeft = 999;
+        public float timeLeft = 999;
 
         // if applicable, the game ends if someone reaches 0 lives here
         public int startingStock = 99;
@@ -357,7 +357,7 @@ namespace ObsaRel {
                 // Init the hitboxes
                 string hurtboxFilename = Path.Combine(assetsFolder, "textures", "characters", "" + player + ".hurtbox.png");
                 string hitboxFilename = Path.Combine(assetsFolder, "textures", "characters", "" + player + ".hitbox.png");
-                string hurboxKey = "" + player + ".hurtbox";
+                string hurtboxKey = "" + player + ".hurtbox";
                 string hitboxKey = "" + player + ".hitbox";
 
                 bool updateCache = false;
@@ -384,13 +384,13 @@ namespace ObsaRel {
                 // Hurtboxes
                 string hurtboxesHash = DalnoToMinigame.FileToHashString(hurtboxFilename);
 
-                if (!cache.ContainsKey(hurboxKey) || !cache[hurboxKey]["md5"].Equals(hurtboxesHash) || !playerEntity._InitBoxesFromString(cache[hurboxKey]["data"], false)) {
+                if (!cache.ContainsKey(hurtboxKey) || !cache[hurtboxKey]["md5"].Equals(hurtboxesHash) || !playerEntity._InitBoxesFromString(cache[hurtboxKey]["data"], false)) {
                     updateCache = true;
                     playerEntity._InitHurtBoxes(textures[player + "hurtboxes"]);
 
                     // Cache this for fast loading later, but only for the character
                     var hurtboxesString = DalnoToMinigame.RectanglesToString(playerEntity.hurtboxes);
-                    cache[hurboxKey] = new Dictionary<string, string> { { "md5", hurtboxesHash }, { "data", hurtboxesString } };
+                    cache[hurtboxKey] = new Dictionary<string, string> { { "md5", hurtboxesHash }, { "data", hurtboxesString } };
                 }
 
                 // Write to File if needed
@@ -473,7 +473,6 @@ namespace ObsaRel {
             mapname = name;
 
             string mapfilename = Path.Combine(mapFolder, name.ToLower() + ".tmx");
-            string projectilesfilename = Path.Combine(mapFolder, "projectiles.json");
 
             try {
                 // Loading the map also builds its tile sheets and loads their textures, through
@@ -482,7 +481,6 @@ namespace ObsaRel {
 
                 // Create each animated tile 
                 foreach (Map.TileSheet tilesheet in map.TileSheets) {
-                    string image_source = tilesheet.ImageSource;
                     string tilesheet_id = tilesheet.Name;
                     var tilesheetFilename = Path.Combine(mapFolder, tilesheet.Filename);
                     // animatedTiles is keyed by the tile sheet's name. If two sheets share a name,
@@ -528,8 +526,8 @@ namespace ObsaRel {
                 XmlNodeList objectgroups = mapDoc.SelectNodes("/map/objectgroup");
 
                 foreach (XmlNode objectgroup in objectgroups) {
-                    string name2 = objectgroup.Attributes["name"].Value;
-                    _mapObjectLayers[name2] = objectgroup;
+                    string groupName = objectgroup.Attributes["name"].Value;
+                    _mapObjectLayers[groupName] = objectgroup;
                 }
             }
             catch (Exception e) {
@@ -619,7 +617,7 @@ namespace ObsaRel {
                         var platformRect = DalnoToMinigame.GetRectangleGlobal(platform.position, platform.getHitbox());
                         // The bounds start at int.MaxValue and int.MinValue, so the first zone
                         // sets each of them. A map with no death zones keeps those extremes, and
-                        // the camera clamp in MoveScreenFromBoundries then works with them.
+                        // the camera clamp in MoveScreenFromBoundaries then works with them.
                         if (platformRect.Bottom < death_top) death_top = platformRect.Bottom;
                         if (platformRect.Top > death_bottom) death_bottom = platformRect.Top;
                         if (platformRect.Left > death_right) death_right = platformRect.Left;
@@ -651,14 +649,14 @@ namespace ObsaRel {
                         // object's string property "Name". A missing entry throws and makes the
                         // load fail.
                         Projectile.ProjectileDef projectiledef = _game._mapProjectileDefs[this.mapname.ToLower()][obj.properties_s["Name"]];
-                        Vector2 spawnLocation2 = new Vector2(obj.x, obj.y);
-                        bool spawnLocationsFacing1 = obj.properties_b["FacingRight"];
-                        bool spawnLocationsFacing2 = obj.properties_b["OffscreenWarning"];
+                        Vector2 spawnerLocation = new Vector2(obj.x, obj.y);
+                        bool facingRight = obj.properties_b["FacingRight"];
+                        bool offscreenWarning = obj.properties_b["OffscreenWarning"];
                         float randomSpawnMin = obj.properties_f["RandomSpawnMin"];
                         float randomSpawnMax = obj.properties_f["RandomSpawnMax"];
 
-                        EntitySpawner spawner = new(spawnLocation2, projectiledef, randomSpawnMin, randomSpawnMax, spawnLocationsFacing1, spawnLocationsFacing2);
-                        levelEntities.Add(spawner);
+                        EntitySpawner spawner = new(spawnerLocation, projectiledef, randomSpawnMin, randomSpawnMax, facingRight, offscreenWarning);
+                        entitySpawners.Add(spawner);
                     }
                     else if (obj.name == "NPCSpawn") {
                         // Each spawner gets its own copy of the definition, so setting the spawn
@@ -672,7 +670,7 @@ namespace ObsaRel {
                         npcdef.randomSpawnMax = obj.properties_f["RandomSpawnMax"];
 
                         EntitySpawner spawner = new EntitySpawner(npcdef.spawnLocation, npcdef, npcdef.randomSpawnMin, npcdef.randomSpawnMax, npcdef.facingRight, npcdef.offscreenWarning);
-                        levelEntities.Add(spawner);
+                        entitySpawners.Add(spawner);
                     }
                 }
             }
@@ -776,9 +774,6 @@ namespace ObsaRel {
             foreach (XmlNode objectNode in ObjectLayer.SelectNodes("object")) {
 
                 foreach (XmlAttribute objectAttr in objectNode.Attributes) {
-                    string attrName = objectAttr.Name;
-                    string attrValue = objectAttr.Value;
-
                     switch (objectAttr.Name) {
                         case "name":
                             name = objectNode.Attributes["name"].Value;
@@ -881,15 +876,15 @@ namespace ObsaRel {
             float directionAngle = (float)Math.Atan2(directionToItem.Y, directionToItem.X);
 
             // Get the screen-scale
-            float halfScreenWidth = (float)CunnyFightingGame._game.screenWidth / 2;
-            float halfScreenHeight = (float)CunnyFightingGame._game.screenHeight / 2;
+            float halfScreenWidth = CunnyFightingGame._game.screenWidth / 2;
+            float halfScreenHeight = CunnyFightingGame._game.screenHeight / 2;
 
             // Get the cosine and sin
             float cos = (float)Math.Cos(directionAngle);
             float sin = (float)Math.Sin(directionAngle);
 
             // Finds the valid position on the screen
-            float scale = (float)Math.Min(halfScreenWidth / Math.Abs(cos), halfScreenHeight / Math.Abs(sin));
+            float scale = Math.Min(halfScreenWidth / Math.Abs(cos), halfScreenHeight / Math.Abs(sin));
             Vector2 iconPosition = screenCenter + scale * new Vector2(cos, sin);
 
             // These are screen-space positions. They decide whether the edge point is close enough
@@ -983,8 +978,7 @@ namespace ObsaRel {
         }
 
         public AnimatedSprite[] GetAllSoundableEntities() {
-            List<AnimatedSprite> soundableEntities = _entities.OfType<AnimatedSprite>().ToList();
-            return soundableEntities.ToArray();
+            return _entities.OfType<AnimatedSprite>().ToArray();
         }
         /// <summary>
         /// Players without a character plate are always counted as enemies. For a player with a
@@ -1057,7 +1051,7 @@ namespace ObsaRel {
         }
 
         public EntitySpawner[] GetEntitySpawners() {
-            return levelEntities.ToArray();
+            return entitySpawners.ToArray();
         }
 
         // #####################################
@@ -1132,10 +1126,8 @@ namespace ObsaRel {
                     // tilesheet_offset_index is always 0, so the tile is drawn from its own index.
                     var tilesheet_bounds = tilesheet.GetTileImageBounds(current_tile.TileIndex + tilesheet_offset_index);
 
-                    var tilesheet_bounds2 = new Rectangle(tilesheet_bounds.X, tilesheet_bounds.Y, tilesheet_bounds.Width, tilesheet_bounds.Height);
-
                     // Draw the current tile to the map
-                    b.Draw(tilesheet_texture, new Rectangle((int)Math.Round(calculatedPosition.X + maplayer.OffsetX), (int)Math.Round(calculatedPosition.Y + maplayer.OffsetY), tilesheet_bounds.Width, tilesheet_bounds.Height), new Rectangle?(tilesheet_bounds2), Color.White);
+                    b.Draw(tilesheet_texture, new Rectangle((int)Math.Round(calculatedPosition.X + maplayer.OffsetX), (int)Math.Round(calculatedPosition.Y + maplayer.OffsetY), tilesheet_bounds.Width, tilesheet_bounds.Height), tilesheet_bounds, Color.White);
                 }
             }
         }
@@ -1218,7 +1210,6 @@ namespace ObsaRel {
 
                 // Draw each player's backdrop
                 var backdrop = textures[players[i].charactername.ToLower() + "backdrop"];
-                var backdrop_color = new Color(218, 224, 234, 255);
                 b.Draw(backdrop, new Rectangle((backdropstart + livesIconOffset).X, (backdropstart + livesIconOffset).Y, backdrop.Width, backdrop.Height), players[i].playerHudColor * 0.5f);
 
                 // Draw each player's lives
@@ -1270,15 +1261,15 @@ namespace ObsaRel {
                 }
 
                 // Now the name
-                var namePosition2 = new Point((backdropstart + nameOffset).X, (backdropstart + nameOffset).Y);
-                b.Draw(textures["ui_nameplate"], new Rectangle(namePosition2.X, namePosition2.Y, textures["ui_nameplate"].Width, textures["ui_nameplate"].Height), Color.White);
+                var namePosition = new Point((backdropstart + nameOffset).X, (backdropstart + nameOffset).Y);
+                b.Draw(textures["ui_nameplate"], new Rectangle(namePosition.X, namePosition.Y, textures["ui_nameplate"].Width, textures["ui_nameplate"].Height), Color.White);
                 // Humans are labelled with their slot name, "Player 1" and so on. CPUs are
                 // labelled with their character name.
                 if (!players[i].IsCPU()) {
-                    DrawName(b, players[i].debugName, namePosition2.X + 2, namePosition2.Y + 1);
+                    DrawName(b, players[i].debugName, namePosition.X + 2, namePosition.Y + 1);
                 }
                 else {
-                    DrawName(b, players[i].charactername, namePosition2.X + 2, namePosition2.Y + 1);
+                    DrawName(b, players[i].charactername, namePosition.X + 2, namePosition.Y + 1);
                 }
             }
 
@@ -1290,12 +1281,12 @@ namespace ObsaRel {
                 // the other one: 1.2 gives frame 0 and 0.7 gives frame 1, so the arrow flashes.
                 int flashingType = (int)(this.offscreenWarningTimer / 0.5f) % 2;
                 var spacingToSide = 20;
-                Vector2 position = new ((float)spacingToSide, (float)_game.screenHeight / 2);
+                Vector2 position = new (spacingToSide, _game.screenHeight / 2);
                 // The art points right. It is flipped for a hazard on the left.
                 SpriteEffects spriteEffects = SpriteEffects.FlipHorizontally;
                 if (this.offscreenWarningOnRight) {
                     spriteEffects = SpriteEffects.None;
-                    position = new ((float)_game.screenWidth - spacingToSide - iconWidth, (float)_game.screenHeight / 2);
+                    position = new (_game.screenWidth - spacingToSide - iconWidth, _game.screenHeight / 2);
                 }
 
                 b.Draw(texture, new Rectangle((int)position.X, (int)position.Y, iconWidth, texture.Height), new Rectangle(iconWidth * flashingType, 0, iconWidth, texture.Height), Color.White, 0, Vector2.Zero, spriteEffects, 0);
@@ -1315,8 +1306,6 @@ namespace ObsaRel {
         /// only 1 pixel.
         /// </summary>
         public void DrawName(SpriteBatch b, string name, int startx, int starty, float alpha = 1.0f) {
-            var startxOriginal = startx;
-
             var processedName = name.ToUpper();
             if (processedName.Length > 8) {
                 processedName = processedName.Substring(0, 8) + "...";
@@ -1336,8 +1325,6 @@ namespace ObsaRel {
         }
 
         public void DrawTimer(SpriteBatch b, float timeLeft, int startx, int starty) {
-            var startxOriginal = startx;
-
             // +1 to look cooler
             var addition = 1;
             timeLeft += addition;
@@ -1370,8 +1357,6 @@ namespace ObsaRel {
 
         // Only works with 0-999
         public void DrawDamageFont(SpriteBatch b, int damage, int startx, int starty, Point offset1, Point offset2, Point offset3, Point offset4, bool stamina = false, int shakingAmount = 0) {
-            var startxOriginal = startx;
-
             if (damage > 999)
                 damage = 999;
 
@@ -1445,9 +1430,6 @@ namespace ObsaRel {
                             break;
                         case '7':
                             startx -= 3;
-                            break;
-                        case '%':
-                            startx = startx;
                             break;
                     }
                 }
@@ -1638,7 +1620,7 @@ namespace ObsaRel {
                 _game.SetScreenPosition(screenPos);
                 // The paused camera is kept inside the death bounds, unless debug mode is on.
                 if (!_game.debug)
-                    this.MoveScreenFromBoundries();
+                    this.MoveScreenFromBoundaries();
 
                 // Move through the particles faster if visible
                 foreach (var particle in this._entities.OfType<Particle>()) {
@@ -1750,7 +1732,7 @@ namespace ObsaRel {
                     slowDownLeft = slowDownFactor;
 
                     // Spawn missiles, etc
-                    foreach (var entitySpawner in this.levelEntities) {
+                    foreach (var entitySpawner in this.entitySpawners) {
                         entitySpawner.Update(time);
                     }
 
@@ -2067,7 +2049,7 @@ namespace ObsaRel {
                         _game.MoveTowardsScreenPosition(cameraPos);
                         _game.useTargetScreenPosition = true;
 
-                        this.MoveScreenFromBoundries();
+                        this.MoveScreenFromBoundaries();
 
                         // Move through the particles faster if visible
                         foreach (var particle in this._entities.OfType<Particle>()) {
@@ -2134,7 +2116,7 @@ namespace ObsaRel {
         /// top and bottom. The right and bottom limits are applied first, so the left and top
         /// limits win when the area is too small.
         /// </summary>
-        public void MoveScreenFromBoundries() {
+        public void MoveScreenFromBoundaries() {
             var pos = _game.GetScreenPosition();
             float width = _game.screenWidth;
             float height = _game.screenHeight;
@@ -2579,7 +2561,7 @@ namespace ObsaRel {
         public class HudItem : AnimatedSprite {
             public float zoom = 1.0f;
 
-            public override void _Draw(SpriteBatch b, Vector2? centeredAtPosition = default(Vector2?), Color? color = default(Color?), float? rotation = default(float?), Vector2? rotateAround = default(Vector2?)) {
+            public override void _Draw(SpriteBatch b, Vector2? centeredAtPosition = null, Color? color = null, float? rotation = null, Vector2? rotateAround = null) {
                 // Draw based on texture width and height (2D array)
                 int _srcX = animation.GetCurrentAnimationFrame() * (int)resolution.X;
                 int _srcY = animation.GetCurrentAnimationIndex() * (int)resolution.Y;
@@ -2959,7 +2941,7 @@ namespace ObsaRel {
             }
 
             private void SpawnProjectile() {
-                Level._monitor.Log($"SLevel pawning projectile {this.projectiledef.name} at {this.position}", LogLevel.Trace);
+                Level._monitor.Log($"Level Spawning projectile {this.projectiledef.name} at {this.position}", LogLevel.Trace);
                 Vector2 atkVelocity = Vector2.Zero;
                 atkVelocity.X = this.projectiledef.velocity.X;
                 atkVelocity.Y = this.projectiledef.velocity.Y;

@@ -95,9 +95,7 @@ namespace ObsaRel
         public static bool StartDalnoToFightingGameTrigger(string[] args, TriggerActionContext context, out string error)
         {
             error = null;
-            CunnyFightingGame m = new CunnyFightingGame(false, "");
-
-            Game1.currentMinigame = m;
+            Game1.currentMinigame = new CunnyFightingGame(false, "");
 
             return true;
         }
@@ -108,10 +106,6 @@ namespace ObsaRel
             // Does nothing if a minigame is already running.
             if (Game1.currentMinigame == null)
             {
-                string command = @event.GetCurrentCommand();
-                GameLocation location = context.Location;
-                Microsoft.Xna.Framework.GameTime time = context.Time;
-
                 CunnyFightingGame m = new CunnyFightingGame(false, "tutorial");
                 m.setEvent(@event, context);
                 // The words after the command name are the event's players, as in StartCFighters.
@@ -129,10 +123,6 @@ namespace ObsaRel
             Monitor.Log(nameof(StartDalnoToFightingGameBeebzMatch), LogLevel.Trace);
             if (Game1.currentMinigame == null)
             {
-                string command = @event.GetCurrentCommand();
-                GameLocation location = context.Location;
-                Microsoft.Xna.Framework.GameTime time = context.Time;
-
                 CunnyFightingGame m = new CunnyFightingGame(false, "beebzmatch");
                 m.setEvent(@event, context);
                 // The words after the command name are the event's players, as in StartCFighters.
@@ -152,7 +142,7 @@ namespace ObsaRel
         {
             Monitor.Log(nameof(StartCFighters), LogLevel.Trace);
 
-            List<string> pn = new List<string>();
+            List<string> playerNames = new List<string>();
 
             if (Game1.currentMinigame == null)
             {
@@ -218,15 +208,15 @@ namespace ObsaRel
                             break;
                         default:
                             // Any words past the first three names are dropped.
-                            if (pn.Count < 3)
-                                pn.Add(args[i]);
+                            if (playerNames.Count < 3)
+                                playerNames.Add(args[i]);
                             break;
                     }
                 }
 
                 // Event and players are set before the minigame is installed.
                 m.setEvent(@event, context);
-                m.setEventPlayers(pn);
+                m.setEventPlayers(playerNames);
 
                 Game1.currentMinigame = m;
 
