@@ -10,8 +10,8 @@ namespace ObsaRel {
         BitmapButton dataButton;
 
         public MainMenu() : base(null){
-            // Sets av to a title menu created with false.
-            av = new TitleMenu(false);
+            // Sets previousMenu to a title menu created with false.
+            previousMenu = new TitleMenu(false);
 
             var v = new Microsoft.Xna.Framework.Point(75, 25);
 

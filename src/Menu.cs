@@ -38,7 +38,7 @@ namespace ObsaRel
 		public List<SelectableMenuItem>  buttons = new List<SelectableMenuItem>();
 
 		protected Texture2D background = null;
-		protected Menu av = null;
+		protected Menu previousMenu = null;
 		public bool forceIgnoreInput = false;
 
 
@@ -56,7 +56,7 @@ namespace ObsaRel
 			
 
 			if(prevMenu != null) {
-				av = prevMenu;
+				previousMenu = prevMenu;
 			}
 			inputs.Add(CunnyFightingGame._game.omniInput);
 
@@ -295,8 +295,8 @@ namespace ObsaRel
 				// place holder logic
 				buttons[buttonPositions[input]].Unfocus(input);
 			}
-			else if(av != null) {
-				CunnyFightingGame._game.GoToMenu(av, true);
+			else if(previousMenu != null) {
+				CunnyFightingGame._game.GoToMenu(previousMenu, true);
 			}
 		}
 
@@ -317,7 +317,7 @@ namespace ObsaRel
 
 		}
 		public void SetPreviousMenu(Menu menu) {
-			av = menu;
+			previousMenu = menu;
 		}
 		public Menu? GetActivePopupSubMenu() {
 			return activePopupSubMenu;

@@ -17,7 +17,7 @@ namespace ObsaRel
 
         public VSModeMenu() : base(null)
         {
-            av = new TitleMenu(false);
+            previousMenu = new TitleMenu(false);
             Point pos = new Point(75, 25);
             Point spc = new Point(5, 40);
 
