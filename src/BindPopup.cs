@@ -109,7 +109,7 @@ namespace ObsaRel
 		}
 		public override void BackBehavior(Input input)
 		{
-			bc.ClosePopup();
+			parent.ClosePopup();
 		}
 	}
 }

@@ -74,7 +74,7 @@ namespace ObsaRel
 		}
 		public void Cancel(Menu.TextMenuButton mb)
 		{
-			bc.ClosePopup();
+			parent.ClosePopup();
 		}
         public override void Update(float time)
         {
@@ -130,7 +130,7 @@ namespace ObsaRel
 		}
 		public override void BackBehavior(Input input)
 		{
-			bc.ClosePopup();
+			parent.ClosePopup();
 		}
 	}
 }

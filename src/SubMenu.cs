@@ -7,16 +7,16 @@ namespace ObsaRel
     /// </summary>
     abstract class SubMenu : Menu
     {
-        protected Menu bc;
+        protected Menu parent;
 
         public bool isActive;
         /// <summary>
-        /// The base gets null and the parent is kept in bc instead.
+        /// The base gets null and the parent is kept in the parent field instead.
         /// </summary>
         public SubMenu(Menu parent) : base(null)
         {
             background = null;
-            bc = parent;
+            this.parent = parent;
             isActive = false;
         }
 
