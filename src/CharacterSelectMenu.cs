@@ -106,7 +106,7 @@ namespace ObsaRel
                 return primaryColors[this.colorIndex];
             }
 
-            public Color GetSecondatyColor()
+            public Color GetSecondaryColor()
             {
                 return secondaryColors[this.colorIndex];
             }

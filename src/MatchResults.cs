@@ -134,7 +134,7 @@ namespace ObsaRel
                     {
                         type = p.characterPlate.GetPlayerType();
                         primaryColor = p.characterPlate.GetPrimaryColor();
-                        secondaryColor = p.characterPlate.GetSecondatyColor();
+                        secondaryColor = p.characterPlate.GetSecondaryColor();
                     }
                     // winnerSlotLabel and the other winner fields are overwritten on each pass. In
                     // co-op they end up holding the second winner, and StartBehavior reads that
@@ -218,7 +218,7 @@ namespace ObsaRel
                 {
                     type = p.characterPlate.GetPlayerType();
                     primaryColor = p.characterPlate.GetPrimaryColor();
-                    secondaryColor = p.characterPlate.GetSecondatyColor();
+                    secondaryColor = p.characterPlate.GetSecondaryColor();
                 }
 
                 Texture2D place = secondTex;
@@ -518,7 +518,7 @@ namespace ObsaRel
                 {
                     type = p.characterPlate.GetPlayerType();
                     primaryColor = p.characterPlate.GetPrimaryColor();
-                    secondaryColor = p.characterPlate.GetSecondatyColor();
+                    secondaryColor = p.characterPlate.GetSecondaryColor();
                 }
                 // Columns are 85 apart from x 173, so four players sit at 173, 258, 343 and 428.
                 PlayerSlotLabel slotLabel = new PlayerSlotLabel(type, primaryColor, secondaryColor, p.charactername, new Point(topOffset + advance * i, textOffset), this);
