@@ -45,7 +45,7 @@ namespace ObsaRel
         private static Texture2D cpuTextTex = DalnoToMinigame._game.textures["results_player_cpu"];
         private static Texture2D slotPlateLongTex = DalnoToMinigame._game.textures["results_plate_long"];
         private static Texture2D slotPlateShortTex = DalnoToMinigame._game.textures["results_plate_short"];
-        private static Texture2D seperatorTex = DalnoToMinigame._game.textures["results_seperator"];
+        private static Texture2D separatorTex = DalnoToMinigame._game.textures["results_seperator"];
         private static Texture2D firstTexBig = DalnoToMinigame._game.textures["results_1st_big"];
         private static Texture2D firstTex = DalnoToMinigame._game.textures["results_1st"];
         private static Texture2D secondTex = DalnoToMinigame._game.textures["results_2nd"];
@@ -435,7 +435,7 @@ namespace ObsaRel
             overlay.AddFade(startT, time, 1, 0, "Fade");
             labels.Add(overlay);
 
-            BitmapLabel bitmapLabel = new BitmapLabel("Details Sep", new Point(9, 160), seperatorTex, 1, false);
+            BitmapLabel bitmapLabel = new BitmapLabel("Details Sep", new Point(9, 160), separatorTex, 1, false);
             bitmapLabel.AddFade(startT, time, 1, 0, "Fade");
             labels.Add(bitmapLabel);
 
