@@ -634,14 +634,14 @@ namespace ObsaRel
         {
             // Back does nothing during events.
             if (_game.eventType != "") return;
-            bool nonept = false;
+            bool anyPlateOwned = false;
             // On a plate, Back frees every plate this input owns. While the grid is focused it
             // cancels the choice instead. The menu is left only if no plate had an owner.
             if (!this.buttons[this.buttonPositions[input]].IsFocused(input))
             {
                 foreach (CharacterPlate c in this.characterPlates)
                 {
-                    if (!(c.GetPlayerType() == PlayerType.None)) nonept = true;
+                    if (!(c.GetPlayerType() == PlayerType.None)) anyPlateOwned = true;
                     if (c.inputter != null && c.inputter.Equals(input))
                     {
                         c.SetPlayer(PlayerType.None, null);
@@ -653,7 +653,7 @@ namespace ObsaRel
                 this.UnfocusCharacterChoice(null!, Direction.None, input);
                 return;
             }
-            if (!nonept)
+            if (!anyPlateOwned)
             {
                 Audio.StopTrack();
                 base.BackBehavior(input);
