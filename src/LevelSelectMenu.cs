@@ -107,13 +107,13 @@ namespace ObsaRel {
                 List<string> characterNames = new List<string>();
                 List<CharacterSelectMenu.CharacterPlate> characterPlates = new List<CharacterSelectMenu.CharacterPlate>();
                 // Stays true only when every plate is CPU or None, i.e. no human is playing.
-                var motionless = true;
+                var cpuOnly = true;
 
                 // Humans are inserted at the front and CPUs appended; humans end up in reverse
                 // plate order. Plates of type None are left out.
                 foreach(var characterPlate in prevMenu.characterPlates) {
                     if(characterPlate.playerType != CharacterSelectMenu.PlayerType.CPU && characterPlate.playerType != CharacterSelectMenu.PlayerType.None) {
-                        motionless = false;
+                        cpuOnly = false;
                         characterNames.Insert(0, characterPlate.GetName());
                         characterPlates.Insert(0, characterPlate);
                     } else if(characterPlate.playerType == CharacterSelectMenu.PlayerType.CPU) {
@@ -148,7 +148,7 @@ namespace ObsaRel {
                 }
 
                 Audio.PlaySound("menu_go", 0.5f);
-                CunnyFightingGame._game.StartLevel(map, motionless, prevMenu.mode, prevMenu.coop, prevMenu.lives, prevMenu.timeLimit, prevMenu.staminaAmount, characterNames.ToArray(), characterPlates.ToArray());
+                CunnyFightingGame._game.StartLevel(map, cpuOnly, prevMenu.mode, prevMenu.coop, prevMenu.lives, prevMenu.timeLimit, prevMenu.staminaAmount, characterNames.ToArray(), characterPlates.ToArray());
             }
         }
 
