@@ -101,7 +101,7 @@ namespace ObsaRel
 		public void ApplyBindKey(Keys key)
         {
 			if (key == Keys.Back)
-				parentMappingMenu.ClearKeyboardBinds(button);
+				parentMappingMenu.ClearBinds(button);
 			else
 				parentMappingMenu.AddBind(button, key);
 			parentMappingMenu.ClosePopup();

@@ -68,7 +68,7 @@ namespace ObsaRel
 		}
 		public void ClearBinds()
 		{
-			parentMappingMenu.ClearKeyboardBinds(button);
+			parentMappingMenu.ClearBinds(button);
 
 			parentMappingMenu.ClosePopup();
 		}

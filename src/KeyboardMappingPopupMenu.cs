@@ -426,7 +426,7 @@ internal class KeyboardMappingPopupMenu : PopupSubMenu
         }
     }
 
-    public void ClearKeyboardBinds(MinigameButtons button)
+    public void ClearBinds(MinigameButtons button)
     {
         if (gamepadMapping)
         {
