@@ -672,11 +672,7 @@ namespace ObsaRel
         /// </summary>
         public class PlayerSlotLabel : BitmapLabel
         {
-            /// <summary>
-            /// Hides the base playerType, so code typed as BitmapLabel sees the base field, not
-            /// this one.
-            /// </summary>
-            public new CharacterSelectMenu.PlayerType playerType;
+            public CharacterSelectMenu.PlayerType playerType;
             private Texture2D plateTex;
             private Color primaryColor;
             private Color secondaryColor;
