@@ -104,7 +104,7 @@ namespace ObsaRel
             {
                 // Shifts the preview left by Width/2.75, so only part of it is on screen. A 275 px
                 // wide preview starts at x = -100.
-                stagePreviewLabel = new BitmapLabel("Preview Stage " + stageName, new Point((int)((float)stagePreview.Width / 2.75f) * -1, 0), stagePreview, 1, false);
+                stagePreviewLabel = new BitmapLabel("Preview Stage " + stageName, new Point((int)(stagePreview.Width / 2.75f) * -1, 0), stagePreview, 1, false);
                 labels.Add(stagePreviewLabel);
 
                 // In co-op with a single participant, index 1 is read from the list and throws.
@@ -714,7 +714,7 @@ namespace ObsaRel
                 if (centered)
                 {
                     // Centring uses the plate size, and the sign is offset from that same corner.
-                    adjustment = new Vector2((float)this.plateTex.Width / 2f, (float)this.plateTex.Height / 2f);
+                    adjustment = new Vector2(this.plateTex.Width / 2f, this.plateTex.Height / 2f);
                 }
                 b.Draw(plateTex, position.ToVector2() - adjustment, primaryColor * fade);
                 

@@ -359,20 +359,20 @@ namespace ObsaRel
 
 			foreach(SelectableMenuItem button in buttons) {
 				if(button is BitmapChoiceButton && button.IsActive()){
-					((BitmapChoiceButton)button).Draw(b);
+					button.Draw(b);
 				}
 				else if(button is BitmapButton && button.IsActive()) {
-					((BitmapButton)button).Draw(b);
+					button.Draw(b);
 				}else if(button is BitmapGridChoice) {
-					((BitmapGridChoice)button).Draw(b);
+					button.Draw(b);
 				}
 			}
 			foreach(TextLabel label in labels) {
 				if(label is BitmapTextLabel && label.IsActive()) {
-					((BitmapTextLabel)label).Draw(b);
+					label.Draw(b);
 				}
 				else if(label is BitmapLabel && label.IsActive()) {
-					((BitmapLabel)label).Draw(b);
+					label.Draw(b);
 				}
 			}
 			if(activePopupSubMenu != null) {
@@ -429,7 +429,7 @@ namespace ObsaRel
 					}
 					DalnoToMinigame._game.drawDebugText(b, button.GetName(), false);
 					if(button is TextChoiceButton) {
-						if(((TextChoiceButton)button).IsFocused(inputs[0])) {
+						if(button.IsFocused(inputs[0])) {
 							DalnoToMinigame._game.drawDebugText(b, "* ", false);
 						}
 						else {
