@@ -915,7 +915,7 @@ namespace ObsaRel
 					choice = int.Parse(choices[selectedIndex]);
 					return true;
 				} catch(Exception e) {
-					DalnoToMinigame.monitor.Log($"Error in {"TryGetSelectedValue"}: Failed to get choice integer at index {selectedIndex} in ChoiceButton {name}.\n{e}", LogLevel.Error);
+					DalnoToMinigame.monitor.Log($"Error in {nameof(TryGetSelectedValue)}: Failed to get choice integer at index {selectedIndex} in ChoiceButton {name}.\n{e}", LogLevel.Error);
 					choice = 0;
 					return false;
 				}
@@ -1070,7 +1070,7 @@ namespace ObsaRel
 				}
 				else {
 					if(!alreadyWarnedForBigTextError) {
-						DalnoToMinigame.monitor.Log($"Error in {"Menu"}.{"GetBigTextCharTexture"}: Failed to draw character '{c}'.", LogLevel.Warn);
+						DalnoToMinigame.monitor.Log($"Error in {nameof(Menu)}.{nameof(GetBigTextCharTexture)}: Failed to draw character '{c}'.", LogLevel.Warn);
 						alreadyWarnedForBigTextError = true;
 					}
 					// The shared blank 1x1 texture is returned for missing glyphs; the warning is
@@ -1088,7 +1088,7 @@ namespace ObsaRel
 				}
 				else {
 					if(!alreadyWarnedForLittleTextError)
-						DalnoToMinigame.monitor.Log($"Error in {"GetLittleTextCharTexture"}: Failed to draw character '{c}'.", LogLevel.Warn);
+						DalnoToMinigame.monitor.Log($"Error in {nameof(GetLittleTextCharTexture)}: Failed to draw character '{c}'.", LogLevel.Warn);
 					alreadyWarnedForLittleTextError = true;
 					return DalnoToMinigame.EMPTY_TEXTURE;
 				}
@@ -1356,7 +1356,7 @@ namespace ObsaRel
 					choices[at_row].Add(choice);
 				}
 				else {
-					throw new Exception($"Error in {"AddChoice"}: Invalid argument '{at_row}', there are only {choices.Count} rows in this {"BitmapGridChoice"}.");
+					throw new Exception($"Error in {nameof(AddChoice)}: Invalid argument '{at_row}', there are only {choices.Count} rows in this {nameof(BitmapGridChoice)}.");
 				}
 			}
 
@@ -1365,7 +1365,7 @@ namespace ObsaRel
 					choices[row][column] = choice;
 				}
 				else {
-					throw new Exception($"Error in {"BitmapGridChoice"}.{"SetChoice"}.Invalid  row {row} and column {column}");
+					throw new Exception($"Error in {nameof(BitmapGridChoice)}.{nameof(SetChoice)}.Invalid  row {row} and column {column}");
 				}
 			}
 
