@@ -363,7 +363,7 @@ namespace ObsaRel
 
             Point characterLeftTopOffset = new Point(113, 49);
             Point leftTop = new Point(86, 152);
-            Point characterHeightOffset = new Point(10, 0);
+            Point plateGap = new Point(10, 0);
 
             Texture2D whiteCursor = DalnoToMinigame._game.textures["character_menu_cursor_white"];
             Texture2D blackCursor = DalnoToMinigame._game.textures["character_menu_cursor_color"];
@@ -421,7 +421,7 @@ namespace ObsaRel
                     }
                     CharacterPlate characterPlate = new CharacterPlate(plate.playerType, teamIndexToUse, plate.GetName(), leftTop, this, startingCharacters[counter].inputter);
                     characterPlate.teamIndex = teamIndexToUse;
-                    leftTop += characterHeightOffset;
+                    leftTop += plateGap;
                     // Each plate sits one plate width plus 10 px right of the one before it.
                     leftTop.X += characterPlate.GetResolution().X;
                     // CPU plates carried over are ready at once; human plates have to pick again
@@ -444,7 +444,7 @@ namespace ObsaRel
                     }
                     CharacterPlate characterPlate = new CharacterPlate(PlayerType.None, teamIndexToUse, "", leftTop, this, null);
                     characterPlate.teamIndex = teamIndexToUse;
-                    leftTop += characterHeightOffset;
+                    leftTop += plateGap;
                     leftTop.X += characterPlate.GetResolution().X;
                     characterPlates.Add(characterPlate);
                     this.buttons.Add(characterPlate);
