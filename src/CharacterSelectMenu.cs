@@ -366,7 +366,7 @@ namespace ObsaRel
             Point plateGap = new Point(10, 0);
 
             Texture2D whiteCursor = DalnoToMinigame._game.textures["character_menu_cursor_white"];
-            Texture2D blackCursor = DalnoToMinigame._game.textures["character_menu_cursor_color"];
+            Texture2D colorCursor = DalnoToMinigame._game.textures["character_menu_cursor_color"];
             Texture2D textureGridItem = DalnoToMinigame._game.textures["character_menu_grid_item"];
             Texture2D textureOverlay = DalnoToMinigame._game.textures["character_menu_overlay"];
 
@@ -402,7 +402,7 @@ namespace ObsaRel
             }
             this.characterChoice.loop_through_columns = true;
             this.characterChoice.loop_through_rows = true;
-            this.characterChoice.SetCursorTextureForColor(blackCursor);
+            this.characterChoice.SetCursorTextureForColor(colorCursor);
             this.buttons.Add(this.characterChoice);
 
             //If we already had characters selected from before, continue with them
