@@ -472,16 +472,16 @@ namespace ObsaRel
         /// Returns the slot for the given index, or CPU when a plate already has that slot. For
         /// example, P1 pressing a second plate gets a CPU there.
         /// </summary>
-        public PlayerType GetNextPlayerType(int ignore)
+        public PlayerType GetNextPlayerType(int slot)
         {
             foreach (CharacterPlate character in this.characterPlates)
             {
-                if ((int)character.playerType == ignore)
+                if ((int)character.playerType == slot)
                 {
                     return PlayerType.CPU;
                 }
             }
-            return (PlayerType)ignore;
+            return (PlayerType)slot;
         }
 
         public override void Update(float time)
