@@ -47,8 +47,8 @@ namespace ObsaRel
 
 
                 tempRank++;
-                TextLabel lal = new TextLabel(t, new Point(0));
-                labels.Add(lal);
+                TextLabel label = new TextLabel(t, new Point(0));
+                labels.Add(label);
             }
 
             continueButton = new TextMenuButton("Continue...", Point.Zero, delegate (TextMenuButton mb) { Continue(mb); });
