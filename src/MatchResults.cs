@@ -275,10 +275,10 @@ namespace ObsaRel
 
             if (noContest)
             {
-                BitmapTextLabel btl2 = new BitmapTextLabel("No Contest", new Point((int)CunnyFightingGame._game.screenWidth / 2, (int)CunnyFightingGame._game.screenHeight / 2), Color.White, 2, 0, null, 8, 8, 16);
-                btl2.SetBigText(false);
-                btl2.MakeCentered();
-                labels.Add(btl2);
+                BitmapTextLabel noContestLabel = new BitmapTextLabel("No Contest", new Point((int)CunnyFightingGame._game.screenWidth / 2, (int)CunnyFightingGame._game.screenHeight / 2), Color.White, 2, 0, null, 8, 8, 16);
+                noContestLabel.SetBigText(false);
+                noContestLabel.MakeCentered();
+                labels.Add(noContestLabel);
             }
 
             if (noContest)
