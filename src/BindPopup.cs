@@ -34,9 +34,6 @@ namespace ObsaRel
 
 			textMessage.position = startOffset;
 			textMessage.SetName(messageString);
-			Color c = Color.White;
-			if (textColor.HasValue)
-				c = textColor.Value;
 			// Five spacing steps leave room under the status line before the hint labels.
 			startOffset += spacing;
 			startOffset += spacing;

@@ -42,9 +42,6 @@ namespace ObsaRel
 
 			textMessage.position = startOffset;
 			textMessage.SetName(messageString);
-			Color c = Color.White;
-			if (textColor.HasValue)
-				c = textColor.Value;
 			startOffset += spacing;
 			startOffset += spacing;
 			startOffset += spacing;

@@ -496,7 +496,6 @@ namespace ObsaRel
                 {
                     eventNextInputDelay = Helper.RandomFloat(0.2f, 0.4f);
                     // Button index 0 is the grid, so plate k sits at button k+1.
-                    int currentPositionOnCharacterSelect = buttonPositions[fakeInput] - 1;
                     switch (eventCharacterPhase)
                     {
                         case 0:
@@ -520,7 +519,6 @@ namespace ObsaRel
                                 {
                                     for (int j = 0; j < this.characterChoice.GetChoices()[i].Count; j++)
                                     {
-                                        string currentCharacter = this.characterChoice.GetChoices()[i][j].name.ToLower();
                                         // Matching ignores case; if no name matches, the phase
                                         // stays at 0 and A is pressed again on the next step.
                                         if (this.characterChoice.GetChoices()[i][j].name.ToLower() == _game.eventPlayers[eventPlayerIndex].ToLower())
@@ -537,7 +535,6 @@ namespace ObsaRel
 
                         case 1:
                             int cursorPosX = characterChoice.GetCursorPos(fakeInput).X;
-                            int cursorPosY = characterChoice.GetCursorPos(fakeInput).Y;
                             // The cursor holds the row in X and the column in Y: the target row is
                             // reached first, then the column along it.
                             if (cursorPosX < eventCurrentCharacterY)

@@ -419,7 +419,6 @@ namespace ObsaRel
             float startT = 0;
             float inBetween = 0.05f;
             // startT is 0, so the slices snap into place and then slide back out after 0.05 s.
-            float moveTime = startT * 2 + inBetween;
 
             overlayOne.AddMotion(0, startT, new Point(0, 0), null, "Motion");
             overlayTwo.AddMotion(0, startT, new Point(0, 0), null, "Motion");

@@ -41,9 +41,6 @@ namespace ObsaRel
             transitionLeft = new Menu.BitmapLabel("", startA, a, 1f, false);
             transitionRight = new Menu.BitmapLabel("", startB, b, 1f, false);
 
-            // Total length, e.g. 0.3*2 + 0.1 = 0.7s with the defaults.
-            float total_time = (transition_time * 2) + transition_pause;
-
             
             transitionLeft.AddMotion(0f, transition_time, new Point(0), null, TransitionStartEffectID);
             transitionRight.AddMotion(0f, transition_time, new Point(0), null, TransitionStartEffectID);
