@@ -273,7 +273,7 @@ namespace ObsaRel
             // This starts from a copy so that forced presses merge with real or virtual input. The
             // list can hold the same button more than once when two sources map to it; each button
             // is counted once below.
-            List<MinigameButtons> methodPressed = new List<MinigameButtons>(forcePressed);
+            List<MinigameButtons> pressedNow = new List<MinigameButtons>(forcePressed);
 
 
             if (!isVirtual)
@@ -296,36 +296,36 @@ namespace ObsaRel
                 {
                     if (IsButtonDownAnyController(Buttons.DPadLeft) || IsButtonDownAnyController(Buttons.LeftThumbstickLeft) || IsOneOfTheseKeysDown(Keys.Left) || IsOneOfTheseKeysDown(Keys.A))
                     {
-                        methodPressed.Add(MinigameButtons.Left);
+                        pressedNow.Add(MinigameButtons.Left);
                     }
                     if (IsButtonDownAnyController(Buttons.DPadRight) || IsButtonDownAnyController(Buttons.LeftThumbstickRight) || IsOneOfTheseKeysDown(Keys.Right, Keys.D))
                     {
-                        methodPressed.Add(MinigameButtons.Right);
+                        pressedNow.Add(MinigameButtons.Right);
                     }
                     if (IsButtonDownAnyController(Buttons.DPadUp) || IsButtonDownAnyController(Buttons.LeftThumbstickUp) || IsOneOfTheseKeysDown(Keys.Up, Keys.W))
                     {
-                        methodPressed.Add(MinigameButtons.Up);
+                        pressedNow.Add(MinigameButtons.Up);
                     }
                     if (IsButtonDownAnyController(Buttons.DPadDown) || IsButtonDownAnyController(Buttons.LeftThumbstickDown) || IsOneOfTheseKeysDown(Keys.Down, Keys.S))
                     {
-                        methodPressed.Add(MinigameButtons.Down);
+                        pressedNow.Add(MinigameButtons.Down);
                     }
                     if (IsButtonDownAnyController(Buttons.A) || IsOneOfTheseKeysDown(Keys.Space, Keys.Z))
                     {
-                        methodPressed.Add(MinigameButtons.A);
+                        pressedNow.Add(MinigameButtons.A);
                     }
                     if (IsButtonDownAnyController(Buttons.B) || IsOneOfTheseKeysDown(Keys.Back, Keys.LeftShift, Keys.X))
                     {
-                        methodPressed.Add(MinigameButtons.B);
+                        pressedNow.Add(MinigameButtons.B);
                     }
                     if (IsButtonDownAnyController(Buttons.RightShoulder) || IsButtonDownAnyController(Buttons.LeftShoulder) || IsOneOfTheseKeysDown(Keys.E, Keys.C, Keys.RightShift))
                     {
-                        methodPressed.Add(MinigameButtons.Z);
+                        pressedNow.Add(MinigameButtons.Z);
                     }
 
                     if (IsButtonDownAnyController(Buttons.Start) || IsOneOfTheseKeysDown(Keys.Enter))
                     {
-                        methodPressed.Add(MinigameButtons.Start);
+                        pressedNow.Add(MinigameButtons.Start);
                     }
                 }
                 else
@@ -335,14 +335,14 @@ namespace ObsaRel
                     foreach (var mapItem in ConfigManager.Config.KeysToButtons[playerSlot])
                     {
                         if (IsOneOfTheseKeysDown(mapItem.Key)){
-                            methodPressed.Add(mapItem.Value);
+                            pressedNow.Add(mapItem.Value);
                         }
                     }
                     foreach (var mapItem in ConfigManager.Config.GamepadToButtons[playerSlot])
                     {
                         if (IsButtonDown(mapItem.Key))
                         {
-                            methodPressed.Add(mapItem.Value);
+                            pressedNow.Add(mapItem.Value);
                         }
                     }
                 }
@@ -354,7 +354,7 @@ namespace ObsaRel
                 foreach (MinigameButtons key in virtualPad.Keys)
                 {
                     if (virtualPad[key]){
-                        methodPressed.Add(key);
+                        pressedNow.Add(key);
                     }
                 }
             }
@@ -371,7 +371,7 @@ namespace ObsaRel
 
             pressedKeys = new(Keyboard.GetState().GetPressedKeys());
 
-            foreach (MinigameButtons button in methodPressed.Distinct())
+            foreach (MinigameButtons button in pressedNow.Distinct())
             {
                 // Hold time is counted from zero on the first frame. For example, with 0.016 s
                 // frames a button held for three Updates reads 0, then 0.016, then 0.032.
@@ -388,7 +388,7 @@ namespace ObsaRel
             }
             foreach (MinigameButtons button in pressed)
             {
-                if (!methodPressed.Contains(button))
+                if (!pressedNow.Contains(button))
                 {
                     // Removing the entry on release makes the next press start timing from zero
                     // again.
@@ -397,7 +397,7 @@ namespace ObsaRel
                 }
             }
 
-            pressed = new(methodPressed);
+            pressed = new(pressedNow);
             // Forced presses last for exactly one completed Update.
             forcePressed.Clear();
             // isActive only turns on here and never turns off in this method. Any single press
