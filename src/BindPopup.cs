@@ -34,9 +34,6 @@ namespace ObsaRel
 
 			textMessage.position = startOffset;
 			textMessage.SetName(messageString);
-			Color c = Color.White;
-			if (textColor.HasValue)
-				c = textColor.Value;
 			// Five spacing steps leave room under the status line before the hint labels.
 			startOffset += spacing;
 			startOffset += spacing;
@@ -101,7 +98,7 @@ namespace ObsaRel
 		public void ApplyBindKey(Keys key)
         {
 			if (key == Keys.Back)
-				parentMappingMenu.ClearKeyboardBinds(button);
+				parentMappingMenu.ClearBinds(button);
 			else
 				parentMappingMenu.AddBind(button, key);
 			parentMappingMenu.ClosePopup();
@@ -109,7 +106,7 @@ namespace ObsaRel
 		}
 		public override void BackBehavior(Input input)
 		{
-			bc.ClosePopup();
+			parent.ClosePopup();
 		}
 	}
 }

@@ -42,9 +42,6 @@ namespace ObsaRel
 
 			textMessage.position = startOffset;
 			textMessage.SetName(messageString);
-			Color c = Color.White;
-			if (textColor.HasValue)
-				c = textColor.Value;
 			startOffset += spacing;
 			startOffset += spacing;
 			startOffset += spacing;
@@ -68,13 +65,13 @@ namespace ObsaRel
 		}
 		public void ClearBinds()
 		{
-			parentMappingMenu.ClearKeyboardBinds(button);
+			parentMappingMenu.ClearBinds(button);
 
 			parentMappingMenu.ClosePopup();
 		}
 		public void Cancel(Menu.TextMenuButton mb)
 		{
-			bc.ClosePopup();
+			parent.ClosePopup();
 		}
         public override void Update(float time)
         {
@@ -130,7 +127,7 @@ namespace ObsaRel
 		}
 		public override void BackBehavior(Input input)
 		{
-			bc.ClosePopup();
+			parent.ClosePopup();
 		}
 	}
 }

@@ -106,7 +106,7 @@ namespace ObsaRel
                 return primaryColors[this.colorIndex];
             }
 
-            public Color GetSecondatyColor()
+            public Color GetSecondaryColor()
             {
                 return secondaryColors[this.colorIndex];
             }
@@ -363,10 +363,10 @@ namespace ObsaRel
 
             Point characterLeftTopOffset = new Point(113, 49);
             Point leftTop = new Point(86, 152);
-            Point characterHeightOffset = new Point(10, 0);
+            Point plateGap = new Point(10, 0);
 
             Texture2D whiteCursor = DalnoToMinigame._game.textures["character_menu_cursor_white"];
-            Texture2D blackCursor = DalnoToMinigame._game.textures["character_menu_cursor_color"];
+            Texture2D colorCursor = DalnoToMinigame._game.textures["character_menu_cursor_color"];
             Texture2D textureGridItem = DalnoToMinigame._game.textures["character_menu_grid_item"];
             Texture2D textureOverlay = DalnoToMinigame._game.textures["character_menu_overlay"];
 
@@ -402,7 +402,7 @@ namespace ObsaRel
             }
             this.characterChoice.loop_through_columns = true;
             this.characterChoice.loop_through_rows = true;
-            this.characterChoice.SetCursorTextureForColor(blackCursor);
+            this.characterChoice.SetCursorTextureForColor(colorCursor);
             this.buttons.Add(this.characterChoice);
 
             //If we already had characters selected from before, continue with them
@@ -421,7 +421,7 @@ namespace ObsaRel
                     }
                     CharacterPlate characterPlate = new CharacterPlate(plate.playerType, teamIndexToUse, plate.GetName(), leftTop, this, startingCharacters[counter].inputter);
                     characterPlate.teamIndex = teamIndexToUse;
-                    leftTop += characterHeightOffset;
+                    leftTop += plateGap;
                     // Each plate sits one plate width plus 10 px right of the one before it.
                     leftTop.X += characterPlate.GetResolution().X;
                     // CPU plates carried over are ready at once; human plates have to pick again
@@ -444,7 +444,7 @@ namespace ObsaRel
                     }
                     CharacterPlate characterPlate = new CharacterPlate(PlayerType.None, teamIndexToUse, "", leftTop, this, null);
                     characterPlate.teamIndex = teamIndexToUse;
-                    leftTop += characterHeightOffset;
+                    leftTop += plateGap;
                     leftTop.X += characterPlate.GetResolution().X;
                     characterPlates.Add(characterPlate);
                     this.buttons.Add(characterPlate);
@@ -472,16 +472,16 @@ namespace ObsaRel
         /// Returns the slot for the given index, or CPU when a plate already has that slot. For
         /// example, P1 pressing a second plate gets a CPU there.
         /// </summary>
-        public PlayerType GetNextPlayerType(int ignore)
+        public PlayerType GetNextPlayerType(int slot)
         {
             foreach (CharacterPlate character in this.characterPlates)
             {
-                if ((int)character.playerType == ignore)
+                if ((int)character.playerType == slot)
                 {
                     return PlayerType.CPU;
                 }
             }
-            return (PlayerType)ignore;
+            return (PlayerType)slot;
         }
 
         public override void Update(float time)
@@ -496,7 +496,6 @@ namespace ObsaRel
                 {
                     eventNextInputDelay = Helper.RandomFloat(0.2f, 0.4f);
                     // Button index 0 is the grid, so plate k sits at button k+1.
-                    int currentPositionOnCharacterSelect = buttonPositions[fakeInput] - 1;
                     switch (eventCharacterPhase)
                     {
                         case 0:
@@ -520,7 +519,6 @@ namespace ObsaRel
                                 {
                                     for (int j = 0; j < this.characterChoice.GetChoices()[i].Count; j++)
                                     {
-                                        string currentCharacter = this.characterChoice.GetChoices()[i][j].name.ToLower();
                                         // Matching ignores case; if no name matches, the phase
                                         // stays at 0 and A is pressed again on the next step.
                                         if (this.characterChoice.GetChoices()[i][j].name.ToLower() == _game.eventPlayers[eventPlayerIndex].ToLower())
@@ -537,7 +535,6 @@ namespace ObsaRel
 
                         case 1:
                             int cursorPosX = characterChoice.GetCursorPos(fakeInput).X;
-                            int cursorPosY = characterChoice.GetCursorPos(fakeInput).Y;
                             // The cursor holds the row in X and the column in Y: the target row is
                             // reached first, then the column along it.
                             if (cursorPosX < eventCurrentCharacterY)
@@ -634,14 +631,14 @@ namespace ObsaRel
         {
             // Back does nothing during events.
             if (_game.eventType != "") return;
-            bool nonept = false;
+            bool anyPlateOwned = false;
             // On a plate, Back frees every plate this input owns. While the grid is focused it
             // cancels the choice instead. The menu is left only if no plate had an owner.
             if (!this.buttons[this.buttonPositions[input]].IsFocused(input))
             {
                 foreach (CharacterPlate c in this.characterPlates)
                 {
-                    if (!(c.GetPlayerType() == PlayerType.None)) nonept = true;
+                    if (!(c.GetPlayerType() == PlayerType.None)) anyPlateOwned = true;
                     if (c.inputter != null && c.inputter.Equals(input))
                     {
                         c.SetPlayer(PlayerType.None, null);
@@ -653,7 +650,7 @@ namespace ObsaRel
                 this.UnfocusCharacterChoice(null!, Direction.None, input);
                 return;
             }
-            if (!nonept)
+            if (!anyPlateOwned)
             {
                 Audio.StopTrack();
                 base.BackBehavior(input);

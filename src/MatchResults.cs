@@ -45,7 +45,7 @@ namespace ObsaRel
         private static Texture2D cpuTextTex = DalnoToMinigame._game.textures["results_player_cpu"];
         private static Texture2D slotPlateLongTex = DalnoToMinigame._game.textures["results_plate_long"];
         private static Texture2D slotPlateShortTex = DalnoToMinigame._game.textures["results_plate_short"];
-        private static Texture2D seperatorTex = DalnoToMinigame._game.textures["results_seperator"];
+        private static Texture2D separatorTex = DalnoToMinigame._game.textures["results_seperator"];
         private static Texture2D firstTexBig = DalnoToMinigame._game.textures["results_1st_big"];
         private static Texture2D firstTex = DalnoToMinigame._game.textures["results_1st"];
         private static Texture2D secondTex = DalnoToMinigame._game.textures["results_2nd"];
@@ -104,7 +104,7 @@ namespace ObsaRel
             {
                 // Shifts the preview left by Width/2.75, so only part of it is on screen. A 275 px
                 // wide preview starts at x = -100.
-                stagePreviewLabel = new BitmapLabel("Preview Stage " + stageName, new Point((int)((float)stagePreview.Width / 2.75f) * -1, 0), stagePreview, 1, false);
+                stagePreviewLabel = new BitmapLabel("Preview Stage " + stageName, new Point((int)(stagePreview.Width / 2.75f) * -1, 0), stagePreview, 1, false);
                 labels.Add(stagePreviewLabel);
 
                 // In co-op with a single participant, index 1 is read from the list and throws.
@@ -134,7 +134,7 @@ namespace ObsaRel
                     {
                         type = p.characterPlate.GetPlayerType();
                         primaryColor = p.characterPlate.GetPrimaryColor();
-                        secondaryColor = p.characterPlate.GetSecondatyColor();
+                        secondaryColor = p.characterPlate.GetSecondaryColor();
                     }
                     // winnerSlotLabel and the other winner fields are overwritten on each pass. In
                     // co-op they end up holding the second winner, and StartBehavior reads that
@@ -218,7 +218,7 @@ namespace ObsaRel
                 {
                     type = p.characterPlate.GetPlayerType();
                     primaryColor = p.characterPlate.GetPrimaryColor();
-                    secondaryColor = p.characterPlate.GetSecondatyColor();
+                    secondaryColor = p.characterPlate.GetSecondaryColor();
                 }
 
                 Texture2D place = secondTex;
@@ -275,10 +275,10 @@ namespace ObsaRel
 
             if (noContest)
             {
-                BitmapTextLabel btl2 = new BitmapTextLabel("No Contest", new Point((int)CunnyFightingGame._game.screenWidth / 2, (int)CunnyFightingGame._game.screenHeight / 2), Color.White, 2, 0, null, 8, 8, 16);
-                btl2.SetBigText(false);
-                btl2.MakeCentered();
-                labels.Add(btl2);
+                BitmapTextLabel noContestLabel = new BitmapTextLabel("No Contest", new Point((int)CunnyFightingGame._game.screenWidth / 2, (int)CunnyFightingGame._game.screenHeight / 2), Color.White, 2, 0, null, 8, 8, 16);
+                noContestLabel.SetBigText(false);
+                noContestLabel.MakeCentered();
+                labels.Add(noContestLabel);
             }
 
             if (noContest)
@@ -419,7 +419,6 @@ namespace ObsaRel
             float startT = 0;
             float inBetween = 0.05f;
             // startT is 0, so the slices snap into place and then slide back out after 0.05 s.
-            float moveTime = startT * 2 + inBetween;
 
             overlayOne.AddMotion(0, startT, new Point(0, 0), null, "Motion");
             overlayTwo.AddMotion(0, startT, new Point(0, 0), null, "Motion");
@@ -435,7 +434,7 @@ namespace ObsaRel
             overlay.AddFade(startT, time, 1, 0, "Fade");
             labels.Add(overlay);
 
-            BitmapLabel bitmapLabel = new BitmapLabel("Details Sep", new Point(9, 160), seperatorTex, 1, false);
+            BitmapLabel bitmapLabel = new BitmapLabel("Details Sep", new Point(9, 160), separatorTex, 1, false);
             bitmapLabel.AddFade(startT, time, 1, 0, "Fade");
             labels.Add(bitmapLabel);
 
@@ -518,7 +517,7 @@ namespace ObsaRel
                 {
                     type = p.characterPlate.GetPlayerType();
                     primaryColor = p.characterPlate.GetPrimaryColor();
-                    secondaryColor = p.characterPlate.GetSecondatyColor();
+                    secondaryColor = p.characterPlate.GetSecondaryColor();
                 }
                 // Columns are 85 apart from x 173, so four players sit at 173, 258, 343 and 428.
                 PlayerSlotLabel slotLabel = new PlayerSlotLabel(type, primaryColor, secondaryColor, p.charactername, new Point(topOffset + advance * i, textOffset), this);
@@ -672,11 +671,7 @@ namespace ObsaRel
         /// </summary>
         public class PlayerSlotLabel : BitmapLabel
         {
-            /// <summary>
-            /// Hides the base playerType, so code typed as BitmapLabel sees the base field, not
-            /// this one.
-            /// </summary>
-            public new CharacterSelectMenu.PlayerType playerType;
+            public CharacterSelectMenu.PlayerType playerType;
             private Texture2D plateTex;
             private Color primaryColor;
             private Color secondaryColor;
@@ -718,7 +713,7 @@ namespace ObsaRel
                 if (centered)
                 {
                     // Centring uses the plate size, and the sign is offset from that same corner.
-                    adjustment = new Vector2((float)this.plateTex.Width / 2f, (float)this.plateTex.Height / 2f);
+                    adjustment = new Vector2(this.plateTex.Width / 2f, this.plateTex.Height / 2f);
                 }
                 b.Draw(plateTex, position.ToVector2() - adjustment, primaryColor * fade);
                 

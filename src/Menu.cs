@@ -38,7 +38,7 @@ namespace ObsaRel
 		public List<SelectableMenuItem>  buttons = new List<SelectableMenuItem>();
 
 		protected Texture2D background = null;
-		protected Menu av = null;
+		protected Menu previousMenu = null;
 		public bool forceIgnoreInput = false;
 
 
@@ -56,7 +56,7 @@ namespace ObsaRel
 			
 
 			if(prevMenu != null) {
-				av = prevMenu;
+				previousMenu = prevMenu;
 			}
 			inputs.Add(CunnyFightingGame._game.omniInput);
 
@@ -295,8 +295,8 @@ namespace ObsaRel
 				// place holder logic
 				buttons[buttonPositions[input]].Unfocus(input);
 			}
-			else if(av != null) {
-				CunnyFightingGame._game.GoToMenu(av, true);
+			else if(previousMenu != null) {
+				CunnyFightingGame._game.GoToMenu(previousMenu, true);
 			}
 		}
 
@@ -317,7 +317,7 @@ namespace ObsaRel
 
 		}
 		public void SetPreviousMenu(Menu menu) {
-			av = menu;
+			previousMenu = menu;
 		}
 		public Menu? GetActivePopupSubMenu() {
 			return activePopupSubMenu;
@@ -359,20 +359,20 @@ namespace ObsaRel
 
 			foreach(SelectableMenuItem button in buttons) {
 				if(button is BitmapChoiceButton && button.IsActive()){
-					((BitmapChoiceButton)button).Draw(b);
+					button.Draw(b);
 				}
 				else if(button is BitmapButton && button.IsActive()) {
-					((BitmapButton)button).Draw(b);
+					button.Draw(b);
 				}else if(button is BitmapGridChoice) {
-					((BitmapGridChoice)button).Draw(b);
+					button.Draw(b);
 				}
 			}
 			foreach(TextLabel label in labels) {
 				if(label is BitmapTextLabel && label.IsActive()) {
-					((BitmapTextLabel)label).Draw(b);
+					label.Draw(b);
 				}
 				else if(label is BitmapLabel && label.IsActive()) {
-					((BitmapLabel)label).Draw(b);
+					label.Draw(b);
 				}
 			}
 			if(activePopupSubMenu != null) {
@@ -429,7 +429,7 @@ namespace ObsaRel
 					}
 					DalnoToMinigame._game.drawDebugText(b, button.GetName(), false);
 					if(button is TextChoiceButton) {
-						if(((TextChoiceButton)button).IsFocused(inputs[0])) {
+						if(button.IsFocused(inputs[0])) {
 							DalnoToMinigame._game.drawDebugText(b, "* ", false);
 						}
 						else {
@@ -915,7 +915,7 @@ namespace ObsaRel
 					choice = int.Parse(choices[selectedIndex]);
 					return true;
 				} catch(Exception e) {
-					DalnoToMinigame.monitor.Log($"Error in {"TryGetSelectedValue"}: Failed to get choice integer at index {selectedIndex} in ChoiceButton {name}.\n{e}", LogLevel.Error);
+					DalnoToMinigame.monitor.Log($"Error in {nameof(TryGetSelectedValue)}: Failed to get choice integer at index {selectedIndex} in ChoiceButton {name}.\n{e}", LogLevel.Error);
 					choice = 0;
 					return false;
 				}
@@ -1070,7 +1070,7 @@ namespace ObsaRel
 				}
 				else {
 					if(!alreadyWarnedForBigTextError) {
-						DalnoToMinigame.monitor.Log($"Error in {"Menu"}.{"GetBigTextCharTexture"}: Failed to draw character '{c}'.", LogLevel.Warn);
+						DalnoToMinigame.monitor.Log($"Error in {nameof(Menu)}.{nameof(GetBigTextCharTexture)}: Failed to draw character '{c}'.", LogLevel.Warn);
 						alreadyWarnedForBigTextError = true;
 					}
 					// The shared blank 1x1 texture is returned for missing glyphs; the warning is
@@ -1088,7 +1088,7 @@ namespace ObsaRel
 				}
 				else {
 					if(!alreadyWarnedForLittleTextError)
-						DalnoToMinigame.monitor.Log($"Error in {"GetLittleTextCharTexture"}: Failed to draw character '{c}'.", LogLevel.Warn);
+						DalnoToMinigame.monitor.Log($"Error in {nameof(GetLittleTextCharTexture)}: Failed to draw character '{c}'.", LogLevel.Warn);
 					alreadyWarnedForLittleTextError = true;
 					return DalnoToMinigame.EMPTY_TEXTURE;
 				}
@@ -1356,7 +1356,7 @@ namespace ObsaRel
 					choices[at_row].Add(choice);
 				}
 				else {
-					throw new Exception($"Error in {"AddChoice"}: Invalid argument '{at_row}', there are only {choices.Count} rows in this {"BitmapGridChoice"}.");
+					throw new Exception($"Error in {nameof(AddChoice)}: Invalid argument '{at_row}', there are only {choices.Count} rows in this {nameof(BitmapGridChoice)}.");
 				}
 			}
 
@@ -1365,7 +1365,7 @@ namespace ObsaRel
 					choices[row][column] = choice;
 				}
 				else {
-					throw new Exception($"Error in {"BitmapGridChoice"}.{"SetChoice"}.Invalid  row {row} and column {column}");
+					throw new Exception($"Error in {nameof(BitmapGridChoice)}.{nameof(SetChoice)}.Invalid  row {row} and column {column}");
 				}
 			}
 
