@@ -55,15 +55,15 @@ namespace ObsaRel
             if (!DalnoToMinigame._game.textures.TryGetValue(name, out Texture2D tex))
                 return false;
             this.texture = tex;
-            if (!DalnoToMinigame._game.textures.TryGetValue(name + "hitboxes", out Texture2D hboxes))
+            if (!DalnoToMinigame._game.textures.TryGetValue(name + "hitboxes", out Texture2D hitboxSheet))
                 return false;
-            if (!DalnoToMinigame._game.textures.TryGetValue(name + "hurtboxes", out Texture2D hburtboxes))
+            if (!DalnoToMinigame._game.textures.TryGetValue(name + "hurtboxes", out Texture2D hurtboxSheet))
                 return false;
             // Box parsing reads pixel data and can throw. The error is logged and reported as
             // false instead of escaping.
             try
             {
-                _InitBoxes(hboxes, hburtboxes);
+                _InitBoxes(hitboxSheet, hurtboxSheet);
             }
             catch (Exception ex)
             {
