@@ -180,9 +180,6 @@ namespace ObsaRel
             int numRows = (int)(texture.Height / resolution.Y);
             int numColumns = (int)(texture.Width / resolution.X);                    /* Hitbox / hurtbox matrix [animations][frames] */
 
-            int frameWidth = (int)resolution.X;
-            int frameHeight = (int)resolution.Y;
-
             Rectangle[,] boxmatrix = new Rectangle[numRows, numColumns];
 
             string[] data = rectangleData.Split(';');
@@ -379,7 +376,6 @@ namespace ObsaRel
         {
             if (rect.IsEmpty)
                 return rect;
-            int dist = rect.Left;
             int newX = (int)resolution.X - rect.Left - rect.Width;
             return new Rectangle(newX, rect.Y, rect.Width, rect.Height);
 
@@ -400,8 +396,6 @@ namespace ObsaRel
                     return hitboxes[animation.GetCurrentAnimationIndex(), animation.GetCurrentAnimationFrame()];
                 else
                 {
-                    int a = animation.GetCurrentAnimationIndex();
-                    int f = animation.GetCurrentAnimationFrame();
                     return FlipRectangle(hitboxes[animation.GetCurrentAnimationIndex(), animation.GetCurrentAnimationFrame()]);
 
                 }
