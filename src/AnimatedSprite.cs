@@ -192,7 +192,7 @@ namespace ObsaRel
             }
             for (int i = 0; i < data.Length; i++)
             {
-                int j = (int)i / numColumns;
+                int j = i / numColumns;
                 int k = i % numColumns;
 
                 // An empty entry means that cell has no box. Any other entry must be "x,y,w,h" as
@@ -686,7 +686,7 @@ namespace ObsaRel
 
 
             Rectangle posRect = new Rectangle((int)Math.Round(posOnScreenX), (int)Math.Round(posOnScreenY), (int)resolution.X, (int)resolution.Y);
-            Rectangle drawFromRectangle = new Rectangle((int)currentFrame * (int)resolution.X, (int)currentAnimation * (int)resolution.Y, (int)resolution.X, (int)resolution.Y);
+            Rectangle drawFromRectangle = new Rectangle(currentFrame * (int)resolution.X, currentAnimation * (int)resolution.Y, (int)resolution.X, (int)resolution.Y);
 
 
             // The rotated path ignores facing. rotateAround must be non-null when rotation is
