@@ -22,10 +22,10 @@ namespace ObsaRel
     internal class AnimatedSprite : Entity
     {
 
-        public Microsoft.Xna.Framework.Vector2 prevposition;
+        public Vector2 prevposition;
         public Rectangle prevHitbox;
         public Rectangle prevHurtbox;
-        public Microsoft.Xna.Framework.Vector2 velocity;
+        public Vector2 velocity;
         public Texture2D texture;
 
 
@@ -85,7 +85,7 @@ namespace ObsaRel
         /// <param name="hitboxes"></param>
         /// <param name="hurtboxes"></param>
         /// <param name="animation"></param>
-        public AnimatedSprite(Microsoft.Xna.Framework.Vector2 position, Microsoft.Xna.Framework.Vector2 velocity, Microsoft.Xna.Framework.Vector2 resolution, Texture2D texture,
+        public AnimatedSprite(Vector2 position, Vector2 velocity, Vector2 resolution, Texture2D texture,
             Texture2D hitboxes, Texture2D hurtboxes, AnimationController animation, bool facingRight = true, bool deferLoadingBoxes = false)
         {
             // Must run before box loading, because box loading divides by resolution.
@@ -98,7 +98,7 @@ namespace ObsaRel
             this.animation = animation;
         }
 
-        public AnimatedSprite(Microsoft.Xna.Framework.Vector2 position, Microsoft.Xna.Framework.Vector2 velocity, Microsoft.Xna.Framework.Vector2 resolution, Texture2D texture,
+        public AnimatedSprite(Vector2 position, Vector2 velocity, Vector2 resolution, Texture2D texture,
             Texture2D hitboxes, Texture2D hurtboxes, bool facingRight = true, bool deferLoadingBoxes = false)
         {
             _Initialize(position, velocity, resolution, texture, facingRight);
@@ -121,7 +121,7 @@ namespace ObsaRel
         /// <param name="hitbox"></param>
         /// <param name="hurtbox"></param>
         /// <param name="animation"></param>
-        public AnimatedSprite(Microsoft.Xna.Framework.Vector2 position, Microsoft.Xna.Framework.Vector2 velocity, Microsoft.Xna.Framework.Vector2 resolution, Texture2D texture,
+        public AnimatedSprite(Vector2 position, Vector2 velocity, Vector2 resolution, Texture2D texture,
             Rectangle hitbox, Rectangle hurtbox, AnimationController animation, bool facingRight = true)
         {
             _Initialize(position, velocity, resolution, texture, facingRight);
@@ -129,7 +129,7 @@ namespace ObsaRel
             this.animation = animation;
 
         }
-        public AnimatedSprite(Microsoft.Xna.Framework.Vector2 position, Microsoft.Xna.Framework.Vector2 velocity, Microsoft.Xna.Framework.Vector2 resolution, Texture2D texture,
+        public AnimatedSprite(Vector2 position, Vector2 velocity, Vector2 resolution, Texture2D texture,
             Rectangle hitbox, Rectangle hurtbox, bool facingRight = true)
         {
             _Initialize(position, velocity, resolution, texture, facingRight);
@@ -148,7 +148,7 @@ namespace ObsaRel
 
 
         }
-        protected void _Initialize(Microsoft.Xna.Framework.Vector2 position, Microsoft.Xna.Framework.Vector2 velocity, Microsoft.Xna.Framework.Vector2 resolution, Texture2D texture, bool facingRight)
+        protected void _Initialize(Vector2 position, Vector2 velocity, Vector2 resolution, Texture2D texture, bool facingRight)
         {
             this.position = position;
             this.velocity = velocity;
