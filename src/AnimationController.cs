@@ -290,12 +290,12 @@ namespace ObsaRel
             if (timing_s_value.EndsWith("f"))
             {
                 // Every "f" is stripped before parsing, not only the trailing one.
-                if (!float.TryParse(timing_s_value.Replace("f", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out float intOut)) throw new Exception($"Error in {nameof(GetTimingValueFromConstantValue)}: 'timings' entry {timing_s_value} is not valid.");
+                if (!float.TryParse(timing_s_value.Replace("f", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out float frameCount)) throw new Exception($"Error in {nameof(GetTimingValueFromConstantValue)}: 'timings' entry {timing_s_value} is not valid.");
                 // Zero is accepted here; only negative values are rejected.
-                if (intOut < 0) throw new Exception($"Error in {nameof(GetTimingValueFromConstantValue)}: 'timings' entry {timing_s_value} is < 0.");
+                if (frameCount < 0) throw new Exception($"Error in {nameof(GetTimingValueFromConstantValue)}: 'timings' entry {timing_s_value} is < 0.");
 
                 // fancy notation is "number of frames" (in terms of 60fps, ~16.666666ms)
-                parsedValue = 0.016666668f * intOut;
+                parsedValue = 0.016666668f * frameCount;
             }
             else
             {
