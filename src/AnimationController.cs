@@ -393,13 +393,12 @@ namespace ObsaRel
                 impulses = DalnoToMinigame.SplitPointsAndConstants(animData["impulses"]);
                 if (!(impulses.Count == frameTimes.Count)) throw new Exception($"Error in {nameof(getAnimationState)}: 'impulses' count should be {frameTimes.Count}.");
 
-                Vector2 impulseValue;
                 foreach (string impulse in impulses)
                 {
                     // Non-constant entries are parsed only so a malformed vector fails at load
                     // time; the parsed value is discarded.
                     if (impulse.StartsWith("_")) continue;
-                    impulseValue = DalnoToMinigame.StringToVector2(impulse);
+                    DalnoToMinigame.StringToVector2(impulse);
                 }
             }
             else
