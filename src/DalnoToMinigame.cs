@@ -520,7 +520,7 @@ namespace ObsaRel
         }
         public void drawSpriteScaled(SpriteBatch b, Texture2D texture, Point pos, Rectangle sourceRect, bool flipped = false)
         {
-            Rectangle destRect = new Rectangle(CalcuateOffset(pos), CalculateSize(sourceRect.Width, sourceRect.Height));
+            Rectangle destRect = new Rectangle(CalculateOffset(pos), CalculateSize(sourceRect.Width, sourceRect.Height));
             if (flipped)
             {
                 b.Draw(texture, destRect, sourceRect, Color.White, 0, Vector2.Zero, SpriteEffects.FlipHorizontally, 0);
@@ -532,7 +532,7 @@ namespace ObsaRel
         }
 
 
-        public Point CalcuateOffset(Point offset)
+        public Point CalculateOffset(Point offset)
         {
             // Maps minigame coordinates to window pixels: DestRect origin plus coordinate times
             // Scale times zoom. Example: Scale 4, zoom 1, DestRect.X 0, and x=10 gives pixel 40.
@@ -586,7 +586,7 @@ namespace ObsaRel
         public Point CalculateSize(int w, int h)
         {
             // Width and height use the same Scale and zoom factor as the offsets, so sprites line
-            // up with the positions computed by CalcuateOffset.
+            // up with the positions computed by CalculateOffset.
             return new Point((int)Math.Round(w * Scale * zoom), (int)Math.Round(h * Scale * zoom));
         }
         public static List<string> SplitPointsAndConstants(string dataString)
