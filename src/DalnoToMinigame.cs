@@ -542,12 +542,6 @@ namespace ObsaRel
         }
         public Vector2 CalculateOffsetV2(Vector2 offset)
         {
-            double newoffsetX = offset.X;
-            double newoffsetY = offset.Y;
-
-            newoffsetX = DestRect.X + offset.X * Scale * zoom;
-            newoffsetY = DestRect.Y + offset.Y * Scale * zoom;
-
             // The position is rounded to whole minigame units before scaling. Sprites therefore
             // snap to the game's pixel grid instead of landing between scaled pixels.
             offset.X = (float)Math.Round(offset.X);
