@@ -275,14 +275,14 @@ namespace ObsaRel
         public void changeScreenSize()
         {
             //Game is optimized for X:16 Y:9 ratios
-            Scale = (int)Game1.viewport.Width * GAME_TO_VIEWPORT_RATIO / screenWidth;
+            Scale = Game1.viewport.Width * GAME_TO_VIEWPORT_RATIO / screenWidth;
             // DestRect is the letterboxed area the minigame draws into. Every scaled draw offsets
             // from its X and Y, so call this again after the viewport size or
             // screenWidth/screenHeight changes.
             DestRect.Width = (int)Math.Round(screenWidth * Scale);
             DestRect.Height = (int)Math.Round(screenHeight * Scale);
-            DestRect.X = (int)Math.Round((Game1.viewport.Width - DestRect.Width) / (float)2);
-            DestRect.Y = (int)Math.Round((Game1.viewport.Height - DestRect.Height) / (float)2);
+            DestRect.X = (int)Math.Round((Game1.viewport.Width - DestRect.Width) / 2f);
+            DestRect.Y = (int)Math.Round((Game1.viewport.Height - DestRect.Height) / 2f);
         }
         public static float rndf(float min, float max)
         {
@@ -292,7 +292,7 @@ namespace ObsaRel
         }
         public static float ScaleFloat(float val, float min, float max)
         {
-            float ret = (float)(min + (val * (max - min)));
+            float ret = min + (val * (max - min));
             return ret;
         }
         public virtual void printDebugInfo(SpriteBatch b, List<DebugTypes> debugTypes, List<Entity> debugEntities)
@@ -443,8 +443,8 @@ namespace ObsaRel
         }
         public static Rectangle GetRectangleAtCenter(int x, int y, int w, int h)
         {
-            int halfWidth = (int)Math.Round(w / (float)2);
-            int halfHeight = (int)Math.Round(h / (float)2);
+            int halfWidth = (int)Math.Round(w / 2f);
+            int halfHeight = (int)Math.Round(h / 2f);
 
             int rectX = x - halfWidth;
             int rectY = y - halfHeight;
@@ -704,7 +704,7 @@ namespace ObsaRel
             // This method assumes the running instance is a CunnyFightingGame. Debug hotkeys work
             // only when it was started at the debug menu; otherwise every key goes straight to the
             // game.
-            if (!((CunnyFightingGame)(object)_game).start_at_debugmenu)
+            if (!((CunnyFightingGame)_game).start_at_debugmenu)
             {
                 CunnyFightingGame._game.receiveKeyPress(k);
                 return;
