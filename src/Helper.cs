@@ -34,7 +34,7 @@ namespace ObsaRel
         public static float ScaleFloat(float val, float min, float max)
         {
             // Linearly maps a value in the range (0, 1) onto the range (min, max).
-            float result = (float)(min + (val * (max - min)));
+            float result = min + (val * (max - min));
 
             return result;
         }
