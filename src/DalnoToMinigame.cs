@@ -814,7 +814,7 @@ namespace ObsaRel
             {
                 default:
                     // Every poke value fades to black and then unloads the minigame.
-                    Game1.globalFadeToBlack(new Game1.afterFadeFunction(afterFade), 0.02f);
+                    Game1.globalFadeToBlack(afterFade, 0.02f);
                     break;
             }
         }
