@@ -60,17 +60,17 @@ namespace ObsaRel
             cue.instanceLimit = instanceLimit;
             cue.limitBehavior = limitBehavior;
             cue.name = CUEPREFIX + name;
-            string file, category2;
+            string file, categoryName;
 
             if (category == CueCategory.Music)
             {
                 file = musicFolder;
-                category2 = "Music";
+                categoryName = "Music";
             }
             else
             {
                 file = sfxFolder;
-                category2 = "Sound";
+                categoryName = "Sound";
             }
 
             // The file name is the cue name plus ".ogg" in the category folder.
@@ -87,7 +87,7 @@ namespace ObsaRel
                 float duration = (float)sound.Duration.TotalSeconds;
                 // Duration is stored under the prefixed name; Update uses it to restart the track.
                 trackDurations[cue.name] = duration;
-                cue.SetSound(sound, Game1.audioEngine.GetCategoryIndex(category2), loop);
+                cue.SetSound(sound, Game1.audioEngine.GetCategoryIndex(categoryName), loop);
                 Game1.soundBank.AddCue(cue);
             }
             catch (Exception ex)
