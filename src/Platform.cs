@@ -24,9 +24,9 @@ namespace ObsaRel
         /// <summary>
         /// This variant takes an animation controller; the other uses the base class default.
         /// </summary>
-        public Platform(Vector2 position, Vector2 velocity, Vector2 resolution, Rectangle hitbox, Texture2D texture, AnimationController animation, bool passable = false, bool grababble = false, bool dangerous = false) : base(position, velocity, resolution, texture, hitbox, Rectangle.Empty, animation: animation )
+        public Platform(Vector2 position, Vector2 velocity, Vector2 resolution, Rectangle hitbox, Texture2D texture, AnimationController animation, bool passable = false, bool grabable = false, bool dangerous = false) : base(position, velocity, resolution, texture, hitbox, Rectangle.Empty, animation: animation )
         {
-            Initialize(passable, grababble, dangerous);
+            Initialize(passable, grabable, dangerous);
         }
 
         public Platform(Vector2 position, Vector2 velocity, Vector2 resolution, Rectangle hitbox, Texture2D texture, bool passable = false, bool grabable = false, bool dangerous = false) : base(position, velocity, resolution, texture, hitbox, Rectangle.Empty)
