@@ -1828,10 +1828,10 @@ namespace ObsaRel {
                             }
 
 
-                            if (terrain.IsGrababble() && player_entity.FacingRight() && ledgeGrabCheck.Intersects(terrain.GetGlobalLeftLedge())) {
+                            if (terrain.IsGrabbable() && player_entity.FacingRight() && ledgeGrabCheck.Intersects(terrain.GetGlobalLeftLedge())) {
                                 player_entity.GrabLedge(terrain, true);
                             }
-                            else if (terrain.IsGrababble() && player_entity.FacingLeft() && ledgeGrabCheck.Intersects(terrain.GetGlobalRightLedge())) {
+                            else if (terrain.IsGrabbable() && player_entity.FacingLeft() && ledgeGrabCheck.Intersects(terrain.GetGlobalRightLedge())) {
                                 player_entity.GrabLedge(terrain, false);
                             }
                         }

@@ -117,7 +117,7 @@ namespace ObsaRel
         /// <summary>
         /// Returns true if the player can grab a ledge of this platform
         /// </summary>
-        public bool IsGrababble()
+        public bool IsGrabbable()
         {
             return grabable;
         }
