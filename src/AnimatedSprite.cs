@@ -22,10 +22,10 @@ namespace ObsaRel
     internal class AnimatedSprite : Entity
     {
 
-        public Microsoft.Xna.Framework.Vector2 prevposition;
+        public Vector2 prevposition;
         public Rectangle prevHitbox;
         public Rectangle prevHurtbox;
-        public Microsoft.Xna.Framework.Vector2 velocity;
+        public Vector2 velocity;
         public Texture2D texture;
 
 
@@ -55,15 +55,15 @@ namespace ObsaRel
             if (!DalnoToMinigame._game.textures.TryGetValue(name, out Texture2D tex))
                 return false;
             this.texture = tex;
-            if (!DalnoToMinigame._game.textures.TryGetValue(name + "hitboxes", out Texture2D hboxes))
+            if (!DalnoToMinigame._game.textures.TryGetValue(name + "hitboxes", out Texture2D hitboxSheet))
                 return false;
-            if (!DalnoToMinigame._game.textures.TryGetValue(name + "hurtboxes", out Texture2D hburtboxes))
+            if (!DalnoToMinigame._game.textures.TryGetValue(name + "hurtboxes", out Texture2D hurtboxSheet))
                 return false;
             // Box parsing reads pixel data and can throw. The error is logged and reported as
             // false instead of escaping.
             try
             {
-                _InitBoxes(hboxes, hburtboxes);
+                _InitBoxes(hitboxSheet, hurtboxSheet);
             }
             catch (Exception ex)
             {
@@ -85,7 +85,7 @@ namespace ObsaRel
         /// <param name="hitboxes"></param>
         /// <param name="hurtboxes"></param>
         /// <param name="animation"></param>
-        public AnimatedSprite(Microsoft.Xna.Framework.Vector2 position, Microsoft.Xna.Framework.Vector2 velocity, Microsoft.Xna.Framework.Vector2 resolution, Texture2D texture,
+        public AnimatedSprite(Vector2 position, Vector2 velocity, Vector2 resolution, Texture2D texture,
             Texture2D hitboxes, Texture2D hurtboxes, AnimationController animation, bool facingRight = true, bool deferLoadingBoxes = false)
         {
             // Must run before box loading, because box loading divides by resolution.
@@ -98,7 +98,7 @@ namespace ObsaRel
             this.animation = animation;
         }
 
-        public AnimatedSprite(Microsoft.Xna.Framework.Vector2 position, Microsoft.Xna.Framework.Vector2 velocity, Microsoft.Xna.Framework.Vector2 resolution, Texture2D texture,
+        public AnimatedSprite(Vector2 position, Vector2 velocity, Vector2 resolution, Texture2D texture,
             Texture2D hitboxes, Texture2D hurtboxes, bool facingRight = true, bool deferLoadingBoxes = false)
         {
             _Initialize(position, velocity, resolution, texture, facingRight);
@@ -121,7 +121,7 @@ namespace ObsaRel
         /// <param name="hitbox"></param>
         /// <param name="hurtbox"></param>
         /// <param name="animation"></param>
-        public AnimatedSprite(Microsoft.Xna.Framework.Vector2 position, Microsoft.Xna.Framework.Vector2 velocity, Microsoft.Xna.Framework.Vector2 resolution, Texture2D texture,
+        public AnimatedSprite(Vector2 position, Vector2 velocity, Vector2 resolution, Texture2D texture,
             Rectangle hitbox, Rectangle hurtbox, AnimationController animation, bool facingRight = true)
         {
             _Initialize(position, velocity, resolution, texture, facingRight);
@@ -129,7 +129,7 @@ namespace ObsaRel
             this.animation = animation;
 
         }
-        public AnimatedSprite(Microsoft.Xna.Framework.Vector2 position, Microsoft.Xna.Framework.Vector2 velocity, Microsoft.Xna.Framework.Vector2 resolution, Texture2D texture,
+        public AnimatedSprite(Vector2 position, Vector2 velocity, Vector2 resolution, Texture2D texture,
             Rectangle hitbox, Rectangle hurtbox, bool facingRight = true)
         {
             _Initialize(position, velocity, resolution, texture, facingRight);
@@ -148,7 +148,7 @@ namespace ObsaRel
 
 
         }
-        protected void _Initialize(Microsoft.Xna.Framework.Vector2 position, Microsoft.Xna.Framework.Vector2 velocity, Microsoft.Xna.Framework.Vector2 resolution, Texture2D texture, bool facingRight)
+        protected void _Initialize(Vector2 position, Vector2 velocity, Vector2 resolution, Texture2D texture, bool facingRight)
         {
             this.position = position;
             this.velocity = velocity;
@@ -180,9 +180,6 @@ namespace ObsaRel
             int numRows = (int)(texture.Height / resolution.Y);
             int numColumns = (int)(texture.Width / resolution.X);                    /* Hitbox / hurtbox matrix [animations][frames] */
 
-            int frameWidth = (int)resolution.X;
-            int frameHeight = (int)resolution.Y;
-
             Rectangle[,] boxmatrix = new Rectangle[numRows, numColumns];
 
             string[] data = rectangleData.Split(';');
@@ -195,7 +192,7 @@ namespace ObsaRel
             }
             for (int i = 0; i < data.Length; i++)
             {
-                int j = (int)i / numColumns;
+                int j = i / numColumns;
                 int k = i % numColumns;
 
                 // An empty entry means that cell has no box. Any other entry must be "x,y,w,h" as
@@ -379,7 +376,6 @@ namespace ObsaRel
         {
             if (rect.IsEmpty)
                 return rect;
-            int dist = rect.Left;
             int newX = (int)resolution.X - rect.Left - rect.Width;
             return new Rectangle(newX, rect.Y, rect.Width, rect.Height);
 
@@ -400,8 +396,6 @@ namespace ObsaRel
                     return hitboxes[animation.GetCurrentAnimationIndex(), animation.GetCurrentAnimationFrame()];
                 else
                 {
-                    int a = animation.GetCurrentAnimationIndex();
-                    int f = animation.GetCurrentAnimationFrame();
                     return FlipRectangle(hitboxes[animation.GetCurrentAnimationIndex(), animation.GetCurrentAnimationFrame()]);
 
                 }
@@ -692,7 +686,7 @@ namespace ObsaRel
 
 
             Rectangle posRect = new Rectangle((int)Math.Round(posOnScreenX), (int)Math.Round(posOnScreenY), (int)resolution.X, (int)resolution.Y);
-            Rectangle drawFromRectangle = new Rectangle((int)currentFrame * (int)resolution.X, (int)currentAnimation * (int)resolution.Y, (int)resolution.X, (int)resolution.Y);
+            Rectangle drawFromRectangle = new Rectangle(currentFrame * (int)resolution.X, currentAnimation * (int)resolution.Y, (int)resolution.X, (int)resolution.Y);
 
 
             // The rotated path ignores facing. rotateAround must be non-null when rotation is

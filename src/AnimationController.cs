@@ -290,12 +290,12 @@ namespace ObsaRel
             if (timing_s_value.EndsWith("f"))
             {
                 // Every "f" is stripped before parsing, not only the trailing one.
-                if (!float.TryParse(timing_s_value.Replace("f", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out float intOut)) throw new Exception($"Error in {nameof(GetTimingValueFromConstantValue)}: 'timings' entry {timing_s_value} is not valid.");
+                if (!float.TryParse(timing_s_value.Replace("f", ""), NumberStyles.Float, CultureInfo.InvariantCulture, out float frameCount)) throw new Exception($"Error in {nameof(GetTimingValueFromConstantValue)}: 'timings' entry {timing_s_value} is not valid.");
                 // Zero is accepted here; only negative values are rejected.
-                if (intOut < 0) throw new Exception($"Error in {nameof(GetTimingValueFromConstantValue)}: 'timings' entry {timing_s_value} is < 0.");
+                if (frameCount < 0) throw new Exception($"Error in {nameof(GetTimingValueFromConstantValue)}: 'timings' entry {timing_s_value} is < 0.");
 
                 // fancy notation is "number of frames" (in terms of 60fps, ~16.666666ms)
-                parsedValue = 0.016666668f * intOut;
+                parsedValue = 0.016666668f * frameCount;
             }
             else
             {
@@ -393,13 +393,12 @@ namespace ObsaRel
                 impulses = DalnoToMinigame.SplitPointsAndConstants(animData["impulses"]);
                 if (!(impulses.Count == frameTimes.Count)) throw new Exception($"Error in {nameof(getAnimationState)}: 'impulses' count should be {frameTimes.Count}.");
 
-                Vector2 impulseValue;
                 foreach (string impulse in impulses)
                 {
                     // Non-constant entries are parsed only so a malformed vector fails at load
                     // time; the parsed value is discarded.
                     if (impulse.StartsWith("_")) continue;
-                    impulseValue = DalnoToMinigame.StringToVector2(impulse);
+                    DalnoToMinigame.StringToVector2(impulse);
                 }
             }
             else

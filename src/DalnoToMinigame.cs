@@ -275,14 +275,14 @@ namespace ObsaRel
         public void changeScreenSize()
         {
             //Game is optimized for X:16 Y:9 ratios
-            Scale = (int)Game1.viewport.Width * GAME_TO_VIEWPORT_RATIO / screenWidth;
+            Scale = Game1.viewport.Width * GAME_TO_VIEWPORT_RATIO / screenWidth;
             // DestRect is the letterboxed area the minigame draws into. Every scaled draw offsets
             // from its X and Y, so call this again after the viewport size or
             // screenWidth/screenHeight changes.
             DestRect.Width = (int)Math.Round(screenWidth * Scale);
             DestRect.Height = (int)Math.Round(screenHeight * Scale);
-            DestRect.X = (int)Math.Round((Game1.viewport.Width - DestRect.Width) / (float)2);
-            DestRect.Y = (int)Math.Round((Game1.viewport.Height - DestRect.Height) / (float)2);
+            DestRect.X = (int)Math.Round((Game1.viewport.Width - DestRect.Width) / 2f);
+            DestRect.Y = (int)Math.Round((Game1.viewport.Height - DestRect.Height) / 2f);
         }
         public static float rndf(float min, float max)
         {
@@ -292,7 +292,7 @@ namespace ObsaRel
         }
         public static float ScaleFloat(float val, float min, float max)
         {
-            float ret = (float)(min + (val * (max - min)));
+            float ret = min + (val * (max - min));
             return ret;
         }
         public virtual void printDebugInfo(SpriteBatch b, List<DebugTypes> debugTypes, List<Entity> debugEntities)
@@ -443,8 +443,8 @@ namespace ObsaRel
         }
         public static Rectangle GetRectangleAtCenter(int x, int y, int w, int h)
         {
-            int halfWidth = (int)Math.Round(w / (float)2);
-            int halfHeight = (int)Math.Round(h / (float)2);
+            int halfWidth = (int)Math.Round(w / 2f);
+            int halfHeight = (int)Math.Round(h / 2f);
 
             int rectX = x - halfWidth;
             int rectY = y - halfHeight;
@@ -520,7 +520,7 @@ namespace ObsaRel
         }
         public void drawSpriteScaled(SpriteBatch b, Texture2D texture, Point pos, Rectangle sourceRect, bool flipped = false)
         {
-            Rectangle destRect = new Rectangle(CalcuateOffset(pos), CalculateSize(sourceRect.Width, sourceRect.Height));
+            Rectangle destRect = new Rectangle(CalculateOffset(pos), CalculateSize(sourceRect.Width, sourceRect.Height));
             if (flipped)
             {
                 b.Draw(texture, destRect, sourceRect, Color.White, 0, Vector2.Zero, SpriteEffects.FlipHorizontally, 0);
@@ -532,7 +532,7 @@ namespace ObsaRel
         }
 
 
-        public Point CalcuateOffset(Point offset)
+        public Point CalculateOffset(Point offset)
         {
             // Maps minigame coordinates to window pixels: DestRect origin plus coordinate times
             // Scale times zoom. Example: Scale 4, zoom 1, DestRect.X 0, and x=10 gives pixel 40.
@@ -542,12 +542,6 @@ namespace ObsaRel
         }
         public Vector2 CalculateOffsetV2(Vector2 offset)
         {
-            double newoffsetX = offset.X;
-            double newoffsetY = offset.Y;
-
-            newoffsetX = DestRect.X + offset.X * Scale * zoom;
-            newoffsetY = DestRect.Y + offset.Y * Scale * zoom;
-
             // The position is rounded to whole minigame units before scaling. Sprites therefore
             // snap to the game's pixel grid instead of landing between scaled pixels.
             offset.X = (float)Math.Round(offset.X);
@@ -586,7 +580,7 @@ namespace ObsaRel
         public Point CalculateSize(int w, int h)
         {
             // Width and height use the same Scale and zoom factor as the offsets, so sprites line
-            // up with the positions computed by CalcuateOffset.
+            // up with the positions computed by CalculateOffset.
             return new Point((int)Math.Round(w * Scale * zoom), (int)Math.Round(h * Scale * zoom));
         }
         public static List<string> SplitPointsAndConstants(string dataString)
@@ -710,7 +704,7 @@ namespace ObsaRel
             // This method assumes the running instance is a CunnyFightingGame. Debug hotkeys work
             // only when it was started at the debug menu; otherwise every key goes straight to the
             // game.
-            if (!((CunnyFightingGame)(object)_game).start_at_debugmenu)
+            if (!((CunnyFightingGame)_game).start_at_debugmenu)
             {
                 CunnyFightingGame._game.receiveKeyPress(k);
                 return;
@@ -820,7 +814,7 @@ namespace ObsaRel
             {
                 default:
                     // Every poke value fades to black and then unloads the minigame.
-                    Game1.globalFadeToBlack(new Game1.afterFadeFunction(afterFade), 0.02f);
+                    Game1.globalFadeToBlack(afterFade, 0.02f);
                     break;
             }
         }
