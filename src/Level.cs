@@ -677,7 +677,7 @@ namespace ObsaRel {
             catch (Exception e) {
                 // Any missing property, wrong property type or unknown definition in the Data
                 // layer ends up here. The level fails to load instead of throwing.
-                _monitor.Log($"Error in {this.loadLevel}: Failed to load Data layer in map '{this.mapname}', {parsingHeader}. You may have forgetton a property for this object:\n{e}", LogLevel.Error);
+                _monitor.Log($"Error in {nameof(loadLevel)}: Failed to load Data layer in map '{this.mapname}', {parsingHeader}. You may have forgetton a property for this object:\n{e}", LogLevel.Error);
                 return false;
             }
 
@@ -1349,7 +1349,7 @@ namespace ObsaRel {
                 else {
                     // Drawing stops at the first character that has no texture, so the rest of the
                     // timer is left out.
-                    _monitor.Log($"Error in {new Action<SpriteBatch, int, int, int, Point, Point, Point, Point, bool, int>(DrawDamageFont)}: Failed to draw character '{letter}'.", LogLevel.Warn);
+                    _monitor.Log($"Error in {nameof(DrawDamageFont)}: Failed to draw character '{letter}'.", LogLevel.Warn);
                     break;
                 }
             }
@@ -1434,7 +1434,7 @@ namespace ObsaRel {
                     }
                 }
                 else {
-                    _monitor.Log($"Error in {new Action<SpriteBatch, int, int, int, Point, Point, Point, Point, bool, int>(DrawDamageFont)}: Failed to draw character '{letter}'.", LogLevel.Warn);
+                    _monitor.Log($"Error in {nameof(DrawDamageFont)}: Failed to draw character '{letter}'.", LogLevel.Warn);
                     break;
                 }
 
