@@ -11,9 +11,7 @@ namespace CFighters.Tests
         public void StaminaKnockoutIsCountedOnceWhenTheFighterThenLeavesTheStage()
         {
             // Started without waiting out the countdown, before the CPU can reach anyone.
-            Host.Run("cfightersdebug");
-            Host.StepUntil(() => Host.CurrentMenu is DebugMenu);
-            DebugMenu menu = (DebugMenu)Host.CurrentMenu;
+            DebugMenu menu = StartTests.OpenDebugMenu();
             Host.Field<Menu.TextChoiceButton>(menu, "levelSelect").SetChoice("beebzv01");
             Host.Field<Menu.TextChoiceButton>(menu, "gameMode").SetChoice("Stamina");
             Host.Field<Menu.TextChoiceButton>(menu, "characterCount").SetChoice("2");

@@ -12,9 +12,7 @@ namespace CFighters.Tests
         /// <summary>Opens the debug menu and starts a match through its Play button.</summary>
         internal static Level StartDebugMatch(string map, string mode, params string[] fighters)
         {
-            Host.Run("cfightersdebug");
-            Host.StepUntil(() => Host.CurrentMenu is DebugMenu);
-            DebugMenu menu = (DebugMenu)Host.CurrentMenu;
+            DebugMenu menu = StartTests.OpenDebugMenu();
             Host.Field<Menu.TextChoiceButton>(menu, "levelSelect").SetChoice(map);
             Host.Field<Menu.TextChoiceButton>(menu, "gameMode").SetChoice(mode);
             Host.Field<Menu.TextChoiceButton>(menu, "stockCount").SetChoice("1");

@@ -15,8 +15,7 @@ namespace CFighters.Tests
     {
         private static CharacterSelectMenu OpenCharacterSelect()
         {
-            Host.Run("cfighters");
-            Host.StepUntil(() => Host.CurrentMenu is TitleMenu);
+            StartTests.OpenTitle();
             Program.Step(30);
             ((TitleMenu)Host.CurrentMenu).VersusModeStart("Infinite", 5, 5, 100);
             Host.StepUntil(() => Host.CurrentMenu is CharacterSelectMenu m && m.ignoreInputTimer <= 0);
@@ -58,8 +57,7 @@ namespace CFighters.Tests
         [Fact]
         public void StageSelectTakesTwelveMapsAndMapsWithoutThumbnailsOrWithAnotherPreviewSize()
         {
-            Host.Run("cfighters");
-            Host.StepUntil(() => Host.CurrentMenu is TitleMenu);
+            StartTests.OpenTitle();
             CunnyFightingGame game = Host.Minigame;
             for (int i = 0; i < 10; i++)
                 game._maps["extra" + i] = game._maps["meadow"];
@@ -77,10 +75,8 @@ namespace CFighters.Tests
         [Fact]
         public void MenuSwitchedToMultiplayerSelectionMovesOnPlayerOnesKeys()
         {
-            Host.Run("cfightersdebug");
-            Host.StepUntil(() => Host.CurrentMenu is DebugMenu);
+            DebugMenu menu = StartTests.OpenDebugMenu();
             Program.Step(10);
-            DebugMenu menu = (DebugMenu)Host.CurrentMenu;
             menu.SetMultiplayerInputs();
             Host.Tap(Keys.Down);
             Assert.True(menu.buttons[1].IsSelectedBy(menu.inputs[0]));
@@ -89,8 +85,7 @@ namespace CFighters.Tests
         [Fact]
         public void GridWithoutLoopingDropsTheCursorAtItsEdgeAndDrawsCellsWithoutBackTexture()
         {
-            Host.Run("cfighters");
-            Host.StepUntil(() => Host.CurrentMenu is TitleMenu);
+            StartTests.OpenTitle();
             Menu.BitmapGridChoice grid = new Menu.BitmapGridChoice("Grid", Point.Zero, Host.Minigame.textures["stage_menu_cursor"], Point.Zero);
             grid.loop_through_columns = grid.loop_through_rows = false;
             grid.AddRow(2);
@@ -112,8 +107,7 @@ namespace CFighters.Tests
         [Fact]
         public void FadeFromTheCurrentOpacityKeepsItUntilItStartsAndLabelTextMakesNoTexturePerDraw()
         {
-            Host.Run("cfighters");
-            Host.StepUntil(() => Host.CurrentMenu is TitleMenu);
+            StartTests.OpenTitle();
             Menu.BitmapTextLabel label = new Menu.BitmapTextLabel("A B#", Point.Zero, Color.White);
             label.fade = 0.5f;
             label.AddFade(1, 1, 1);

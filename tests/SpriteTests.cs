@@ -15,14 +15,6 @@ namespace CFighters.Tests
 {
     public class SpriteTests
     {
-        /// <summary>Starts the minigame at its debug menu, so its textures and graphics are there.</summary>
-        private static CunnyFightingGame StartDebugMenu()
-        {
-            Host.Run("cfightersdebug");
-            Host.StepUntil(() => Host.CurrentMenu is DebugMenu);
-            return Host.Minigame;
-        }
-
         private static AnimationController Controller(params (string name, int row, float[] times)[] animations)
         {
             AnimationController controller = new AnimationController();
@@ -48,7 +40,7 @@ namespace CFighters.Tests
         [Fact]
         public void SpriteWithOneFixedBoxMirrorsItOnlyWhenFacingLeft()
         {
-            StartDebugMenu();
+            StartTests.OpenDebugMenu();
             Rectangle box = new Rectangle(10, 20, 30, 40);
             AnimatedSprite right = new AnimatedSprite(Vector2.Zero, Vector2.Zero, new Vector2(80, 80), null, box, box, Controller(("Idle", 0, new[] { 1f })), true);
             AnimatedSprite left = new AnimatedSprite(Vector2.Zero, Vector2.Zero, new Vector2(80, 80), null, box, box, Controller(("Idle", 0, new[] { 1f })), false);
@@ -61,7 +53,7 @@ namespace CFighters.Tests
         [Fact]
         public void BoxesAreReadForEveryFrameOfTheRowsInUse()
         {
-            StartDebugMenu();
+            StartTests.OpenDebugMenu();
             // Two frames of 4x4 cells in two rows; only row 1 has an animation.
             Texture2D sheet = new Texture2D(Game1.graphics.GraphicsDevice, 8, 8);
             sheet.SetData(Enumerable.Repeat(Color.White, 64).ToArray());
@@ -75,7 +67,8 @@ namespace CFighters.Tests
         [Fact]
         public void ReloadWithAnUnknownNameKeepsTheTexture()
         {
-            CunnyFightingGame game = StartDebugMenu();
+            StartTests.OpenDebugMenu();
+            CunnyFightingGame game = Host.Minigame;
             Texture2D texture = game.textures["beebz"];
             AnimatedSprite sprite = new AnimatedSprite(Vector2.Zero, Vector2.Zero, new Vector2(80, 80), texture, Rectangle.Empty, Rectangle.Empty);
             Assert.False(sprite.ReloadTextureResources("nosuchfighter"));
@@ -85,7 +78,7 @@ namespace CFighters.Tests
         [Fact]
         public void SecondaryAnimationTimesItsOwnFrame()
         {
-            StartDebugMenu();
+            StartTests.OpenDebugMenu();
             AnimationController controller = Controller(("Run", 0, new[] { 0.1f, 0.1f, 0.1f, 0.1f }), ("Flash", 1, new[] { 0.5f }));
             controller.SetAnimation("Run", startFrame: 3);
             controller.SetSecondaryAnimation("Flash");
@@ -95,7 +88,7 @@ namespace CFighters.Tests
         [Fact]
         public void AnimationLoopingOnZeroLengthFramesDoesNotFreezeTheUpdate()
         {
-            StartDebugMenu();
+            StartTests.OpenDebugMenu();
             AnimationController controller = new AnimationController();
             controller.AddAnimation("Pose", AnimationController.getAnimationState(new Dictionary<string, string> { { "row", "0" }, { "timings", "6f,0f" }, { "loopstart", "1" } }));
             controller.SetAnimation("Pose");
@@ -106,7 +99,7 @@ namespace CFighters.Tests
         [Fact]
         public void DecimalTimingsReadTheSameUnderACommaLocale()
         {
-            StartDebugMenu();
+            StartTests.OpenDebugMenu();
             CultureInfo culture = CultureInfo.CurrentCulture;
             try
             {

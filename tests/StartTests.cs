@@ -12,11 +12,19 @@ namespace CFighters.Tests
 {
     public class StartTests
     {
-        private static TitleMenu OpenTitle()
+        internal static TitleMenu OpenTitle()
         {
             Host.Run("cfighters");
             Host.StepUntil(() => Host.CurrentMenu is TitleMenu);
             return (TitleMenu)Host.CurrentMenu;
+        }
+
+        /// <summary>Starts the minigame at its debug menu.</summary>
+        internal static DebugMenu OpenDebugMenu()
+        {
+            Host.Run("cfightersdebug");
+            Host.StepUntil(() => Host.CurrentMenu is DebugMenu);
+            return (DebugMenu)Host.CurrentMenu;
         }
 
         /// <summary>Opens Options on the title menu, then its keyboard or controller mapping popup.</summary>
@@ -44,8 +52,7 @@ namespace CFighters.Tests
         [Fact]
         public void CfightersdebugShowsTheDebugMenu()
         {
-            Host.Run("cfightersdebug");
-            Host.StepUntil(() => Host.CurrentMenu is DebugMenu);
+            OpenDebugMenu();
         }
 
         [Fact]
